@@ -242,21 +242,7 @@ internal sealed class AttachmentsEditor {
 		// A fresh GUID keeps concurrent pastes from sharing a temp file.
 		var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
 		try {
-			// Any clipboard bitmap format is decoded and re-encoded as PNG, matching the .png
-			// name.
-			using var stream = await (await content.GetBitmapAsync()).OpenReadAsync();
-			var decoding = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
-			using var picture = await decoding.GetSoftwareBitmapAsync(
-				Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
-			using var memory = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-			var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
-				Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, memory);
-			encoder.SetSoftwareBitmap(picture);
-			await encoder.FlushAsync();
-			var bytes = new byte[memory.Size];
-			memory.Seek(0);
-			await memory.ReadAsync(bytes.AsBuffer(), (uint)memory.Size, Windows.Storage.Streams.InputStreamOptions.None);
-			await File.WriteAllBytesAsync(path, bytes);
+			await File.WriteAllBytesAsync(path, await Png(content));
 			// The name has minute precision, so two pastes in one minute show the same name.
 			await this.Add(path, $"粘贴图片 {DateTime.Now:yyyy-MM-dd HHmm}.png");
 		} catch (Exception error) {
@@ -265,6 +251,23 @@ internal sealed class AttachmentsEditor {
 			// The temp file is deleted once Add returns, whether or not it succeeded.
 			File.Delete(path);
 		}
+	}
+
+	// Any clipboard bitmap format is decoded and re-encoded as PNG, matching the .png name.
+	internal static async Task<byte[]> Png(DataPackageView content) {
+		using var stream = await (await content.GetBitmapAsync()).OpenReadAsync();
+		var decoding = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
+		using var picture = await decoding.GetSoftwareBitmapAsync(
+			Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
+		using var memory = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+		var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
+			Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, memory);
+		encoder.SetSoftwareBitmap(picture);
+		await encoder.FlushAsync();
+		var bytes = new byte[memory.Size];
+		memory.Seek(0);
+		await memory.ReadAsync(bytes.AsBuffer(), (uint)memory.Size, Windows.Storage.Streams.InputStreamOptions.None);
+		return bytes;
 	}
 
 	// 能直接看的用系统程序打开，其余的另存为。

@@ -16,7 +16,7 @@ namespace Zalvavio;
 /// </summary>
 static class DataPages
 {
-    public delegate void StatusSetter(IReadOnlyList<(string Key, string Value, Windows.UI.Color? Color)> items);
+    public delegate void StatusSetter(params IReadOnlyList<(string Key, string Value, Windows.UI.Color? Color)> items);
 
     /// <summary>
     /// One layout flag for whichever flow table is showing. Rows read it when they are built, so it

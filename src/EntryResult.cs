@@ -1,4 +1,4 @@
 namespace Zalvavio;
 
 /// <summary>新增 / 查看一笔收支的结果。</summary>
-public enum EntryResult { Cancelled, Saved, Deleted }
+public enum EntryResult { None, Saved, Deleted }

@@ -124,7 +124,7 @@ internal static class FinanceCalendar
                     // between levels, falling back to the kind title.
                     var line = kind == "transfer"
                         ? $"{Ui.Str(tx["account"])} → {Ui.Str(tx["to_account"])}"
-                        : (Ui.Str(tx["category"])?.Replace(" › ", "/") ?? Ui.KindTitle(kind)) + " · " + Ui.Str(tx["account"]);
+                        : (Ui.Str(tx["category"]) is { Length: > 0 } category ? category.Replace(" › ", "/") : Ui.KindTitle(kind)) + " · " + Ui.Str(tx["account"]);
                     var entry = new Microsoft.UI.Xaml.Controls.StackPanel();
                     entry.Children.Add(Ui.Text(line, 13));
                     var noteText = Ui.Str(tx["note"]);

@@ -196,7 +196,7 @@ static class Insurance
         // With no stored end date, the picker starts 20 years from today. For example, from
         // 2024-03-01 it starts at 2044-03-01.
         var end = DateField(string.IsNullOrEmpty(endValue) ? DateTime.Today.AddYears(20).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : endValue);
-        var years = Ui.Number(existing == null ? 0 : (double)Ui.Num(existing["payment_years"]), decimals: 0, width: 300);
+        var years = Ui.Number(existing == null ? 0 : (double)Ui.Num(existing["payment_years"]), digits: 0, width: 300);
         years.Minimum = 0; years.Maximum = 100;
         var note = new TextBox { Width = 300, PlaceholderText = "可选", Text = Ui.Str(existing?["note"]) };
         var error = Ui.Text("", 13, false, Ui.Solid(Ui.Red)); error.TextWrapping = TextWrapping.Wrap;

@@ -93,7 +93,7 @@ static class Loans
                 Ui.MetricColored("借入未还", active.Where(l => Ui.Str(l["direction"]) == "borrowed").Sum(l => Ui.Num(l["outstanding"])), Ui.Red),
                 Ui.MetricColored("借出未收", active.Where(l => Ui.Str(l["direction"]) == "lent").Sum(l => Ui.Num(l["outstanding"])), Ui.Green),
                 Ui.MetricColored("本月到期", dueThisMonth.Sum(l => Ui.Num(l["next_payment"])), Ui.Orange,
-                    extra: $"{dueThisMonth.Count} 笔")));
+                    note: $"{dueThisMonth.Count} 笔")));
 
             StackPanel toolbar = new() { Orientation = Orientation.Horizontal, Spacing = 16 };
             toolbar.Children.Add(add);

@@ -4,7 +4,7 @@ public sealed partial class MainWindow {
     /// Page may be empty, and Account is URL-encoded so a colon or slash inside it survives a round
     /// trip.
     /// </summary>
-    public sealed record Location(string Module, string Page, string Account = "") {
+    public sealed record Location(string Module, string Page, string? Account = null) {
         public static Location Parse(string text) {
             var slash = text.IndexOf('/');
             var module = slash < 0 ? text : text[..slash];
@@ -18,6 +18,6 @@ public sealed partial class MainWindow {
         }
 
         public override string ToString() => Module + "/" + Page
-            + (Account.Length > 0 ? ":" + System.Net.WebUtility.UrlEncode(Account) : "");
+            + (Account is { Length: > 0 } ? ":" + System.Net.WebUtility.UrlEncode(Account) : "");
     }
 }

@@ -393,7 +393,7 @@ internal static class Longbridge
             Counts();
 
             // 卖出（和现金红利）盈亏归成本，还是记成投资收益。
-            var bookings = TradeDialog.GainBookings.Select(b => b.Label).ToList();
+            var bookings = TradeDialog.GainBookings.Select(b => b.Title).ToList();
             // Index 1 means gain goes to cost, which relies on the order of GainBookings. An unset
             // setting (null) counts as index 1. A change is stored as soon as it is made.
             var booking = new ComboBox { ItemsSource = bookings, MinWidth = 120, SelectedIndex = Settings.ImportGainToCost != false ? 1 : 0, Header = "卖出和红利盈亏记为" };

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
@@ -15,7 +16,7 @@ using Windows.UI.Core;
 namespace Zalvavio;
 
 public sealed partial class MainWindow : Window {
-  void ShowUnlock(string message) {
+  void ShowUnlock(string? message = null) {
     // A path passed at launch wins over the last ledger. It is cleared at once so a later unlock
     // screen falls back to the last ledger.
     var path = new TextBox { Header = "账本文件", PlaceholderText = "例如 C:\\Users\\你\\iCloudDrive\\我的账本.mldg", Text = Program.OpenPath ?? Settings.LastLedger ?? "", Width = 420 };
@@ -45,7 +46,23 @@ public sealed partial class MainWindow : Window {
       open.IsEnabled = create.IsEnabled = password.IsEnabled = false;
       // On failure the whole screen is rebuilt with the message, which also re-enables the
       // controls disabled above and empties the password.
-      try { engine = await Engine.Open(location, password.Password); Settings.LastLedger = location; ShowMain(); }
+      try {
+        // One engine for the process, with the licence loaded into it before the ledger opens.
+        engine = Live();
+        await License.Load(engine);
+        await engine.Request("open", new JsonObject { ["path"] = location, ["password"] = password.Password, ["backups"] = Backups.Folder, ["keep"] = 10 });
+        // A refused ledger is closed again and never recorded as last or recent.
+        if (!await License.AdmitLedger(root.XamlRoot, location)) {
+          await engine.Request("close", null);
+          busy.IsActive = false; open.IsEnabled = create.IsEnabled = password.IsEnabled = true;
+          return;
+        }
+        Settings.LastLedger = Ui.LedgerPath = location;
+        Program.NoteRecent(location);
+        sampleOpen = false;
+        ShowMain();
+        License.Recheck(false);
+      }
       catch (Exception ex) { ShowUnlock(ex.Message); }
     };
     // Enter goes through the automation peer so it runs exactly the open button's Click handler.
@@ -63,10 +80,10 @@ public sealed partial class MainWindow : Window {
     var links = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
     links.Children.Add(create);
     var sampleLink = new HyperlinkButton { Content = "看看示例账本" };
-    sampleLink.Click += async (_, _) => await OpenSample();
+    sampleLink.Click += async (_, _) => await Start();
     links.Children.Add(sampleLink);
     unlockPanel.Children.Add(links);
-    create.Click += async (_, _) => await CreateLedger();
+    create.Click += async (_, _) => await NewLedger();
     var cluster = new StackPanel { Spacing = 5, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(16, 4, 16, 8) };
     cluster = Ui.Staggered(cluster);
     var icon = new Image { Width = 44, Height = 44, VerticalAlignment = VerticalAlignment.Center,
@@ -172,7 +189,7 @@ public sealed partial class MainWindow : Window {
       var create = new MenuFlyoutItem { Text = "新建账簿…", Icon = Ui.Icon("\uE8A5", 16), KeyboardAcceleratorTextOverride = "Ctrl+Shift+N" };
       create.Click += async (_, _) => {
         await Lock();
-        await CreateLedger();
+        await NewLedger();
       };
       var other = new MenuFlyoutItem { Text = "打开其他账簿…", Icon = Ui.Icon("\uE8E5", 16), KeyboardAcceleratorTextOverride = "Ctrl+O" };
       other.Click += async (_, _) => {
@@ -199,16 +216,16 @@ public sealed partial class MainWindow : Window {
 
   Grid Shell() {
     var menuItem = Ui.Subtle(new DropDownButton { Content = Ui.IconText("\uE700", "筹记", 14), Flyout = MainMenu() });
-    back.Click += (_, _) => Back();
-    forward.Click += (_, _) => Forward();
+    back.Click += (_, _) => _ = GoHistory(-1);
+    forward.Click += (_, _) => _ = GoHistory(1);
     Ui.Tip(back, "后退（Alt+←）");
     Ui.Tip(forward, "前进（Alt+→）");
     AutomationProperties.SetName(menuItem, "筹记菜单");
     var moduleMenu = new MenuFlyout();
     foreach (var m in Modules) {
-      var item = new MenuFlyoutItem { Text = m.Name, KeyboardAcceleratorTextOverride = m.Hint, Icon = Ui.Icon(ModuleGlyph(m.Key), 16), };
+      var item = new MenuFlyoutItem { Text = m.Title, KeyboardAcceleratorTextOverride = m.Hint, Icon = Ui.Icon(ModuleGlyph(m.Key), 16), };
       var key = m.Key;
-      item.Click += (_, _) => Go(new Location(key, key, null));
+      item.Click += (_, _) => Go(new Location(key, DefaultPage(key), null));
       moduleMenu.Items.Add(item);
     }
     moduleButton.Flyout = moduleMenu;
@@ -217,23 +234,13 @@ public sealed partial class MainWindow : Window {
     var syncButton = Ui.Subtle(new Button { Content = new SymbolIcon(Symbol.Sync)});
     var searchButton = Ui.Subtle(new Button { Content = new SymbolIcon(Symbol.Find)});
     Ui.Tip(searchButton, "搜索（Ctrl+K）");
-    searchButton.Click += (_, _) => _ = FindAnything();
+    searchButton.Click += (_, _) => _ = ShowSearch();
     ledgerButton.Flyout = LedgerMenu();
     ToolTipService.SetToolTip(ledgerButton, "切换或新建账簿");
     // PaintShell restyles these buttons whenever it runs.
     bareButtons.AddRange(new Control[] { menuItem, recordButton, syncButton, searchButton, back, forward, moduleButton, ledgerButton });
     Ui.Tip(syncButton, "同步（合并其他设备的改动）");
-    syncButton.Click += async (_, _) => {
-      syncButton.IsEnabled = false;
-      try {
-        await engine.Request("import_all", new { directory = IcloudSyncFolder() });
-        // Runs again after the import so the month start is re-read and undo is re-enabled before
-        // reloading.
-        await EnableUndo();
-        await Reload();
-      } catch (EngineException ex) { await Ask("同步失败", ex.Message, "好"); }
-      finally { syncButton.IsEnabled = true; }
-    };
+    syncButton.Click += async (_, _) => await SyncFromDisk();
     var menuCluster = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
     // A null entry becomes a 4-wide spacer. Together with the spacing of 4 on each side, it leaves
     // a 12-pixel gap between groups.
@@ -244,7 +251,7 @@ public sealed partial class MainWindow : Window {
     Ui.Tip(updateButton, "有新版本，点这里更新");
     updateButton.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"];
     updateButton.Visibility = Updater.Available == null ? Visibility.Collapsed : Visibility.Visible;
-    updateButton.Click += async (_, _) => await Updater.ShowUpdate(root.XamlRoot, "v" + ReleaseNote);
+    updateButton.Click += async (_, _) => await Updater.Offer(root.XamlRoot, Close);
     var bar = Ui.Row(new[] { Ui.Star(), GridLength.Auto, GridLength.Auto, GridLength.Auto }, menuCluster, updateButton, searchButton, syncButton);
     bar.Padding = new Thickness(8, 2, 12, 8);
     leftHost.Child = leftPane;
@@ -270,30 +277,32 @@ public sealed partial class MainWindow : Window {
     void AddAccelerator(VirtualKey key, VirtualKeyModifiers modifiers, Func<Task> action) => accelerators.Add((key, modifiers, action));
     static bool Down(VirtualKey key) => InputKeyboardSource.GetKeyStateForCurrentThread(key).HasFlag(CoreVirtualKeyStates.Down);
     AddAccelerator(VirtualKey.Number1, ctrl, () => Go(new Location("data", "overview", null)));
-    AddAccelerator(VirtualKey.Number2, ctrl, () => Go(new Location("record", "record", null)));
-    AddAccelerator(VirtualKey.Number3, ctrl, () => Go(new Location("plan", "budget", null)));
-    AddAccelerator(VirtualKey.F1, VirtualKeyModifiers.None, () => Go(new Location("help", "guide", null)));
-    AddAccelerator(VirtualKey.F2, VirtualKeyModifiers.None, () => Go(new Location("policy", "laws", null)));
+    AddAccelerator(VirtualKey.Number2, ctrl, () => Go(new Location("reports", DefaultPage("reports"), null)));
+    AddAccelerator(VirtualKey.Number3, ctrl, () => Go(new Location("analysis", DefaultPage("analysis"), null)));
+    AddAccelerator(VirtualKey.F1, VirtualKeyModifiers.None, () => Record("daily", AccountInView()));
+    AddAccelerator(VirtualKey.F2, VirtualKeyModifiers.None, () => Record("transfer", AccountInView()));
     AddAccelerator(VirtualKey.F5, VirtualKeyModifiers.None, Reload);
     AddAccelerator(VirtualKey.B, ctrl, OpenBackups);
     AddAccelerator(VirtualKey.O, ctrl, Lock);
-    AddAccelerator(VirtualKey.N, ctrl | VirtualKeyModifiers.Shift, CreateLedger);
-    AddAccelerator(VirtualKey.B, ctrl | VirtualKeyModifiers.Shift, OpenSample);
-    AddAccelerator(VirtualKey.P, ctrl, () => Go(new Location("tools", "report", null)));
-    AddAccelerator(VirtualKey.C, ctrl | VirtualKeyModifiers.Menu, () => Go(new Location("plan", "cards", null)));
-    AddAccelerator(VirtualKey.L, ctrl, () => Go(new Location("plan", "debts", null)));
+    AddAccelerator(VirtualKey.N, ctrl | VirtualKeyModifiers.Shift, async () => { await Lock(); await NewLedger(); });
+    AddAccelerator(VirtualKey.B, ctrl | VirtualKeyModifiers.Shift, () => ScanBill());
+    AddAccelerator(VirtualKey.P, ctrl, () => Go(new Location("data", "plans", null)));
+    AddAccelerator(VirtualKey.C, ctrl | VirtualKeyModifiers.Menu, () => Go(new Location("data", "calendar", null)));
+    AddAccelerator(VirtualKey.L, ctrl, () => Go(new Location("data", "limits", null)));
     AddAccelerator(VirtualKey.U, ctrl, RefreshQuotes);
-    AddAccelerator(VirtualKey.K, ctrl, FindAnything);
+    AddAccelerator(VirtualKey.K, ctrl, ShowSearch);
     AddAccelerator(VirtualKey.F, ctrl, () => {
       DataPages.FindBox?.Focus(FocusState.Keyboard);
       DataPages.FindBox?.SelectAll();
       return Task.CompletedTask;
     });
-    AddAccelerator(VirtualKey.Z, ctrl, () => Go(new Location("data", "all", null)));
-    AddAccelerator(VirtualKey.Y, ctrl, () => Go(new Location("policy", "tax", null)));
+    AddAccelerator(VirtualKey.Z, ctrl, () => Undo(false));
+    AddAccelerator(VirtualKey.Y, ctrl, () => Undo(true));
+    AddAccelerator(VirtualKey.Left, VirtualKeyModifiers.Menu, () => GoHistory(-1));
+    AddAccelerator(VirtualKey.Right, VirtualKeyModifiers.Menu, () => GoHistory(1));
     shell.PreviewKeyDown += (_, e) => {
       // Modifiers are read from live key state and must equal an entry exactly, so Ctrl+Shift+B
-      // opens the sample and never also fires Ctrl+B.
+      // scans a bill and never also fires Ctrl+B.
       var control = (e.KeyStatus.IsMenuKeyDown ? VirtualKeyModifiers.Menu : VirtualKeyModifiers.None)
         | (Down(VirtualKey.Control) ? VirtualKeyModifiers.Control : VirtualKeyModifiers.None)
         | (Down(VirtualKey.Shift) ? VirtualKeyModifiers.Shift : VirtualKeyModifiers.None);
@@ -315,22 +324,26 @@ public sealed partial class MainWindow : Window {
     shell.Drop += async (_, e) => {
       try {
         var items = await e.DataView.GetStorageItemsAsync();
-        // Only the first .mldg file counts (extension matched case-insensitively). Other dropped
-        // items are ignored, and drop failures are swallowed.
+        // Only the first .mldg file counts (extension matched case-insensitively); it opens the
+        // way a file from Explorer does: the unlock screen offers it. Anything else dropped is
+        // read as a bill. Drop failures are swallowed.
         var file = items.OfType<Windows.Storage.StorageFile>().FirstOrDefault(f => f.Name.EndsWith(".mldg", StringComparison.OrdinalIgnoreCase));
-        if (file != null) await Open(file.Path);
+        if (file != null) { Program.OpenPath = file.Path; await Lock(); }
+        else if (engine != null && mainShown && await BillScan.Dropped(e.DataView) is { } bill) await ScanBill(bill);
       } catch { }
     };
-    shell.SizeChanged += (_, _) => {
+    shell.SizeChanged += async (_, _) => {
       var compact = shell.ActualWidth < CompactBelow;
       if (compact == leftCompact) return;
       leftCompact = compact;
       leftHost.Width = compact ? 56 : 244;
       FitUpdateButton();
-      // Runs only when the width crosses CompactBelow. The current location is then re-opened with
-      // Column cleared, falling back to the newest history entry. TryEnqueue posts the navigation
-      // back to the UI queue, so it runs after this handler returns.
-      if (mainShown) _ = Task.Run(() => _ = DispatcherQueue.TryEnqueue(() => Go((current ?? history[^1]) with { Column = null })));
+      // Runs only when the width crosses CompactBelow. Content and signature are both cleared so
+      // the pane is built again for the new width.
+      if (!mainShown) return;
+      leftPane.Content = null;
+      leftSignature = null;
+      await RefreshLeft(true);
     };
     return shell;
   }

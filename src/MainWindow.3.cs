@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Zalvavio.Resources;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -38,38 +37,26 @@ public sealed partial class MainWindow : Window
     private MenuFlyout MainMenu()
     {
         var menu = new MenuFlyout();
-        var undo = Item("撤销", "Ctrl+Z", async () => await UndoChange(-1)); undo.Icon = Ui.Icon("\uE7A7");
-        var redo = Item("重做", "Ctrl+Y", async () => await UndoChange(1)); redo.Icon = Ui.Icon("\uE7A6");
+        var undo = MenuItem("撤销", "Ctrl+Z", () => Undo(false)); undo.Icon = Ui.Icon("\uE7A7");
+        var redo = MenuItem("重做", "Ctrl+Y", () => Undo(true)); redo.Icon = Ui.Icon("\uE7A6");
+        var actions = new MenuActions { owner = this, undo = undo, redo = redo };
         // Both stay disabled until a menu opening gets the undo state. With no engine, or when the
         // call fails, they keep what they last showed.
         undo.IsEnabled = redo.IsEnabled = false;
         // Fetched when the menu opens rather than once at start-up, so restoring,
         // logging in or importing while the app is open shows up without a restart.
-        menu.Opening += async (_, _) =>
-        {
-            if (engine is null) return;
-            try
-            {
-                // A reply that is not a dictionary throws on the cast and is caught below, as is a
-                // failed call. Empty undo or redo text means there is nothing to undo or redo that
-                // way.
-                var (u, r, ul, rl) = UndoText((Dictionary<string, object>)await engine.Call("undo_state"));
-                undo.Text = ul; redo.Text = rl;
-                undo.IsEnabled = u != ""; redo.IsEnabled = r != "";
-            }
-            catch (Exception) { /* offline or no file: leave the items as they were */ }
-        };
+        menu.Opening += actions.RefreshUndoState;
         menu.Items.Add(undo); menu.Items.Add(redo); menu.Items.Add(new MenuFlyoutSeparator());
-        menu.Items.Add(Item("账本", null, async () => await NewBook()));
-        menu.Items.Add(Item("收支项目", null, async () => await OpenCategories()));
-        menu.Items.Add(Item("示例账本", null, async () => await OpenSample()));
+        menu.Items.Add(MenuItem("账本", null, actions.OpenLedger));
+        menu.Items.Add(MenuItem("收支项目", null, actions.OpenCategories));
+        menu.Items.Add(MenuItem("示例账本", null, Start));
         menu.Items.Add(new MenuFlyoutSeparator());
         var import = new MenuFlyoutSubItem { Text = "导入", Icon = Ui.Icon("\uE896") };
-        import.Items.Add(Item("导入银行 / 微信 / 支付宝流水…", null, async () => await OpenImport()));
-        import.Items.Add(Item("导入股票交割单…", null, async () => await OpenStatement()));
-        import.Items.Add(Item("导入财智8账簿…", null, async () => await ImportMh8()));
+        import.Items.Add(MenuItem("导入银行 / 微信 / 支付宝流水…", null, actions.OpenImport));
+        import.Items.Add(MenuItem("导入股票交割单…", null, actions.OpenBrokerImport));
+        import.Items.Add(MenuItem("导入财智8账簿…", null, async () => await ImportMh8()));
         menu.Items.Add(import);
-        menu.Items.Add(Item("备份与恢复…", "Ctrl+B", async () => await OpenBackups()));
+        menu.Items.Add(MenuItem("备份与恢复…", "Ctrl+B", async () => await OpenBackups()));
         menu.Items.Add(new MenuFlyoutSeparator());
         var look = new MenuFlyoutSubItem { Text = "外观风格", Icon = Ui.Icon("\uE790") };
         (string S, string T)[] looks = new[] { ("", "Windows 11"), ("warm", "筹记暖色") };
@@ -78,8 +65,8 @@ public sealed partial class MainWindow : Window
             // The warm look is checked when Ui.Warm is true, and the default look (empty key) when
             // it is false.
             var item = new RadioMenuFlyoutItem { Text = title, GroupName = "look", IsChecked = (key == "warm") == Ui.Warm };
-            // The look is saved before Window_Start runs, so the restart reads the new one.
-            item.Click += (_, _) => { Settings.Look = key; Window_Start(null, null); };
+            // The look is saved before the restart is offered, so the restart reads the new one.
+            item.Click += new StyleChoice { key = key, title = title, menu = actions }.Choose;
             look.Items.Add(item);
         }
         look.Items.Add(new MenuFlyoutSeparator());
@@ -88,7 +75,7 @@ public sealed partial class MainWindow : Window
         {
             // A missing theme counts as "", the follow-system choice.
             var item = new RadioMenuFlyoutItem { Text = title, GroupName = "theme", IsChecked = (Settings.Theme ?? "") == key };
-            item.Click += (_, _) => { Settings.Theme = key; Window_Start(null, null); };
+            item.Click += new ThemeChoice { key = key, title = title, menu = actions }.Choose;
             look.Items.Add(item);
         }
         menu.Items.Add(look);
@@ -108,14 +95,15 @@ public sealed partial class MainWindow : Window
         {
             var item = new RadioMenuFlyoutItem { Text = name, GroupName = "language",
                 IsChecked = code == L10n.Language };
-            item.Click += async (_, _) => { L10n.Language = code; await ApplyLanguage(); };
+            item.Click += new LanguageChoice { key = code, name = name, menu = actions }.Choose;
             lang.Items.Add(item);
         }
         menu.Items.Add(lang);
         var motion = new ToggleMenuFlyoutItem { Text = "动画效果", IsChecked = Ui.MotionSetting, Icon = Ui.Icon("\uE945") };
-        motion.Click += (_, _) => Ui.MotionSetting = motion.IsChecked;
+        actions.motion = motion;
+        motion.Click += actions.MotionToggled;
         menu.Items.Add(motion);
-        menu.Items.Add(Item("锁定账本", null, async () => await Lock()));
+        menu.Items.Add(MenuItem("锁定账本", null, async () => await Lock()));
         var autoLock = new MenuFlyoutSubItem { Text = "自动锁定", Icon = Ui.Icon("\uE916") };
         // Zero means no automatic lock.
         foreach (var minutes in new[] { 0, 1, 5, 15, 30, 60 })
@@ -138,14 +126,14 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(autoLock);
         menu.Items.Add(new MenuFlyoutSeparator());
         var reminders = new MenuFlyoutSubItem { Text = "计划提醒", Icon = Ui.Icon("\uE787") };
-        reminders.Items.Add(Item("财务日历", "Ctrl+Alt+C", async () => await OpenCalendar()));
-        reminders.Items.Add(Item("计划与提醒", "Ctrl+P", async () => await OpenPlan()));
-        reminders.Items.Add(Item("限额提醒", "Ctrl+L", async () => await OpenLimits()));
+        reminders.Items.Add(MenuItem("财务日历", "Ctrl+Alt+C", actions.OpenCalendar));
+        reminders.Items.Add(MenuItem("计划与提醒", "Ctrl+P", actions.OpenPlans));
+        reminders.Items.Add(MenuItem("限额提醒", "Ctrl+L", actions.OpenLimits));
         menu.Items.Add(reminders);
         var tools = new MenuFlyoutSubItem { Text = "财务工具", Icon = Ui.Icon("\uE8EF") };
-        tools.Items.Add(Item("金融计算器", null, async () => await OpenCalculators()));
-        tools.Items.Add(Item("更新行情", "Ctrl+U", async () => await RefreshQuotes()));
-        tools.Items.Add(Item("长桥证券同步…", null, async () => await SyncLongbridge()));
+        tools.Items.Add(MenuItem("金融计算器", null, actions.OpenCalculators));
+        tools.Items.Add(MenuItem("更新行情", "Ctrl+U", async () => await RefreshQuotes()));
+        tools.Items.Add(MenuItem("长桥证券同步…", null, actions.OpenLongbridge));
         // Off by default, and asked for before it captures. On Windows a global hotkey
         // is the method it uses.
         var hotKey = new ToggleMenuFlyoutItem { Text = "截屏识别账单快捷键", KeyboardAcceleratorTextOverride = "Ctrl+Alt+B", IsChecked = Settings.ScreenHotKey };
@@ -153,25 +141,27 @@ public sealed partial class MainWindow : Window
         {
             if (hotKey.IsChecked)
             {
-                bool ok = await Ui.Ask(root.XamlRoot, L10n.Getting("截屏会读取整张屏幕"),
-                    L10n.Getting("截屏会捕捉当前屏幕里可见的内容（包括未解锁的桌面），再交给筹记识别成交易。图像在这台电脑上处理，不会上传。确认继续吗？"),
-                    L10n.Getting("打开截屏"), L10n.Getting("取消"));
+                bool ok = await Ui.Ask(root.XamlRoot, L10n.T("截屏会读取整张屏幕"),
+                    L10n.T("截屏会捕捉当前屏幕里可见的内容（包括未解锁的桌面），再交给筹记识别成交易。图像在这台电脑上处理，不会上传。确认继续吗？"),
+                    L10n.T("打开截屏"), L10n.T("取消"));
                 // The click has already ticked the item, so a refusal unticks it and returns
                 // before the setting is saved. Turning it off asks nothing.
                 if (!ok) { hotKey.IsChecked = false; return; }
             }
-            Settings.ScreenHotKey = hotKey.IsChecked;
+            // Saves the setting and registers or releases the hotkey.
+            actions.HotKeyToggled(hotKey, new RoutedEventArgs());
         };
+        actions.hotKey = hotKey;
         tools.Items.Add(hotKey);
-        tools.Items.Add(Item("记录投资交易…", null, async () => await RecordTrade()));
+        tools.Items.Add(MenuItem("记录投资交易…", null, actions.BuyInvestment));
         menu.Items.Add(tools);
-        var ai = Item("AI 接口…", null, async () => await OpenAi()); ai.Icon = Ui.Icon("\uE99A");
+        var ai = MenuItem("AI 接口…", null, actions.ShowMcp); ai.Icon = Ui.Icon("\uE99A");
         menu.Items.Add(ai);
-        menu.Items.Add(Item("新手引导…", null, async () => await Guide()));
-        menu.Items.Add(Item("账户等级与激活…", null, async () => await OpenLicense()));
-        menu.Items.Add(Item("关于筹记…", null, async () => await About()));
+        menu.Items.Add(MenuItem("新手引导…", null, async () => await Guide()));
+        menu.Items.Add(MenuItem("账户等级与激活…", null, actions.ShowLicense));
+        menu.Items.Add(MenuItem("关于筹记…", null, ShowAbout));
         menu.Items.Add(new MenuFlyoutSeparator());
-        menu.Items.Add(Item("退出", null, async () => Close()));
+        menu.Items.Add(MenuItem("退出", null, async () => Close()));
         return menu;
     }
 
@@ -190,8 +180,9 @@ public sealed partial class MainWindow : Window
         void RecordItem(string key, string title, string hint)
         {
             var item = new MenuFlyoutItem { Text = title };
-            if (hint != null) ToolTipService.SetToolTip(item, hint);
-            item.Click += async (_, _) => await Record(key, account);
+            if (hint != null) item.KeyboardAcceleratorTextOverride = hint;
+            // The menu's fixed account wins. Otherwise the account in view at click time is used.
+            item.Click += async (_, _) => await Record(key, account ?? AccountInView());
             m.Items.Add(item);
         }
 
@@ -213,16 +204,16 @@ public sealed partial class MainWindow : Window
             var item = new MenuFlyoutItem { Text = label + "…" };
             item.Click += async (_, _) =>
             {
-                bool ok = await InstallmentDialogs.Charge(engine, root.XamlRoot, kind);
-                // The page reloads only when the charge dialog reports that a charge was made.
-                if (ok) await Reload();
+                // The view reloads only after the installment editor reports a change.
+                if (engine is null || !mainShown) return;
+                if (await Installments.Edit(engine, root.XamlRoot, account ?? AccountInView(), kind, null, null)) await Reload();
             };
             inst.Items.Add(item);
         }
 
         m.Items.Add(inst);
         var batch = new MenuFlyoutItem { Text = "批量记账…", Icon = Ui.Icon("\uE8FD") };
-        batch.Click += async (_, _) => await Record("batch", account);
+        batch.Click += async (_, _) => await Record("batch", account ?? AccountInView());
         m.Items.Add(batch);
         // On Windows ctrl+shift+V is paste without formatting, so the bill-to-entry
         // shortcut uses B, and that is the one the screenshot reader borrows.
@@ -250,9 +241,9 @@ public sealed partial class MainWindow : Window
             case "reconcile": done = await RecordDialogs.Reconcile(engine, root.XamlRoot, account); break;
             case "batch": done = await BatchEntry.Show(engine, root.XamlRoot, account); break;
             default:
-                // Any outcome other than Cancel counts as recorded and reloads the page.
+                // Any outcome other than None counts as recorded and reloads the page.
                 done = (await EntryDialog.Show(engine, root.XamlRoot, null, mode, account))
-                    != EntryDialog.Outcome.Cancel;
+                    != EntryResult.None;
                 break;
         }
 
@@ -313,7 +304,7 @@ public sealed partial class MainWindow : Window
         if (engine is null || !mainShown) return;
         // 更新行情 is gated like 计划提醒: free users get the counter and the locked dialog.
         if (!License.QuotesLeft && !await License.Gate(root.XamlRoot, "quoteRefresh")) return;
-        SetStatus(new(("行情", "正在更新…", null)));
+        SetStatus(("行情", "正在更新…", null));
         try
         {
             Investments.Notice = Ui.Str((await engine.Call("refresh_quotes"))?["summary"]);
@@ -401,7 +392,7 @@ public sealed partial class MainWindow : Window
         Ui.Quiet = quiet;
         try
         {
-            await Render(to, moduleChanged, count);
+            await new PageLoad { owner = this, to = to, moduleChanged = moduleChanged, quiet = quiet, count = count }.Run();
         }
         finally
         {

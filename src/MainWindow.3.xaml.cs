@@ -97,7 +97,7 @@ public sealed partial class MainWindow
             sceneHint.Text = categories.SelectedIndex < scenes.Length ? scenes[categories.SelectedIndex].Hint : "";
         };
         // A cancelled picker keeps the current text.
-        pick.Click += (_, _) => source.Text = OpenPath() ?? source.Text;
+        pick.Click += new NewLedgerForm { owner = this, source = source }.BrowseSource;
         var error = Ui.Text("", 13, color: Ui.Solid(Ui.Red));
         error.TextWrapping = TextWrapping.Wrap;
         var note = Ui.Secondary("密码无法找回，请记好。下一步选择保存位置；放在 iCloud 云盘或 OneDrive 里，就能和 Mac、iPhone 共用这本账。", 12);
@@ -178,8 +178,8 @@ public sealed partial class MainWindow
             Program.NoteRecent(path);                         // 新建的也记进「最近」，不然「打开最近」里没它
             sampleOpen = false;
             ShowMain();
-            // Low priority lets the main view appear first; the returned task is discarded.
-            DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => { _ = UpdateIndicator(); });
+            // A new ledger starts with the guide, once the main view has drawn.
+            ShowGuideLater();
             License.Recheck(false);
         }
         catch (Exception e)

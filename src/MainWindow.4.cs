@@ -160,42 +160,4 @@ public sealed partial class MainWindow : Window
             }
         }
     }
-    private sealed class RecordMenu
-    {
-        public MainWindow owner;
-        public string account;
-        public Microsoft.UI.Xaml.Controls.MenuFlyout m;
-        internal void AddItem(string mode, string title, string shortcut)
-        {
-            var choice = new RecordChoice { menu = this, mode = mode };
-            Microsoft.UI.Xaml.Controls.MenuFlyoutItem item;
-            // Modes without an entry in RecordGlyphs get no icon.
-            item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = title, Icon = MainWindow.RecordGlyphs.TryGetValue(choice.mode, out var glyph) ? Ui.Icon(glyph) : null };
-            if (shortcut != null) item.KeyboardAcceleratorTextOverride = shortcut;
-            item.Click += choice.Click;
-            this.m.Items.Add(item);
-        }
-        /// <summary>
-        /// The menu's fixed account wins. Otherwise the account in view at click time is used.
-        /// </summary>
-        internal async void BatchClick(object _, RoutedEventArgs e) => await this.owner.Record("batch", this.account ?? this.owner.AccountInView());
-        internal async void ScanClick(object _, RoutedEventArgs e) => await this.owner.ScanBill(null);
-    }
-    private sealed class RecordChoice
-    {
-        public string mode;
-        public RecordMenu menu;
-        internal async void Click(object _, RoutedEventArgs _2) => await this.menu.owner.Record(this.mode, this.menu.account ?? this.menu.owner.AccountInView());
-    }
-    private sealed class InstallmentChoice
-    {
-        public string kind;
-        public RecordMenu menu;
-        internal async void Click(object _, RoutedEventArgs _2)
-        {
-            // The view reloads only after the installment editor reports a change.
-            if ((this.menu.owner.engine == null) || !this.menu.owner.mainShown || !(await Installments.Edit(this.menu.owner.engine, this.menu.owner.root.XamlRoot, this.menu.account ?? this.menu.owner.AccountInView(), this.kind, null, null))) return;
-            await this.menu.owner.Reload();
-        }
-    }
 }

@@ -22,7 +22,7 @@ public sealed partial class MainWindow
         return box;
     }
 
-    void SetStatus(IReadOnlyList<(string Label, string Value, Windows.UI.Color? Tone)> items)
+    void SetStatus(params IReadOnlyList<(string Label, string Value, Windows.UI.Color? Tone)> items)
     {
         statusBar.Children.Clear();
         foreach (var (label, value, tone) in items)

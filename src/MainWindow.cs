@@ -45,24 +45,22 @@ public sealed partial class MainWindow : Window
 
     private readonly Button back = new() { Content = new SymbolIcon(Symbol.Back) };
     private readonly Button forward = new() { Content = new SymbolIcon(Symbol.Forward) };
-    private static readonly (string, string, string)[] Modules =
+    private static readonly (string Key, string Title, string Hint)[] Modules =
     [
         ("data", "数据", "查账、筛选、增删和分页都在这里。"),
         ("reports", "统计", "按类别、币种和日期看钱去了哪里。"),
-        ("budgets", "预算", "给类别定上限，超了就在这里看见。"),
-        ("categories", "类别", "类别树和消费语义在这里核对。"),
-        ("imports", "导入", "把 CSV 或 OFX 账单核对后写进账本。"),
-        ("webpage", "网页", "导出、备份和係統分享。"),
+        ("analysis", "预算", "给类别定上限，超了就在这里看见。"),
     ];
 
-    private static readonly (string, string, Location)[] StartPages =
+    private static readonly (string Key, string Label, Location Start)[] StartPages =
     [
-        ("打开单据", "筹记", new Location("data", "open", null)),
-        ("本月支出", "这个月花到哪里去了，按类别比一比。", new Location("reports", "expense_categories", "本月")),
-        ("现金流", "每天收进来多少、花出去多少，净剩多少。", new Location("reports", "cash_flow", "本月")),
-        ("预算执行", "这个月超额的类别已经定在顶上。", new Location("budgets", "in_progress", null)),
-        ("类别一", "把账本里真正出现过的类目和自定义语义核对掉。", new Location("categories", "global_index", null)),
-        ("导入账单", "CSV 行和 OFX 条目写进账本之前，先在这里对一遍。", new Location("imports", "waiting", null)),
+        ("overview", "概况", new Location("data", "overview", null)),
+        ("records", "打开单据", new Location("data", "records", null)),
+        ("income", "本月支出", new Location("reports", "income", null)),
+        ("cashFlow", "现金流", new Location("reports", "cashFlow", null)),
+        ("budgets", "预算执行", new Location("analysis", "budgets", null)),
+        ("categories", "类别一", new Location("data", "categories", null)),
+        ("import", "导入账单", new Location("data", "import", null)),
     ];
 
     private Grid? shell;

@@ -8,6 +8,24 @@ namespace Zalvavio;
 public sealed partial class MainWindow {
     // 打开一个页面：先刷新左侧，再按模块 / 页面构建内容；超过 300 毫秒还没好就先放一个进度环。
     private sealed partial class PageLoad {
+        public MainWindow owner = null!;
+        public Location to = null!;
+        public bool moduleChanged;
+        public bool quiet;
+        public int count;
+
+        // What the pages call back into: each goes to the window's own handler for that job.
+        Task OpenInvestment(string account, string tab) => owner.OpenInvestTab(account, tab);
+        Task OpenTag(string tag) => owner.OpenRecords(tag);
+        Task ImportDone(string account) => owner.OpenRegister(account);
+        Task BrokerImported() => owner.OpenInvest();
+        void LedgerChanged() => owner.LedgerClicked(null!, null!);
+        Task AccountsChanged() => owner.RefreshAndNetWorth();
+        Task LongbridgeSynced() => owner.RefreshAndNetWorth();
+        Task PlansChanged() => owner.ReloadClicked();
+        // The register's 导入流水 item opens the import page for the account shown.
+        Task RegisterChanged() => owner.Go(new Location("data", "import", to.Account));
+
         /// <summary>
         /// Runs in this order: refresh the sidebar, update status, build the page for the module
         /// and page, then show it. The sidebar refresh is awaited before any content is built.

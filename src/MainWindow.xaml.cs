@@ -12,8 +12,6 @@ namespace Zalvavio
 {
     public sealed partial class MainWindow : Window
     {
-        private record Location(string Module, string Page, string? Account = null);
-
         private void OnWindowClosed(object? a, WindowEventArgs b)
         {
             ScreenCapture.Release(Ui.WindowHandle);
@@ -196,7 +194,7 @@ namespace Zalvavio
             internal void FocusPassword(object a, RoutedEventArgs b) => password.Focus(FocusState.Programmatic);
         }
 
-        private sealed class NewLedgerForm
+        private sealed partial class NewLedgerForm
         {
             public MainWindow owner = null!;
             public ComboBox categories = null!;

@@ -78,8 +78,10 @@ internal static class Periods
                           || (from.Day == 1 && to.AddDays(1).Day == 1);
         if (wholeMonth)
         {
-            // Aligned months → the same number of months immediately before.
-            int span = (to.Year - from.Year) * 12 + (to.Month - from.Month) + 1;
+            // Aligned months → the same number of month-periods immediately before, counted up to
+            // the next period's start (a shifted month-period touches two calendar months).
+            var next = to.AddDays(1);
+            int span = (next.Year - from.Year) * 12 + (next.Month - from.Month);
             // For example, Jan 1–Mar 31 has a span of 3, so the previous window is Oct 1–Dec 31.
             return (from.AddMonths(-span), from.AddDays(-1));
         }

@@ -220,7 +220,7 @@ static class Plans
             var next = new CalendarDatePicker { Width = 300, Date = DateTimeOffset.Now, DateFormat = "{year.full}-{month.integer(2)}-{day.integer(2)}" };
             var hasEnd = new CheckBox { Content = "到期结束" };
             var end = new CalendarDatePicker { Width = 300, IsEnabled = false, DateFormat = "{year.full}-{month.integer(2)}-{day.integer(2)}" };
-            var remind = new NumberBox { Width = 150, Minimum = 0, Maximum = 60, Value = 1,
+            var remind = new NumberBox { Width = 150, Minimum = 0, Maximum = 60, Value = existing is null ? 1 : (double)Ui.Num(existing["remind_days_before"]),
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
             var active = new CheckBox { Content = "启用", IsChecked = existing == null || existing["active"]?.GetValue<bool>() != false };
             var message = Ui.Text("", 13, color: Ui.Solid(Ui.Red));

@@ -124,7 +124,7 @@ internal static class Reports
     private static Grid Metrics(decimal income, decimal expense)
     {
         Grid g = new() { ColumnSpacing = 14 };
-        void Put(UIElement e, int c) { Grid.SetColumn(e, c); g.Children.Add(e); }
+        void Put(FrameworkElement e, int c) { Grid.SetColumn(e, c); g.Children.Add(e); }
         for (int i = 0; i < 4; i++) g.ColumnDefinitions.Add(new() { Width = Ui.Star() });
         Put(Ui.Metric("收入", income, Ui.Green), 0);
         Put(Ui.Metric("支出", expense, Ui.Red), 1);

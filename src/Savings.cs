@@ -290,8 +290,8 @@ internal static class Savings
             {
                 args["goal"] = id;
                 var reply = await engine.Call("savings_check_in", args);
-                status("存钱", "已存 " + Ui.Money(Ui.Num(reply?["deposit"]?["amount"])) +
-                       (reply?["deposit"]?["transfer"]?.GetValue<bool>() == true ? "，已记转账" : ""));
+                status(("存钱", "已存 " + Ui.Money(Ui.Num(reply?["deposit"]?["amount"])) +
+                       (reply?["deposit"]?["transfer"]?.GetValue<bool>() == true ? "，已记转账" : ""), null));
                 await reload();
             }
             catch (Exception exception) { await MasterData.Fail(root, exception); }

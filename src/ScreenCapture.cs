@@ -72,6 +72,28 @@ internal static partial class ScreenCapture
         return !on || registered;
     }
 
+    /// <summary>
+    /// Start the system's screen clip, wait for the clip to reach the clipboard and hand it on as
+    /// PNG. A newer capture takes over from one still waiting.
+    /// </summary>
+    public static async Task Capture()
+    {
+        if (Ready is null || !await Ready()) return;
+        int mine = ++round;
+        uint before = GetClipboardSequenceNumber();
+        await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-screenclip:"));
+        // The clip is given two minutes; cancelling it leaves the clipboard as it was.
+        for (int i = 0; i < 600 && GetClipboardSequenceNumber() == before; i++)
+        {
+            await Task.Delay(200);
+            if (mine != round) return;
+        }
+        var content = Windows.ApplicationModel.DataTransfer.Clipboard.GetContent();
+        if (mine != round || GetClipboardSequenceNumber() == before
+            || !content.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Bitmap)) return;
+        if (Deliver is not null) await Deliver(await AttachmentsEditor.Png(content));
+    }
+
     public static void Release(nint window)
     {
         if (registered)

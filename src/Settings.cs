@@ -225,7 +225,7 @@ internal static class Settings
 
     public static bool ScreenHotKey
     {
-        get => Read().GetValueOrDefault("screenHotKey") != "off";
+        get => Read().GetValueOrDefault("screenHotKey") == "on";
         set => Write("screenHotKey", value ? "on" : "off");
     }
 

@@ -187,12 +187,12 @@ internal static class Ui
     /// <summary>本位币：金额默认按它显示。</summary>
     public static string BaseCurrency = "CNY";
 
-    public static TextBlock Text(string s, double size = 14, bool bold = false, Brush? brush = null)
+    public static TextBlock Text(string s, double size = 14, bool bold = false, Brush? foreground = null, Brush? color = null, bool strong = false)
     {
         // Every string, formatted amounts included, goes through L10n.T.
         var t = new TextBlock { Text = L10n.T(s), FontSize = size,
-            Foreground = brush ?? Res("TextFillColorPrimaryBrush"), TextTrimming = TextTrimming.CharacterEllipsis };
-        if (bold)
+            Foreground = foreground ?? color ?? Res("TextFillColorPrimaryBrush"), TextTrimming = TextTrimming.CharacterEllipsis };
+        if (bold || strong)
         {
             t.FontFamily = FontMedium;
             t.FontWeight = FontWeights.Medium;
@@ -239,10 +239,10 @@ internal static class Ui
         };
 
     /// <summary>Segoe Fluent 字形图标；size 约等于显示大小。</summary>
-    public static FontIcon Icon(string glyph, double size = 16, Brush? brush = null)
+    public static FontIcon Icon(string glyph, double size = 16, Brush? foreground = null)
     {
         var icon = new FontIcon { Glyph = glyph, FontSize = size, FontFamily = (FontFamily)Application.Current.Resources["SymbolThemeFontFamily"] };
-        if (brush is not null) icon.Foreground = brush;
+        if (foreground is not null) icon.Foreground = foreground;
         return icon;
     }
 
@@ -373,7 +373,7 @@ internal static class Ui
 
     /// <summary>正负都显示符号和颜色的总览卡；note 给账户数等补充说明，不参与计算。</summary>
     public static Border MetricColored(string title, decimal value, Windows.UI.Color dot,
-        Windows.UI.Color? valueColor, string? note = null)
+        Windows.UI.Color? valueColor = null, string? note = null)
     {
         string shown = Money(value);
         var big = Text(shown, 26, true, valueColor is { } c ? Solid(c) : null);
@@ -428,7 +428,7 @@ internal static class Ui
         {
             // One equal star column per card, so the cards share the width evenly.
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = Star() });
-            Grid.SetColumn(cards[i], i);
+            cards[i].SetValue(Grid.ColumnProperty, i);
             row.Children.Add(cards[i]);
         }
         return row;
@@ -473,13 +473,25 @@ internal static class Ui
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(element, text);
     }
 
+    /// <summary>两个按钮的询问框；选了主按钮才是 true。</summary>
+    public static async Task<bool> Ask(XamlRoot root, string title, string text, string primary, string close)
+    {
+        var body = Secondary(text);
+        body.TextWrapping = TextWrapping.Wrap;
+        var dialog = new Dialog { XamlRoot = root, Title = title, Content = body, PrimaryButtonText = primary, CloseButtonText = close, DefaultButton = ContentDialogButton.Close };
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+
+    /// <summary>建好控件后顺手设几个属性，再接着用。</summary>
+    public static T With<T>(this T o, Action<T> set) { set(o); return o; }
+
     public static Grid Row(GridLength[] widths, params UIElement[] cells)
     {
         var g = new Grid { ColumnSpacing = 12 };
         foreach (var w in widths) g.ColumnDefinitions.Add(new ColumnDefinition { Width = w });
         for (int i = 0; i < cells.Length; i++)
         {
-            Grid.SetColumn(cells[i], i);
+            cells[i].SetValue(Grid.ColumnProperty, i);
             g.Children.Add(cells[i]);
         }
         return g;
@@ -566,7 +578,7 @@ internal static class Ui
     }
 
     /// <summary>通用数字框：可空、千分位、可按小数位数显示</summary>
-    public static NumberBox Number(double? value, int digits, double width = 300)
+    public static NumberBox Number(double? value = null, int digits = 2, double width = 300)
     {
         var b = new NumberBox
         {

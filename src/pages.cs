@@ -1,4 +1,7 @@
 using System.Globalization;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using System.Text.Json.Nodes;
 using ColumnDefinition = Microsoft.UI.Xaml.Controls.ColumnDefinition;
 using RowDefinition = Microsoft.UI.Xaml.Controls.RowDefinition;
@@ -53,7 +56,7 @@ internal static class Pages
         Border Metric(string title, decimal value, Windows.UI.Color tint) =>
             hidden ? Ui.MetricHidden(title, tint) : Ui.Metric(title, value, tint);
 
-        void Put(UIElement e, int r, int c)
+        void Put(FrameworkElement e, int r, int c)
         {
             Grid.SetRow(e, r); Grid.SetColumn(e, c); cards.Children.Add(e);
         }
