@@ -181,7 +181,7 @@ internal static class CreditBills
         if (repay is var (amount, repayAccount))
             return await EntryDialog.Show(engine, root, null, "repay", Ui.Str(account["id"]),
                 amount, repayAccount) != default(EntryResult);
-        if (editSettings) return await AccountDialog.Show(engine, root, account, null, null);
+        if (editSettings) return await AccountDialog.Show(engine, root, account);
         if (showAll) return await Show(engine, root, account, true);
         if (newKind != null) return await Installments.Edit(engine, root, cardId, newKind, null, null);
         if (openPlan != null) return await Installments.Detail(engine, root, cardId, openPlan);

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -75,6 +76,29 @@ internal static class L10n
     private static readonly Dictionary<string, string> done = new();
     private static readonly string[] separators =
         [" › ", " · ", "\n", "\u3000", " → ", " / ", " ~ "];
+
+    /// <summary>
+    /// Picks the language at start-up and fills the tables from Languages/{tag}.json beside the
+    /// program. A language without a table still turns English dates on.
+    /// </summary>
+    public static void Load(string? language)
+    {
+        Language = language ?? "";
+        On = Language.Length > 0;
+        exact.Clear();
+        patterns.Clear();
+        done.Clear();
+        var path = Path.Combine(AppContext.BaseDirectory, "Languages", Language + ".json");
+        if (!On || !File.Exists(path)) return;
+        var table = JsonNode.Parse(File.ReadAllText(path));
+        foreach (var (zh, text) in table?["exact"]?.AsObject() ?? [])
+            exact[zh] = (string)text!;
+        // File order is kept, since the first matching pattern wins.
+        foreach (var p in table?["patterns"]?.AsArray() ?? [])
+            patterns.Add(new Pattern((string)p!["value"]!,
+                new Regex((string)p["regex"]!, RegexOptions.CultureInvariant), (string)p["anchor"]!,
+                (int)p["weight"]!, (bool)p["light"]!));
+    }
 
     public static string T(string text)
     {

@@ -36,8 +36,9 @@ internal static class License
             // The machine's own ID (HKLM ▸ Cryptography ▸ MachineGuid). A self-generated
             // number, stored once, is only the fallback for a machine where the key can't
             // be read.
-            string? text = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography",
-                                             "MachineGuid", null) as string;
+            string? text = OperatingSystem.IsWindows()
+                ? Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null) as string
+                : null;
             // The generated fallback is stored on first use, so later launches reuse it and the
             // device ID stays stable.
             if (string.IsNullOrEmpty(text))

@@ -19,10 +19,6 @@ namespace Zalvavio;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class lr
-    {
-        internal async void OpenSection(object _, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e) => await this.dax.czy.Go(new Location(this.key, MainWindow.DefaultPage(this.key)));
-    }
     private sealed class MenuActions
     {
         public MainWindow owner;

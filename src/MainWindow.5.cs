@@ -43,9 +43,10 @@ public sealed partial class MainWindow : Window
         if (!string.IsNullOrEmpty(bc)) Ui.BaseCurrency = bc;
         var invest = top?["accounts"]?.AsArray().Select(a => a!).Where(a => a["holds_investments"]?.GetValue<bool>() ?? false)
             .ToDictionary(a => Ui.Str(a["id"]), a => a) ?? [];
+        var left = new LeftAccounts { invest = invest, signature = signature, owner = this, list = list };
         // 每个投资子账号对应它在哪个分组下
-        var groupOf = accounts.Where(a => invest.ContainsKey(Ui.Str(a["id"])))
-            .ToDictionary(a => Ui.Str(a["id"]), GroupOf);
+        var groupOf = accounts.Where(left.IsInvestment)
+            .ToDictionary(a => Ui.Str(a["id"]), left.InvestmentGroup);
         // Investment groups get their own section only when the sub-accounts fall into more than
         // one group. Otherwise they stay in their kind lists.
         var grouped = groupOf.Values.Distinct().Count() > 1;
@@ -74,6 +75,21 @@ public sealed partial class MainWindow : Window
             if (await AccountIcons.Picture(name) is { } pic) { pictures[id] = pic; signature.Append("icon:").Append(id).Append(name.Length).Append('\n'); }
         }
 
+        left.pictures = pictures;
+        left.groupOf = groupOf;
+        // Group totals are in the base currency: invest_overview's own figure where its entry
+        // carries one, otherwise total_value by the user's rates, as the accounts page converts it.
+        var rates = grouped
+            ? ((await engine.Call("list_rates"))?["rates"]?.AsArray() ?? []).ToDictionary(x => Ui.Str(x!["currency"]), x => Ui.Num(x!["rate"]))
+            : [];
+        decimal? Converted(JsonNode a)
+        {
+            if (invest.TryGetValue(Ui.Str(a["id"]), out var entry) && entry["total_value_base"] is { } own) return Ui.Num(own);
+            var currency = Ui.Str(a["currency"]);
+            if (currency == Ui.BaseCurrency) return Ui.Num(a["total_value"]);
+            return rates.TryGetValue(currency, out var rate) ? Ui.Num(a["total_value"]) * rate : null;
+        }
+
         var placed = false;
         foreach (var grp in accounts.GroupBy(a => Ui.Str(a["kind_title"])))
         {
@@ -86,11 +102,11 @@ public sealed partial class MainWindow : Window
                 list.Children.Add(LeftHead("投资", 8));
                 foreach (var (key, label, kind) in Investments.Groups)
                 {
-                    var members = accounts.Where(a => GroupOf(a) == key).ToList();
+                    var members = accounts.Where(a => groupOf.GetValueOrDefault(Ui.Str(a["id"])) == key).ToList();
                     if (members.Count == 0) continue;
                     var open = !collapsed.Contains(key);
                     // An account without a converted value adds 0 to the group total.
-                    var total = members.Sum(a => Converted(a)?.Total ?? 0);
+                    var total = members.Sum(a => Converted(a) ?? 0);
                     list.Children.Add(InvestGroupHead(key, label, kind, members.Count, total, open));
                     if (open) foreach (var a in members) Placed(a, key, 20);
                 }
@@ -99,7 +115,7 @@ public sealed partial class MainWindow : Window
             if (shown.Count == 0) continue;
             list.Children.Add(LeftHead(grp.Key, 8));
             foreach (var a in shown) Placed(a, grp.Key, 8);
-            void Placed(JsonNode a, string tipTitle, int indent) => place(list, accounts, a, Ui.Str(a["id"]), indent, groupOf.GetValueOrDefault(Ui.Str(a["id"])), tipTitle);
+            void Placed(JsonNode a, string tipTitle, int indent) => left.AddAccount(a, tipTitle, indent);
         }
 
         // 折叠状态下不能把加号也藏掉
@@ -121,7 +137,7 @@ public sealed partial class MainWindow : Window
         }
         // The compact button shows no text, so a tooltip carries the label.
         if (leftCompact) Ui.Tip(b, "新增账户");
-        b.Click += (_, _) => AddAccount();
+        b.Click += Manage_Click;
         var grid = new Grid();
         grid.RowDefinitions.Add(new() { Height = Ui.Star() });
         grid.RowDefinitions.Add(new() { Height = GridLength.Auto });

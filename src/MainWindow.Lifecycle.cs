@@ -65,8 +65,8 @@ namespace Zalvavio {
                         try {
                             // The preview is only a check that the path opens with that password.
                             // A failure shows its message and keeps the dialog open.
-                            window.engine = window.Live();
-                            await window.engine.Request("categories_preview",
+                            owner.engine = owner.Live();
+                            await owner.engine.Request("categories_preview",
                                 new JsonObject { ["path"] = source.Text.Trim(), ["password"] = fromPassword });
                         } catch (Exception ex) {
                             error.Text = ex.Message;
@@ -76,7 +76,7 @@ namespace Zalvavio {
                         from = source.Text.Trim();
                     }
                     var picker = new FileSavePicker { SuggestedFileName = name.Text.Trim() };
-                    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(window));
+                    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(owner));
                     picker.FileTypeChoices.Add("筹记账本", new List<string> { ".mldg" });
                     var file = await picker.PickSaveFileAsync();
                     // Cancelling the save picker keeps the dialog open, and path stays unset.

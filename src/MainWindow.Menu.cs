@@ -43,7 +43,7 @@ namespace Zalvavio {
             }
 
             internal async void SearchClick(object sender, RoutedEventArgs e) {
-                await window.FindAnything();
+                await window.ShowSearch();
             }
 
             internal async void SyncClick(object sender, RoutedEventArgs e) {
@@ -93,7 +93,7 @@ namespace Zalvavio {
 
             internal async Task NewLedger() {
                 await window.Lock();
-                await window.CreateLedger();
+                await window.NewLedger();
             }
 
             internal Task ScanBill() {

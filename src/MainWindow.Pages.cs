@@ -47,14 +47,23 @@ public sealed partial class MainWindow
                 ("净资产", Ui.Money(Ui.Num(o?["net_worth"])), (Windows.UI.Color?)null) });
     }
 
+    // Report key → short label for the compact rail. The investment report is left out, so the
+    // rail keeps its lock glyph when the report is locked.
+    static readonly Dictionary<string, string> ReportRail = new()
+    {
+        ["income"] = "收支", ["pivot"] = "统计", ["compare"] = "对比", ["byAccount"] = "账户",
+        ["byTag"] = "标签", ["byPerson"] = "成员", ["trend"] = "走势", ["balance"] = "资负",
+        ["cashFlow"] = "现金", ["debts"] = "债务", ["fx"] = "汇兑",
+    };
+
     async Task RefreshLeft(bool rebuild)
     {
-        // In the data module the rebuild flag is ignored; only a signature from DataLeft that
+        // In the data module the rebuild flag is ignored; only a signature from BuildLeftAsync that
         // differs from the last one replaces the pane, so anything that changes the data pane,
         // such as a collapsed group, must change that signature.
         if (current.Module == "data")
         {
-            var (content, signature) = await DataLeft();
+            var (content, signature) = await BuildLeftAsync();
             if (signature == leftSignature && leftPane.Content is not null)
             {
                 HighlightLeft();

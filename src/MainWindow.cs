@@ -37,6 +37,8 @@ public sealed partial class MainWindow : Window
         IsClosable = true,
     };
 
+    // What the data pane was last built from; a different one rebuilds it.
+    private string? leftSignature;
     private readonly ContentControl leftPane = new() { HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
     private readonly StackPanel statusBar = new() { Orientation = Orientation.Horizontal, Spacing = 22, VerticalAlignment = VerticalAlignment.Center };
     private readonly DropDownButton moduleButton = new();

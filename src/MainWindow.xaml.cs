@@ -86,6 +86,30 @@ namespace Zalvavio
             await Guide();
         }
 
+        // Menu text → glyph, for the main menu's items that get no icon of their own.
+        private static readonly Dictionary<string, string> MenuGlyphs = new()
+        {
+            ["账本"] = "\uE82D",
+            ["收支项目"] = "\uE8EC",
+            ["示例账本"] = "\uE736",
+            ["导入银行 / 微信 / 支付宝流水…"] = "\uE825",
+            ["导入股票交割单…"] = "\uE8B5",
+            ["导入财智8账簿…"] = "\uE8B5",
+            ["备份与恢复…"] = "\uE777",
+            ["锁定账本"] = "\uE72E",
+            ["财务日历"] = "\uE787",
+            ["计划与提醒"] = "\uE823",
+            ["限额提醒"] = "\uE7BA",
+            ["金融计算器"] = "\uE8EF",
+            ["更新行情"] = "\uE72C",
+            ["长桥证券同步…"] = "\uE895",
+            ["记录投资交易…"] = "\uE9D2",
+            ["新手引导…"] = "\uE7BE",
+            ["账户等级与激活…"] = "\uE8D7",
+            ["关于筹记…"] = "\uE946",
+            ["退出"] = "\uE7E8",
+        };
+
         internal static MenuFlyoutItem MenuItem(string text, string? shortcut, Func<Task> action)
         {
             var item = new MenuFlyoutItem { Text = text };
@@ -187,9 +211,9 @@ namespace Zalvavio
 
             internal void OnErrorChanged(DependencyObject a, DependencyProperty b) => UpdateStatus();
 
-            internal async void OnSampleClick(object? a, RoutedEventArgs b) => await owner.OpenSample();
+            internal async void OnSampleClick(object? a, RoutedEventArgs b) => await owner.Start();
 
-            internal async void OnCreateClick(object? a, RoutedEventArgs b) => await owner.CreateLedger();
+            internal async void OnCreateClick(object? a, RoutedEventArgs b) => await owner.NewLedger();
 
             internal void FocusPassword(object a, RoutedEventArgs b) => password.Focus(FocusState.Programmatic);
         }
@@ -247,7 +271,7 @@ namespace Zalvavio
                     {
                         if (string.IsNullOrWhiteSpace(source.Text) || string.IsNullOrEmpty(sourcePassword.Password))
                             throw new InvalidOperationException("从/选择要复制哪个账本,并输入那个账本的密码。");
-                        var r = owner.Send("copy", new JsonObject
+                        var r = await owner.Live().Request("copy", new JsonObject
                         {
                             ["from"] = source.Text.Trim(),
                             ["password"] = sourcePassword.Password,
@@ -257,7 +281,7 @@ namespace Zalvavio
                     }
                     else
                     {
-                        owner.Send("create", new JsonObject
+                        await owner.Live().Request("create", new JsonObject
                         {
                             ["path"] = path,
                             ["password"] = password.Password,
