@@ -30,10 +30,10 @@ internal static class BillScan
     /// <summary>2024-03-15, 2024/3/15, 2024.03.15, 2024年3月15日 or 20240315.</summary>
     static readonly Regex fullDate = new(@"(?<!\d)(20\d{2})\s*[-/.年]\s*(\d{1,2})\s*[-/.月]\s*(\d{1,2})(?!\d)日?|(?<!\d)(20\d{2})(0[1-9]|1[0-2])(0[1-9]|[12]\d|3[01])(?!\d)");
     /// <summary>A date without its year: 03-15, 3/15 or 3月15日.</summary>
-    static readonly Regex shortDate = new(@"(?<![\d.,])(\d{1,2})\s*[-/月]\s*(\d{1,2})(?![\d.,])日?");
+    static readonly Regex shortDate = new(@"(?<![\d.])(\d{1,2})\s*[-/月]\s*(\d{1,2})(?![\d.])日?");
     static readonly Regex clock = new(@"(?<!\d)\d{1,2}:\d{2}(:\d{2})?(?!\d)");
     /// <summary>An amount has a decimal point: -1,234.50, ¥56.00, −56.5.</summary>
-    static readonly Regex amount = new(@"(?<![\d.,])([-−]?)\s*[¥￥$]?\s*(\d{1,3}(?:,\d{3})+|\d+)\.(\d{1,2})(?![\d.])");
+    static readonly Regex amount = new(@"(?<![\d.])([-−]?)\s*[¥￥$]?\s*(\d{1,3}(?:,\d{3})+|\d+)\.(\d{1,2})(?![\d.])");
     /// <summary>Order, card and account numbers say nothing to a reader of the note.</summary>
     static readonly Regex longNumber = new(@"\d{6,}");
 
@@ -68,7 +68,7 @@ internal static class BillScan
                 .FirstOrDefault(x => x.value != 0);
             if (found.a is null) continue;
             var note = longNumber.Replace(amount.Replace(rest, " "), " ").Replace(',', ' ').Replace('，', ' ');
-            note = Regex.Replace(Regex.Replace(note, @"\s+", " ").Trim(), @"(?<=[\u3000-\u9fff\uff00-\uffef])\s(?=[\u3000-\u9fff\uff00-\uffef])", "");
+            note = Regex.Replace(note, @"\s+", " ").Trim();
             var income = Regex.IsMatch(line, "收入|退款") || (found.a.Groups[1].Length > 0 && !line.Contains("支出"));
             rows.Add(new Row(date.Value, found.value, note, income));
         }
@@ -120,12 +120,14 @@ internal static class BillScan
                 InitializeWithWindow.Initialize(pick, Ui.WindowHandle);
                 foreach (var ext in Pictures.Append(".pdf").Append(".csv")) pick.FileTypeFilter.Add(ext);
                 if (await pick.PickSingleFileAsync() is not { } file) return false;
-                text = Path.GetExtension(file.Path).ToLowerInvariant() switch
+                var type = Path.GetExtension(file.Path).ToLowerInvariant();
+                if (type == ".csv") text = Decode(await File.ReadAllBytesAsync(file.Path));
+                else if (type == ".pdf") text = await ReadPdf(file);
+                else
                 {
-                    ".csv" => Decode(await File.ReadAllBytesAsync(file.Path)),
-                    ".pdf" => await ReadPdf(file),
-                    _ => await Recognize(await file.OpenReadAsync()),
-                };
+                    using var stream = await file.OpenReadAsync();
+                    text = await Recognize(stream);
+                }
             }
         }
         catch (Exception e) { await MasterData.Fail(root, e); return false; }
@@ -269,7 +271,19 @@ internal static class BillScan
             else
                 lines.Add([w]);
         }
-        return string.Join("\n", lines.Select(l => string.Join(" ", l.OrderBy(w => w.BoundingRect.X).Select(w => w.Text))));
+        // Chinese comes back a character a word; characters closer than their height are one word.
+        static bool Close(OcrWord a, OcrWord b) => Cjk(a.Text[^1]) && Cjk(b.Text[0])
+            && b.BoundingRect.X - (a.BoundingRect.X + a.BoundingRect.Width) < a.BoundingRect.Height;
+        static bool Cjk(char c) => c is >= '\u3000' and <= '\u9fff' or >= '\uff00' and <= '\uffef';
+        var text = new StringBuilder();
+        foreach (var line in lines)
+        {
+            var words = line.OrderBy(w => w.BoundingRect.X).ToList();
+            for (var i = 0; i < words.Count; i++)
+                text.Append(i == 0 || Close(words[i - 1], words[i]) ? "" : " ").Append(words[i].Text);
+            text.Append('\n');
+        }
+        return text.ToString();
     }
 
     private record Option(string Title, string Value)

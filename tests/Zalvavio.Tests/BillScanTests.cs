@@ -11,7 +11,7 @@ public class BillScanTests
     {
         var rows = BillScan.Rows(string.Join("\n",
             "交易日 记账日 交易摘要 人民币金额",
-            "03-15 03-16 美 团 外 卖 尾号6222021234 56.00",
+            "03-15 03-16 美团外卖 尾号6222021234 56.00",
             "2024/03/20 还款 -1,000.00",
             "2024-03-21 10:02:33,商户消费,星巴克,支出,¥38.50,零钱,4200001234567890",
             "本期应还金额 1,056.00"), Today);
@@ -20,7 +20,7 @@ public class BillScanTests
             [
                 new BillScan.Row(new(2024, 3, 15), 56.00m, "美团外卖 尾号", false),
                 new BillScan.Row(new(2024, 3, 20), 1000.00m, "还款", true),
-                new BillScan.Row(new(2024, 3, 21), 38.50m, "商户消费 星巴克 支出 ¥ 零钱", false),
+                new BillScan.Row(new(2024, 3, 21), 38.50m, "商户消费 星巴克 支出 零钱", false),
             ], rows);
     }
 
