@@ -256,6 +256,11 @@ internal sealed class AttachmentsEditor {
 	// Any clipboard bitmap format is decoded and re-encoded as PNG, matching the .png name.
 	internal static async Task<byte[]> Png(DataPackageView content) {
 		using var stream = await (await content.GetBitmapAsync()).OpenReadAsync();
+		return await Png(stream);
+	}
+
+	// A picture in any format the system decodes, as PNG bytes.
+	internal static async Task<byte[]> Png(Windows.Storage.Streams.IRandomAccessStream stream) {
 		var decoding = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
 		using var picture = await decoding.GetSoftwareBitmapAsync(
 			Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);

@@ -87,16 +87,7 @@ internal static class BillScan
             .FirstOrDefault(f => Pictures.Contains(Path.GetExtension(f.Path).ToLowerInvariant()));
         if (file is null) return null;
         using var stream = await file.OpenReadAsync();
-        var decoder = await BitmapDecoder.CreateAsync(stream);
-        using var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
-        using var memory = new InMemoryRandomAccessStream();
-        var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, memory);
-        encoder.SetSoftwareBitmap(bitmap);
-        await encoder.FlushAsync();
-        var bytes = new byte[memory.Size];
-        memory.Seek(0);
-        await memory.ReadAsync(bytes.AsBuffer(), (uint)memory.Size, InputStreamOptions.None);
-        return bytes;
+        return await AttachmentsEditor.Png(stream);
     }
 
     /// <summary>
