@@ -93,6 +93,7 @@ namespace Zalvavio.StandIn
                 case "create": return Create(p);
                 case "close": Use(null, null); return null;
                 case "save": if (ledger is not null) Persist(); return null;     // closing the window may save with none open
+                case "sync": Open(); return new JsonObject { ["changed"] = false };   // no other device writes this file
                 case "daily_settings": return new JsonObject { ["month_start"] = Open()["month_start"]!.DeepClone() };
                 case "undo_enable": Open(); undoOn = true; return null;
                 case "undo": return Step(undo, redo, "redo_name", "没有可以撤销的操作。");
@@ -199,7 +200,8 @@ namespace Zalvavio.StandIn
             if (password.Length == 0) throw new Refusal("请设置密码。");
             if (File.Exists(path)) throw new Refusal("这个位置已经有文件了。");
             var categories = p["categories_from"]?.GetValue<string>() is { } from
-                ? Load(from, p["categories_password"]?.GetValue<string>() ?? "")["categories"]!.DeepClone()
+                // A source password left empty is the new ledger's own, as the app's form says.
+                ? Load(from, p["categories_password"]?.GetValue<string>() is { Length: > 0 } other ? other : password)["categories"]!.DeepClone()
                 : DefaultCategories();
             var salt = RandomNumberGenerator.GetBytes(16);
             var l = new JsonObject
