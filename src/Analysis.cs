@@ -55,9 +55,20 @@ internal static class Analysis
         return (debt, savings, cover);
     }
 
-    /// <summary>The page scrolls under the title the window puts above it, as the budget page does.</summary>
-    static ScrollViewer Page(UIElement body)
-        => new() { Content = body, Padding = new Thickness(28, 0, 28, 28), HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+    /// <summary>标题在上，内容在下面滚动。</summary>
+    static Grid Page(string title, UIElement body)
+    {
+        var head = Ui.Text(title, 28, bold: true);
+        head.Margin = new Thickness(28, 18, 28, 12);
+        var scroll = new ScrollViewer { Content = body, Padding = new Thickness(28, 0, 28, 28), HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+        var grid = new Grid();
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        grid.RowDefinitions.Add(new RowDefinition { Height = Ui.Star() });
+        Grid.SetRow(scroll, 1);
+        grid.Children.Add(head);
+        grid.Children.Add(scroll);
+        return grid;
+    }
 
     static string Months(decimal m) => m.ToString("0.0", CultureInfo.InvariantCulture) + " 个月";
 
@@ -95,7 +106,7 @@ internal static class Analysis
         status(("资产负债率", Shown(debt, v => Ui.Pct(v)), debt.Level == 2 ? Ui.Red : null),
             ("储蓄率", Shown(savings, v => Ui.Pct(v)), savings.Level == 2 ? Ui.Red : null),
             ("应急", Shown(cover, Months), cover.Level == 2 ? Ui.Red : null));
-        return Page(page);
+        return Page("财务诊断", page);
     }
 
     // ---- 财务规划 ----
@@ -155,6 +166,6 @@ internal static class Analysis
 
         status(("存钱目标", goals.Count.ToString(CultureInfo.InvariantCulture), null), ("已存", Ui.Money(saved), Ui.Green),
             ("三个月内计划", plans.Count.ToString(CultureInfo.InvariantCulture), null));
-        return Page(page);
+        return Page("财务规划", page);
     }
 }

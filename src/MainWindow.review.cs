@@ -139,11 +139,11 @@ public sealed partial class MainWindow {
                         switch (to.Page) {
                             case "diagnosis":
                                 content = License.Allows("advancedReports")
-                                    ? Titled("财务诊断", await Analysis.Diagnosis(owner.engine, owner.SetStatus))
+                                    ? await Analysis.Diagnosis(owner.engine, owner.SetStatus)
                                     : Titled("财务诊断", License.Locked(owner.root.XamlRoot, "advancedReports"));
                                 break;
                             case "planning":
-                                content = Titled("财务规划", await Analysis.Planning(owner.engine, owner.SetStatus));
+                                content = await Analysis.Planning(owner.engine, owner.SetStatus);
                                 break;
                             case "savings":
                                 content = Titled("存钱计划", await Savings.Page(owner.engine, owner.SetStatus));
