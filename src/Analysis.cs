@@ -145,7 +145,7 @@ internal static class Analysis
         page.Children.Add(Ui.Card(saving));
 
         var coming = new StackPanel { Spacing = 8 };
-        coming.Children.Add(Ui.Text("未来三个月的计划", 16, true));
+        coming.Children.Add(Ui.Text("三个月内到期的计划", 16, true));
         foreach (var p in plans)
         {
             var t = p["template"]!;
@@ -161,7 +161,7 @@ internal static class Analysis
             .Select(c => Ui.Money(c.Sum(p => Ui.Num(p["template"]?["amount"])), c.Key is { Length: > 0 } k ? k : null))) is { Length: > 0 } s ? s : Ui.Money(0);
         coming.Children.Add(plans.Count == 0
             ? Ui.Secondary("未来三个月没有到期的计划。")
-            : Ui.Text($"合计：计划收入 {Total("income")}，计划支出 {Total("expense")}", 14, true));
+            : Ui.Text($"合计（每个计划按下次的金额）：计划收入 {Total("income")}，计划支出 {Total("expense")}", 14, true));
         page.Children.Add(Ui.Card(coming));
 
         status(("存钱目标", goals.Count.ToString(CultureInfo.InvariantCulture), null), ("已存", Ui.Money(saved), Ui.Green),

@@ -181,7 +181,7 @@ internal static class BatchEntry
                         remove.Click += async (_, _) =>
                         {
                             try { await engine.Request("delete_batch_template", new JsonObject { ["id"] = id }); }
-                            catch (EngineException exception) { message.Text = exception.Message; }
+                            catch (EngineException exception) { message.Foreground = Ui.Solid(Ui.Red); message.Text = exception.Message; }
                         };
                         templateMenu.Items.Add(apply);
                         deletes.Add(remove);
@@ -209,6 +209,7 @@ internal static class BatchEntry
         var saveTemplate = new Button { Content = "保存模板" };
         saveTemplate.Click += async (_, _) =>
         {
+            message.Foreground = Ui.Solid(Ui.Red);
             var name = templateName.Text.Trim();
             if (name.Length == 0) { message.Text = "请给模板起个名字。"; return; }
             var tplRows = Rows();
@@ -300,6 +301,7 @@ internal static class BatchEntry
             // The deferral keeps the dialog open while saving. The finally block completes it on
             // every early return as well.
             var deferral = args.GetDeferral();
+            message.Foreground = Ui.Solid(Ui.Red);
             try
             {
                 var items = new JsonArray();

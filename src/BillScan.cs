@@ -32,16 +32,16 @@ internal static class BillScan
     /// <summary>A date without its year: 03-15, 3/15 or 3月15日.</summary>
     static readonly Regex shortDate = new(@"(?<![\d.])(\d{1,2})\s*[-/月]\s*(\d{1,2})(?![\d.])日?");
     static readonly Regex clock = new(@"(?<!\d)\d{1,2}:\d{2}(:\d{2})?(?!\d)");
-    /// <summary>An amount has a decimal point: -1,234.50, ¥56.00, −56.5.</summary>
-    static readonly Regex amount = new(@"(?<![\d.])([-−]?)\s*[¥￥$]?\s*(\d{1,3}(?:,\d{3})+|\d+)\.(\d{1,2})(?![\d.])");
+    /// <summary>An amount has a decimal point: -1,234.50, ¥56.00, −56.5, +200.00.</summary>
+    static readonly Regex amount = new(@"(?<![\d.])([-−+]?)\s*[¥￥$]?\s*(\d{1,3}(?:,\d{3})+|\d+)\.(\d{1,2})(?![\d.])");
     /// <summary>Order, card and account numbers say nothing to a reader of the note.</summary>
     static readonly Regex longNumber = new(@"\d{6,}");
 
     /// <summary>
     /// The entries in a bill's text, one per line that has both a date and a non-zero amount.
     /// The first amount counts (a later one is usually a balance); a date without its year falls
-    /// in the year up to today. A line saying 收入 or 退款, or a negative amount on a line not
-    /// saying 支出 (a card's repayment or refund), is income.
+    /// in the year up to today. A line saying 收入, 退款 or 还款, or an amount signed +, is income;
+    /// anything else (a minus sign too, as payment apps and bank statements write it) is expense.
     /// </summary>
     public static List<Row> Rows(string text, DateTime today)
     {
@@ -69,7 +69,7 @@ internal static class BillScan
             if (found.a is null) continue;
             var note = longNumber.Replace(amount.Replace(rest, " "), " ").Replace(',', ' ').Replace('，', ' ');
             note = Regex.Replace(note, @"\s+", " ").Trim();
-            var income = Regex.IsMatch(line, "收入|退款") || (found.a.Groups[1].Length > 0 && !line.Contains("支出"));
+            var income = Regex.IsMatch(line, "收入|退款|还款") || found.a.Groups[1].Value == "+";
             rows.Add(new Row(date.Value, found.value, note, income));
         }
         return rows;

@@ -348,7 +348,7 @@ internal static class FinanceCalendar
 
     // Lunar year/month/day via .NET's lunisolar calendar; from the leap month on, month numbers
     // shift down by one so the leap month shares the number of the month before it.
-    private static (int Month, bool Leap, int Day, int Year)? LunarDate(DateTime d)
+    internal static (int Month, bool Leap, int Day, int Year)? LunarDate(DateTime d)
     {
         // Dates outside the calendar's supported range return null, so the lunar text comes out
         // empty.
@@ -415,7 +415,7 @@ internal static class FinanceCalendar
 
     /// <summary>节气: the two terms of the month, day = ⌊0.2422·Y + Cₙ⌋ − ⌊L/4⌋
     /// (Y = last two digits of the year, L = Y − 1 for 小寒 to 雨水, else Y); only for 2001–2099.</summary>
-    private static string? SolarTerm(DateTime d)
+    internal static string? SolarTerm(DateTime d)
     {
         // The TermC constants only fit this century; outside it the cell falls back to the lunar
         // day.

@@ -471,7 +471,7 @@ internal static class Longbridge
     }
 
     /// <summary>在本机回环地址上等一次长桥的授权回调，返回授权码、state 或失败原因。</summary>
-    private static async Task<(string? Code, string? State, string? Failure)> AwaitCallback(
+    internal static async Task<(string? Code, string? State, string? Failure)> AwaitCallback(
         int port, string path, CancellationToken cancel, Action open)
     {
         var listeners = new List<TcpListener>();

@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
             .ToDictionary(a => Ui.Str(a["id"]), a => a) ?? [];
         var left = new LeftAccounts { invest = invest, signature = signature, owner = this, list = list };
         // 每个投资子账号对应它在哪个分组下
-        var groupOf = accounts.Where(left.IsInvestment)
+        var groupOf = accounts.Where(a => invest.ContainsKey(Ui.Str(a["id"])))
             .ToDictionary(a => Ui.Str(a["id"]), left.InvestmentGroup);
         // Investment groups get their own section only when the sub-accounts fall into more than
         // one group. Otherwise they stay in their kind lists.

@@ -587,11 +587,11 @@ static class MarginFutures
         $"{Ui.Str(p["direction_title"])} {N(Ui.Num(p["lots"]), 2)} @ {N(Ui.Num(p["open_price"]), 5)}";
 
     /// <summary>从一个价格到另一个价格的盈亏，空头取反。</summary>
-    static decimal Pnl(JsonNode p, decimal from, decimal to) =>
+    internal static decimal Pnl(JsonNode p, decimal from, decimal to) =>
         (to - from) * Ui.Num(p["lots"]) * Ui.Num(p["multiplier"]) * (Ui.Str(p["direction"]) == "long" ? 1 : -1);
 
     /// <summary>上次结算价；没结算过时用开仓价。</summary>
-    static decimal Reference(JsonNode p) =>
+    internal static decimal Reference(JsonNode p) =>
         p["settle_price"] is not null ? Ui.Num(p["settle_price"]) : Ui.Num(p["open_price"]);
 
     /// <summary>开仓：期货按合约乘数和保证金比例，外汇按每手合约量和杠杆。</summary>

@@ -93,7 +93,6 @@ namespace Zalvavio.StandIn
                 case "create": return Create(p);
                 case "close": Use(null, null); return null;
                 case "save": if (ledger is not null) Persist(); return null;     // closing the window may save with none open
-                case "sync": Open(); return new JsonObject { ["changed"] = false };   // no other device writes this file
                 case "daily_settings": return new JsonObject { ["month_start"] = Open()["month_start"]!.DeepClone() };
                 case "undo_enable": Open(); undoOn = true; return null;
                 case "undo": return Step(undo, redo, "redo_name", "没有可以撤销的操作。");
@@ -459,7 +458,6 @@ namespace Zalvavio.StandIn
                 .FirstOrDefault(c => S(c!["kind"]) == kind && CategoryPath(l, c).Replace(" › ", "/") == path)?["id"]
                 ?? throw new Refusal($"没有「{path}」这个{(kind == "income" ? "收入" : "支出")}项目。"));
             var months = D(a["amortize_months"]);
-            if (months != 0 && months is < 2 or > 120) throw new Refusal("分摊月数要在 2 到 120 之间。");
             if (months > 0) t["amortize_months"] = months;
             return t;
         }
@@ -490,16 +488,8 @@ namespace Zalvavio.StandIn
             account["archived"] = account["archived"]?.GetValue<bool>() ?? false;
             // Only a credit card keeps bill settings.
             if (account["credit"] is null || S(account["kind"]) != "creditCard") account.Remove("credit");
-            else
-            {
-                var credit = account["credit"] as JsonObject ?? throw new Refusal("信用卡设置不对。");
-                if (D(credit["limit"]) < 0) throw new Refusal("额度不能是负数。");
-                foreach (var day in new[] { "statement_day", "due_day" })
-                    if (D(credit[day]) is < 1 or > 31) throw new Refusal("账单日和还款日要在 1 到 31 之间。");
-            }
+            else if (account["credit"] is not JsonObject) throw new Refusal("信用卡设置不对。");
             if (S(account["icon"]).Length == 0) account.Remove("icon");
-            else if (!Convert.TryFromBase64String(S(account["icon"]), new byte[S(account["icon"]).Length], out _))
-                throw new Refusal("账户图片不对。");
             return new JsonObject { ["id"] = S(account["id"]) };
         }
 
@@ -542,7 +532,7 @@ namespace Zalvavio.StandIn
             var id = message?["id"]?.DeepClone();
             var method = message?["method"]?.GetValue<string>();
             JsonObject? reply = null;
-            if (message is null || (method is null && id is not null))
+            if (message is null)
                 reply = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["error"] = new JsonObject { ["code"] = -32600, ["message"] = "Invalid request" } };
             else if (method is not null && id is not null)
             {

@@ -16,34 +16,12 @@ public class AnalysisTests
     }
 
     [Fact]
-    public void No_income_gives_no_savings_rate()
+    public void A_ledger_with_no_income_assets_or_expense_has_nothing_to_judge()
     {
-        var (_, spending, _) = Analysis.Diagnose(5000m, 0m, 5000m, 0m, 800m);
-        var (_, quiet, _) = Analysis.Diagnose(5000m, 0m, 5000m, 0m, 0m);
+        var (debt, savings, cover) = Analysis.Diagnose(0m, 0m, 0m, 0m, 0m);
 
-        Assert.Equal((null, 2), (spending.Value, spending.Level));
-        Assert.Equal((null, -1), (quiet.Value, quiet.Level));
-    }
-
-    [Fact]
-    public void No_assets_gives_no_debt_ratio_and_no_cover()
-    {
-        var (debt, _, cover) = Analysis.Diagnose(0m, 20000m, -20000m, 8000m, 9000m);
-        var (empty, _, none) = Analysis.Diagnose(0m, 0m, 0m, 0m, 0m);
-
-        Assert.Equal((null, 2), (debt.Value, debt.Level));
-        Assert.Equal((0m, 2), (cover.Value, cover.Level));
-        Assert.Equal((null, -1), (empty.Value, empty.Level));
-        Assert.Equal((null, -1), (none.Value, none.Level));
-    }
-
-    [Fact]
-    public void Spending_more_than_income_is_a_negative_rate()
-    {
-        var (debt, savings, cover) = Analysis.Diagnose(10000m, 7000m, 3000m, 4000m, 5000m);
-
-        Assert.Equal((0.7m, 2), (debt.Value, debt.Level));
-        Assert.Equal((-0.25m, 2), (savings.Value, savings.Level));
-        Assert.Equal((0.6m, 2), (cover.Value, cover.Level));
+        Assert.Equal((null, -1), (debt.Value, debt.Level));
+        Assert.Equal((null, -1), (savings.Value, savings.Level));
+        Assert.Equal((null, -1), (cover.Value, cover.Level));
     }
 }

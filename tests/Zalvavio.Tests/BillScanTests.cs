@@ -14,6 +14,9 @@ public class BillScanTests
             "03-15 03-16 美团外卖 尾号6222021234 56.00",
             "2024/03/20 还款 -1,000.00",
             "2024-03-21 10:02:33,商户消费,星巴克,支出,¥38.50,零钱,4200001234567890",
+            "3月18日 09:00 扫二维码付款-给早餐店 -8.00",
+            "3月20日 18:30 微信红包-来自张三 +200.00",
+            "2024-03-01 房租 -4,500.00",
             "本期应还金额 1,056.00"), Today);
 
         Assert.Equal(
@@ -21,6 +24,9 @@ public class BillScanTests
                 new BillScan.Row(new(2024, 3, 15), 56.00m, "美团外卖 尾号", false),
                 new BillScan.Row(new(2024, 3, 20), 1000.00m, "还款", true),
                 new BillScan.Row(new(2024, 3, 21), 38.50m, "商户消费 星巴克 支出 零钱", false),
+                new BillScan.Row(new(2024, 3, 18), 8.00m, "扫二维码付款-给早餐店", false),
+                new BillScan.Row(new(2024, 3, 20), 200.00m, "微信红包-来自张三", true),
+                new BillScan.Row(new(2024, 3, 1), 4500.00m, "房租", false),
             ], rows);
     }
 

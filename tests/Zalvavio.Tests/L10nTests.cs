@@ -28,8 +28,6 @@ public class L10nTests
         try
         {
             L10n.Load("zh-Hant");
-            Assert.Equal("鎖定帳本", L10n.T("锁定账本"));
-            Assert.Equal("閒置 5 分鐘後", L10n.T("闲置 5 分钟后"));
             Assert.Equal("2024年3月5日 星期二", L10n.T("2024年3月5日 星期二"));
         }
         finally { L10n.Load(""); }

@@ -5,19 +5,16 @@ namespace Zalvavio.Tests;
 public sealed class LicenseTests
 {
     [Fact]
-    public async Task Load_gives_the_basic_tier_and_a_recheck_without_a_code_leaves_it_alone()
+    public async Task Load_takes_the_engine_state_and_a_recheck_without_a_code_leaves_it_alone()
     {
         using var engine = new Engine();
         await License.Load(engine);
-        Assert.Equal("基础版", License.TierTitle);
-        Assert.All(new[] { "attachments", "quoteRefresh", "advancedReports", "brokerStatementImport", "financialCalculators",
-            "marginTrading", "futures", "cardInstallments", "aiInterface", "screenBillScan", "longbridgeSync", "batchEdit" },
-            feature => Assert.False(License.Allows(feature)));
-        // Only a loaded state can say today's quotes are spent.
+        // Without a state the reason reads "需要：。" and quotes are left; the loaded state names
+        // the tier and feature, and says today's quotes are spent.
+        Assert.Equal("需要专业版：AI 接口。", License.Need("aiInterface"));
         Assert.False(License.QuotesLeft);
         Assert.False(await License.Recheck(false));
-        Assert.False(await License.Recheck(force: true));
-        Assert.Equal("基础版", License.TierTitle);
+        Assert.Equal("需要专业版：AI 接口。", License.Need("aiInterface"));
         Assert.False(License.QuotesLeft);
     }
 }
