@@ -1,6 +1,6 @@
 namespace Zalvavio.Tests;
 
-// The finance calendar's day labels, against a published almanac for 2025 (which has a leap sixth
+// The finance calendar's day labels, against a published almanac for 2024 and 2025 (2025 has a leap sixth
 // month: 闰六月初一 is July 25, 七月初一 August 23).
 public class FinanceCalendarTests
 {
@@ -16,7 +16,9 @@ public class FinanceCalendarTests
     [Fact]
     public void Solar_terms_fall_on_their_almanac_days_within_this_century()
     {
-        Assert.Equal("小寒", FinanceCalendar.SolarTerm(new(2025, 1, 5)));
+        // 小寒 to 雨水 count leap days up to the year before: it shows in a leap year.
+        Assert.Equal("小寒", FinanceCalendar.SolarTerm(new(2024, 1, 6)));
+        Assert.Equal("立春", FinanceCalendar.SolarTerm(new(2024, 2, 4)));
         Assert.Equal("立春", FinanceCalendar.SolarTerm(new(2025, 2, 3)));
         Assert.Equal("清明", FinanceCalendar.SolarTerm(new(2025, 4, 4)));
         Assert.Equal("冬至", FinanceCalendar.SolarTerm(new(2025, 12, 21)));
