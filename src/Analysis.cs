@@ -56,19 +56,8 @@ internal static class Analysis
     }
 
     /// <summary>标题在上，内容在下面滚动。</summary>
-    static Grid Page(string title, UIElement body)
-    {
-        var head = Ui.Text(title, 28, bold: true);
-        head.Margin = new Thickness(28, 18, 28, 12);
-        var scroll = new ScrollViewer { Content = body, Padding = new Thickness(28, 0, 28, 28), HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
-        var grid = new Grid();
-        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        grid.RowDefinitions.Add(new RowDefinition { Height = Ui.Star() });
-        Grid.SetRow(scroll, 1);
-        grid.Children.Add(head);
-        grid.Children.Add(scroll);
-        return grid;
-    }
+    static UIElement Page(string title, UIElement body) => MainWindow.Titled(title,
+        new ScrollViewer { Content = body, Padding = new Thickness(28, 0, 28, 28), HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled });
 
     static string Months(decimal m) => m.ToString("0.0", CultureInfo.InvariantCulture) + " 个月";
 

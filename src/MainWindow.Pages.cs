@@ -8,7 +8,7 @@ namespace Zalvavio;
 
 public sealed partial class MainWindow
 {
-    static UIElement Titled(string title, UIElement content)
+    internal static UIElement Titled(string title, UIElement content)
     {
         var head = Ui.Text(title, 28, bold: true);
         head.Margin = new(28, 18, 28, 12);

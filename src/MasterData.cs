@@ -50,21 +50,7 @@ internal static class MasterData
     // ---- 通用操作 ----
 
     /// <summary>删除之类需要确认的操作。</summary>
-    public static async Task<bool> Confirm(XamlRoot root, string title, string text)
-    {
-        var body = Ui.Secondary(text, 13);
-        body.TextWrapping = TextWrapping.Wrap;
-        var dialog = new Dialog
-        {
-            XamlRoot = root,
-            Title = title,
-            Content = body,
-            PrimaryButtonText = "删除",
-            CloseButtonText = "取消",
-            DefaultButton = ContentDialogButton.Close,
-        };
-        return await dialog.ShowAsync() == ContentDialogResult.Primary;
-    }
+    public static Task<bool> Confirm(XamlRoot root, string title, string text) => Ui.Ask(root, title, text, "删除", "取消");
 
     public static async Task Fail(XamlRoot root, Exception e)
     {
