@@ -9,15 +9,6 @@ public class LongbridgeTests
 {
     static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-    static int FreePort()
-    {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        return port;
-    }
-
     static Task<(string? Code, string? State, string? Failure)> Callback(int port, string query)
         => Longbridge.AwaitCallback(port, "/callback", new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token,
             () => _ = Client.GetAsync($"http://127.0.0.1:{port}/callback?{query}"));
@@ -25,9 +16,9 @@ public class LongbridgeTests
     [Fact]
     public async Task The_callback_gives_the_code_and_state_or_the_failure()
     {
-        Assert.Equal(("c0de", "st4te", null), await Callback(FreePort(), "code=c0de&state=st4te"));
+        Assert.Equal(("c0de", "st4te", null), await Callback(TestEnvironment.FreePort(), "code=c0de&state=st4te"));
         Assert.Equal((null, "st4te", "user denied"),
-            await Callback(FreePort(), "error=access_denied&error_description=user%20denied&state=st4te"));
+            await Callback(TestEnvironment.FreePort(), "error=access_denied&error_description=user%20denied&state=st4te"));
     }
 
     [Fact]

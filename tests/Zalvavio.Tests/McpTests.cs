@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
 namespace Zalvavio.Tests;
@@ -16,10 +15,7 @@ public class McpTests : IDisposable
 
     public McpTests()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        Settings.Set("mcpPort", ((IPEndPoint)free.LocalEndpoint).Port.ToString());
-        free.Stop();
+        Settings.Set("mcpPort", TestEnvironment.FreePort().ToString());
         Settings.Set("mcpEnabled", "1");
         File.Delete(Config);
         Mcp.Attach(null!, () => null!, () => Task.CompletedTask);

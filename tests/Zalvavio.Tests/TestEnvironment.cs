@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
 // Tests share static state (Settings, Periods, L10n), so they run one at a time.
@@ -11,6 +13,16 @@ namespace Zalvavio.Tests;
 // unless set.
 internal static class TestEnvironment
 {
+    /// <summary>A loopback port nothing listens on now.</summary>
+    public static int FreePort()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        return port;
+    }
+
     public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "zalvavio-tests-" + Guid.NewGuid().ToString("N"));
 
     [ModuleInitializer]
