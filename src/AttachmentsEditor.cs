@@ -86,7 +86,11 @@ internal sealed class AttachmentsEditor {
 		if (this.items.All(i => !i.New) && this.items.Count == this.saved.Count) { return; }
 		await this.engine.Request("attachment_save",
 			new JsonObject { ["transaction"] = entry, ["ids"] = new JsonArray([.. this.items.Select(i => (JsonNode)i.Id)]) });
-		this.items.RemoveAll(i => i.New);
+		// What was sent is stored now: the new items stay in the list as saved ones.
+		for (var i = 0; i < this.items.Count; i++) { this.items[i] = this.items[i] with { New = false }; }
+		this.saved.Clear();
+		this.saved.UnionWith(this.items.Select(i => i.Id));
+		this.Render();
 	}
 
 	// 没保存就离开——新加的那些通知引擎删掉。

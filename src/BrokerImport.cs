@@ -69,6 +69,7 @@ internal static class BrokerImport
         bool opened          = false;
         int limit            = PageSize;
         int skipped          = 0;
+        int loads            = 0;
 
         void ShowError(string text)
         {
@@ -138,7 +139,8 @@ internal static class BrokerImport
         async Task Load()
         {
             // Any reload resets the paging and the skipped count before the backend is asked
-            // again.
+            // again. Only the latest reload's reply is listed.
+            var load = ++loads;
             rows.Clear();
             skipped = 0;
             limit = PageSize;
@@ -155,7 +157,10 @@ internal static class BrokerImport
             }
             // The array is cloned because a JsonNode can have only one parent, and columnCodes
             // must stay editable by the column pickers after the request object takes ownership.
+            // The emptied list is shown first, so import stays off while the backend is asked.
+            ShowRows();
             var reply   = await engine.Request("broker_rows", new JsonObject { ["account"] = chosen.Code, ["columns"] = columnCodes.DeepClone() });
+            if (load != loads) return;
             skipped = (int)Ui.Num(reply?["skipped"]);
             foreach (var row in reply?["rows"]?.AsArray() ?? [])
             {

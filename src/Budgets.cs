@@ -37,12 +37,14 @@ static class Budgets
         var title = Ui.Text(string.Empty, size: 18, bold: true);
         var body = Ui.Staggered(new StackPanel { Spacing = 18 });
         List<string> names = [];
+        var loads = 0;
 
         async Task load()
         {
             title.Text = $"{month.Year} 年 {month.Month} 月";
             // Cleared before the request, so an error replaces stale cards instead of sitting
-            // under them.
+            // under them. Only the latest load's reply is shown.
+            var current = ++loads;
             body.Children.Clear();
             try
             {
@@ -50,6 +52,7 @@ static class Budgets
                 var list = (await engine.Call("list_budgets",
                         new JsonObject { ["month"] = month.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture) }))?
                     ["budgets"]?.AsArray() ?? [];
+                if (current != loads) return;
                 // The list is replaced, not changed in place. The add button reads the variable,
                 // so it always checks against the latest names.
                 names = [.. list.Select(b => Ui.Str(b!["name"]))];
@@ -71,7 +74,11 @@ static class Budgets
         await load();
 
         var add = new Button { Content = "新建预算", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
-        add.Click += async (_, _) => { if (await Edit(engine, add.XamlRoot, null, names)) await load(); };
+        add.Click += async (_, _) =>
+        {
+            try { if (await Edit(engine, add.XamlRoot, null, names)) await load(); }
+            catch (Exception ex) { await MasterData.Fail(add.XamlRoot, ex); }
+        };
 
         var nav = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         nav.Children.Add(prev);
@@ -116,7 +123,11 @@ static class Budgets
         if (!monthly && period != "custom")
             head.Children.Add(new TextBlock { Text = $"{Ui.Str(b["from"])} – {Ui.Str(b["to"])}", FontSize = 12, Foreground = Ui.Res("TextFillColorSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center });
         var edit = new HyperlinkButton { Content = "编辑" };
-        edit.Click += async (_, _) => { if (await Edit(engine, edit.XamlRoot, b, names)) await reload(); };
+        edit.Click += async (_, _) =>
+        {
+            try { if (await Edit(engine, edit.XamlRoot, b, names)) await reload(); }
+            catch (Exception ex) { await MasterData.Fail(edit.XamlRoot, ex); }
+        };
         var delete = new HyperlinkButton { Content = "删除" };
         delete.Click += async (_, _) =>
         {

@@ -872,8 +872,10 @@ static class DataPages
                         : await engine.Call("find_transactions", filters);
                     if (pending)
                     {
-                        // The pending queue ignores paging, so one call is the whole of it.
-                        all.AddRange(r?["items"]?.AsArray() ?? []);
+                        // The pending queue ignores paging, so one call is the whole of it. The find
+                        // text is applied here, as load does.
+                        all.AddRange((r?["items"]?.AsArray() ?? []).Select(x => x!).Where(t => applied.Length == 0
+                            || $"{Ui.Str(t["category"])} {Ui.Str(t["account"])} {Ui.Str(t["note"])} {Tags(t)}".Contains(applied, StringComparison.OrdinalIgnoreCase)));
                         break;
                     }
                     var items = (r?["items"]?.AsArray() ?? []).Select(x => x!).ToList();

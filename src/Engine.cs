@@ -274,5 +274,6 @@ public sealed class Engine : IDisposable
         catch
         {
         }
+        process.Dispose();
     }
 }

@@ -142,6 +142,7 @@ static class EntryDialog
 
 		ContentDialog? dialog = null;
 		CategoryItem? chosen = null;
+		var refills = 0;
 		bool splitting = false;
 		var rows = new List<(DropDownButton button, Func<CategoryItem?> read, TextBox amount, Grid view)>();
 
@@ -503,11 +504,14 @@ static class EntryDialog
 
 		async Task RefillNoteChips()
 		{
+			// Only the latest refill puts its chips in.
+			var refill = ++refills;
 			noteChips.Children.Clear();
 			if (chosen == null) return;
 			try
 			{
 				var result = await engine.Request("note_suggestions", new JsonObject { ["kind"] = chosen.Kind, ["category"] = chosen.Id, ["limit"] = 6 });
+				if (refill != refills) return;
 				foreach (var n in result?["notes"]?.AsArray() ?? new JsonArray())
 				{
 					var text = Ui.Str(n?["text"]);

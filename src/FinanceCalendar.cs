@@ -60,6 +60,8 @@ internal static class FinanceCalendar
         var days = new Dictionary<string, JsonNode>();                 // day → {income, expense, events}
         var cells = new Dictionary<DateTime, Microsoft.UI.Xaml.Controls.Border>();
         string currency = "CNY";
+        // Each Show and ShowDetail takes a number; a reply that is no longer the latest is dropped.
+        int shows = 0, details = 0;
         prev.Click += async (_, _) => { month = month.AddMonths(-1); await Show(); };
         next.Click += async (_, _) => { month = month.AddMonths(1); await Show(); };
         today.Click += async (_, _) =>
@@ -86,6 +88,7 @@ internal static class FinanceCalendar
         {
             // Restyle runs first so the highlight moves before the transaction query is awaited.
             Restyle();
+            var detailCall = ++details;
             detail.Children.Clear();
             var key = Periods.Day(selected);
             detail.Children.Add(Ui.Text($"{selected:yyyy年M月d日} {Week(selected)}", 16, true));
@@ -113,6 +116,7 @@ internal static class FinanceCalendar
             // At most 100 of the day's transactions are requested, and the heading counts what
             // came back.
             var trans = await engine.Call("find_transactions", new JsonObject { ["from"] = key, ["to"] = key, ["limit"] = 100 });
+            if (detailCall != details) return;
             var items = trans?["items"]?.AsArray() ?? [];
             if (items.Count > 0)
             {
@@ -145,7 +149,9 @@ internal static class FinanceCalendar
         async Task Show()
         {
             title.Text = $"{month:yyyy年M月}";
+            var show = ++shows;
             var calendar = await engine.Call("calendar", new JsonObject { ["month"] = $"{month:yyyy-MM}" });
+            if (show != shows) return;
             // An absent or empty base_currency falls back to CNY.
             currency = Ui.Str(calendar?["base_currency"]) is { Length: > 0 } baseCurrency ? baseCurrency : "CNY";
             // Entries are keyed by the response's "date" string. Cells and details look them up

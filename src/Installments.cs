@@ -165,7 +165,7 @@ internal static class Installments
         // While loading is true, the selection and date handlers do nothing and Preview returns
         // early. This stops Fill's own changes to ItemsSource, SelectedIndex and dates from
         // re-entering Fill or overwriting the amount.
-        bool loading = false;
+        bool loading = false, settingDue = false;
 
         async Task Fill(bool fill)
         {
@@ -182,7 +182,9 @@ internal static class Installments
                 // including on later refills.
                 var picked = source ?? Ui.Str(editing?["source"]);
                 if (!string.IsNullOrEmpty(picked)) request["source"] = picked;
-                if (KindOf() == "bill" && (sourceBox.SelectedItem as Choice)?.Value is { } billDate)
+                // Only a refill keeps the selection: a new list (kind or card changed) may still
+                // hold the old kind's purchase or account id.
+                if (!fill && KindOf() == "bill" && (sourceBox.SelectedItem as Choice)?.Value is { } billDate)
                     request["bill_date"] = billDate;
                 var opts = await engine.Request("installment_options", request);
                 purchases = opts?["purchases"]?.AsArray().Select(x => x!).ToList() ?? [];
@@ -220,7 +222,7 @@ internal static class Installments
                 if (!dueTyped)
                 {
                     var due = Ui.Str(opts?["first_due"]);
-                    if (!string.IsNullOrEmpty(due)) firstDue.Date = Parse(due);
+                    if (!string.IsNullOrEmpty(due)) { settingDue = true; firstDue.Date = Parse(due); settingDue = false; }
                 }
             }
             catch (Exception x)
@@ -356,9 +358,9 @@ internal static class Installments
             await Fill(true);
         };
         date.DateChanged += async (_, _) => { if (!loading) await Fill(false); };
-        // Only a change made outside loading marks the first due date as chosen by the user. Dates
-        // set by Fill or by the edit setup do not count.
-        firstDue.DateChanged += async (_, _) => { if (!loading) { dueTyped = true; await Preview(); } };
+        // A change the user makes, even while a refill waits, marks the first due date as chosen.
+        // The date Fill sets does not count; an edit starts with dueTyped set anyway.
+        firstDue.DateChanged += async (_, _) => { if (!settingDue) { dueTyped = true; await Preview(); } };
         amount.ValueChanged += async (_, _) => await Preview();
         rate.ValueChanged += async (_, _) => await Preview();
         total.ValueChanged += async (_, _) => await Preview();
@@ -369,8 +371,7 @@ internal static class Installments
 
         if (editing is not null)
         {
-            // Setting the stored values under loading keeps the date handlers from calling Fill
-            // and keeps firstDue from marking dueTyped.
+            // Setting the stored values under loading keeps the date handlers from calling Fill.
             loading = true;
             name.Text = Ui.Str(editing["title"]);
             amount.Value = (double)Ui.Num(editing["amount"]);

@@ -391,8 +391,15 @@ internal static class Investments
                 var ids = new JsonArray();
                 foreach (var x in selected) ids.Add(Ui.Str(x["id"]));
                 // All selected ids go in one delete_trades call.
-                await engine.Call("delete_trades", new JsonObject { ["ids"] = ids });
-                await changed();
+                try
+                {
+                    await engine.Call("delete_trades", new JsonObject { ["ids"] = ids });
+                    await changed();
+                }
+                catch (Exception ex)
+                {
+                    await MasterData.Fail(row.XamlRoot, ex);
+                }
             };
             menu.Items.Add(edit);
             menu.Items.Add(gain);

@@ -66,6 +66,8 @@ internal static class KLineChart
                 Draw(e.Message);
                 return;
             }
+            // A reply for a period no longer selected is dropped.
+            if (choice != (Choice)period.SelectedItem) return;
             JsonArray candles = data?["candles"]?.AsArray() ?? new JsonArray();
             List<JsonNode> items = candles.Select(c => c).ToList();
             if (items.Count > 120)

@@ -67,7 +67,14 @@ static class Loans
         Button add = new() { Content = "新建借贷", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
         add.Click += async (_, _) =>
         {
-            if (await Edit(engine, add.XamlRoot, null)) await changed();
+            try
+            {
+                if (await Edit(engine, add.XamlRoot, null)) await changed();
+            }
+            catch (Exception e)
+            {
+                await Fail(add.XamlRoot, e);
+            }
         };
         CheckBox closed = new() { Content = "显示已结清", IsChecked = showClosed };
         closed.Click += async (_, _) =>
@@ -156,7 +163,14 @@ static class Loans
         action.IsEnabled = !closed;
         action.Click += async (_, _) =>
         {
-            if (await Repay(engine, l, action.XamlRoot)) await changed();
+            try
+            {
+                if (await Repay(engine, l, action.XamlRoot)) await changed();
+            }
+            catch (Exception e)
+            {
+                await Fail(card.XamlRoot, e);
+            }
         };
 
         // The "more" button opens a menu holding the less frequent actions.
@@ -206,7 +220,14 @@ static class Loans
         grid.ContextFlyout = menu;
         grid.DoubleTapped += async (_, _) =>
         {
-            if (await Detail(engine, l, card.XamlRoot)) await changed();
+            try
+            {
+                if (await Detail(engine, l, card.XamlRoot)) await changed();
+            }
+            catch (Exception e)
+            {
+                await Fail(card.XamlRoot, e);
+            }
         };
         card.Child = grid;
         return card;

@@ -17,8 +17,8 @@ namespace Zalvavio;
 
 public sealed partial class MainWindow : Window {
   void ShowUnlock(string? message = null) {
-    // A path passed at launch wins over the last ledger. It is cleared at once so a later unlock
-    // screen falls back to the last ledger.
+    // A path passed at launch, or the one a failed open was given, wins over the last ledger. It
+    // is cleared at once so a later unlock screen falls back to the last ledger.
     var path = new TextBox { Header = "账本文件", PlaceholderText = "例如 C:\\Users\\你\\iCloudDrive\\我的账本.mldg", Text = Program.OpenPath ?? Settings.LastLedger ?? "", Width = 420 };
     Program.OpenPath = null;
     var browse = new Button { Content = "浏览…", VerticalAlignment = VerticalAlignment.Bottom };
@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window {
         ShowMain();
         License.Recheck(false);
       }
-      catch (Exception ex) { ShowUnlock(ex.Message); }
+      catch (Exception ex) { Program.OpenPath = location; ShowUnlock(ex.Message); }
     };
     // Enter goes through the automation peer so it runs exactly the open button's Click handler.
     password.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter) new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(open).Invoke(); };

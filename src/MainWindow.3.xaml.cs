@@ -113,16 +113,16 @@ public sealed partial class MainWindow
             // only a picked file sets path and calls Hide.
             args.Cancel = true;
             var empty = name.Text.Trim().Length == 0;
+            if (empty)
+            {
+                error.Text = "账本名称不能是空的。";
+                return;
+            }
             // Short or mismatched passwords return without an error message, leaving the dialog
             // open for correction.
-            if (!empty && (password.Password.Length < 6 || password.Password != again.Password)) return;
+            if (password.Password.Length < 6 || password.Password != again.Password) return;
             if (categories.SelectedIndex >= scenes.Length)
             {
-                if (empty)
-                {
-                    error.Text = "账本名称不能是空的。";
-                    return;
-                }
                 if (source.Text.Trim().Length == 0)
                 {
                     source.Focus(FocusState.Programmatic);
@@ -145,9 +145,10 @@ public sealed partial class MainWindow
             path = file.Path;
             dialog.Hide();
         };
-        // path stays null unless a save location was picked, so closing or cancelling never
-        // creates a ledger.
-        if (await dialog.ShowAsync() is not ContentDialogResult.Primary || path is null) return;
+        // Hide makes ShowAsync answer None, so path alone tells: it stays null unless a save
+        // location was picked, so closing or cancelling never creates a ledger.
+        await dialog.ShowAsync();
+        if (path is null) return;
         try
         {
             if (File.Exists(path))

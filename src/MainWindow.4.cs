@@ -143,8 +143,8 @@ public sealed partial class MainWindow : Window
         internal async void Choose(object _, RoutedEventArgs __)
         {
             // Compares against the language currently in use, not the saved setting, so choosing
-            // the running language does nothing.
-            if (this.key == L10n.Language) return;
+            // the running language asks nothing; it is saved again, undoing an earlier pick.
+            if (this.key == L10n.Language) { Settings.Language = this.key; return; }
             Settings.Language = this.key;
             // The dialog text is English only for "en" and Chinese for every other key.
             var result = await (new Dialog{XamlRoot = this.menu.owner.root.XamlRoot, Title = "语言 Language", Content = this.key == "en" ? "ZalvaVio switches to English when it is opened again." : $"重新打开筹记后换成「{this.name}」。", PrimaryButtonText = this.key == "en" ? "Reopen now" : "立即重新打开", CloseButtonText = this.key == "en" ? "Later" : "稍后", DefaultButton = ContentDialogButton.Primary}).ShowAsync();

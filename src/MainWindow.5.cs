@@ -70,9 +70,9 @@ public sealed partial class MainWindow : Window
             var key = raw!;
             var name = Ui.Str(key);
             if (name is not { Length: > 0 }) continue;
-            // The signature records the id and name length, so a changed picture name rebuilds the
+            // The signature records the id and picture name, so a changed picture name rebuilds the
             // pane.
-            if (await AccountIcons.Picture(name) is { } pic) { pictures[id] = pic; signature.Append("icon:").Append(id).Append(name.Length).Append('\n'); }
+            if (await AccountIcons.Picture(name) is { } pic) { pictures[id] = pic; signature.Append("icon:").Append(id).Append(':').Append(name).Append('\n'); }
         }
 
         left.pictures = pictures;

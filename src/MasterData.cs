@@ -462,12 +462,12 @@ internal static class MasterData
         {
             // 主流币种总在前面，其余币种按代码排在后面。
             var main = Mainstream.Where(c => c != baseCode).Take(10).ToList();
-            // The list is the mainstream codes first, then any other enabled code that is either
-            // in use or absent from the fallback table, sorted ordinally. Mainstream has 11
+            // The list is the mainstream codes first, then every other enabled code, sorted
+            // ordinally, so an added code can be seen and unchecked. Mainstream has 11
             // entries. Take(10) keeps all of them except the base, for example with base CNY. When
             // the base is not mainstream, for example MYR, the last one (KRW) is dropped.
             var codes = main
-                .Concat(current.Keys.Where(c => c != baseCode && !main.Contains(c) && (inUse.Contains(c) || !DefaultRates.ContainsKey(c)))
+                .Concat(current.Keys.Where(c => c != baseCode && !main.Contains(c))
                     .OrderBy(c => c, StringComparer.Ordinal))
                 .ToList();
             var enabled = codes.Where(current.ContainsKey).ToList();

@@ -36,9 +36,9 @@ static class Plans
         var delete = new Button { Content = "删除" };
         var cols = new[] { Ui.Star(1), Ui.Px(110), Ui.Px(130), Ui.Px(124) };
 
-        add.Click += async (_, _) => await Edit(null);
-        edit.Click += async (_, _) => { if (Selected() is { } cur) await Edit(cur); };
-        list.DoubleTapped += async (_, _) => { if (Selected() is { } cur) await Edit(cur); };
+        add.Click += async (_, _) => await Open(null);
+        edit.Click += async (_, _) => { if (Selected() is { } cur) await Open(cur); };
+        list.DoubleTapped += async (_, _) => { if (Selected() is { } cur) await Open(cur); };
         delete.Click += async (_, _) =>
         {
             if (Selected() is not { } cur) return;
@@ -52,12 +52,23 @@ static class Plans
                 DefaultButton = ContentDialogButton.Close,
             };
             if (await confirm.ShowAsync() != ContentDialogResult.Primary) return;
-            await engine.Call("delete_plan", new JsonObject { ["plan"] = Ui.Str(cur["id"]) });
-            await Refresh();
+            try
+            {
+                await engine.Call("delete_plan", new JsonObject { ["plan"] = Ui.Str(cur["id"]) });
+                await Refresh();
+            }
+            catch (Exception e) { await MasterData.Fail(list.XamlRoot, e); }
         };
         await Refresh();
 
         JsonNode? Selected() => (list.SelectedItem as FrameworkElement)?.Tag as JsonNode;
+
+        // Edit reads the accounts and categories before its dialog opens; a failure there is shown.
+        async Task Open(JsonNode? plan)
+        {
+            try { await Edit(plan); }
+            catch (Exception e) { await MasterData.Fail(list.XamlRoot, e); }
+        }
 
         // ---------- 列表 ----------
 

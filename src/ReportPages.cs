@@ -439,11 +439,11 @@ internal static class ReportPages
         var host = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
 
         // A failed load shows its message in place of the table instead of leaving the page to
-        // throw.
+        // throw, and leaves nothing to export.
         async Task Reload()
         {
             try { host.Content = await load(); }
-            catch (Exception e) { host.Content = Ui.Text("出错了：" + e.Message, 14, false, Ui.Solid(Ui.Red)); }
+            catch (Exception e) { shownTable.Clear(); host.Content = Ui.Text("出错了：" + e.Message, 14, false, Ui.Solid(Ui.Red)); }
         }
         // The hook is attached before the first load so its control reloads just like the others.
         hook?.Invoke(Reload);

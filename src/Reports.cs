@@ -27,9 +27,12 @@ internal static class Reports
         }, side = new() { ItemsSource = new[] { new Side("支出构成", "expense"), new Side("收入构成", "income") }, SelectedIndex = 0, MinWidth = 120 };
         TextBlock range = Ui.Secondary("");
         StackPanel body = new() { Spacing = 18 };
+        int reloads = 0;
 
         async Task Reload()
         {
+            // Only the latest reload fills the body.
+            var current = ++reloads;
             // With nothing selected, this falls back to the current month.
             string key = (period.SelectedItem as Periods.Period)?.Key ?? "month";
             var r = Periods.Range(key);
@@ -75,6 +78,7 @@ internal static class Reports
 
                 var trendIn = await engine.Call("summarize", TrendQuery("income"));
                 var trendEx = await engine.Call("summarize", TrendQuery("expense"));
+                if (current != reloads) return;
 
                 // Old content is cleared only after every query has returned, so it stays visible
                 // while loading. Any exception, including a duplicate key in ToDictionary,

@@ -39,6 +39,7 @@ internal static class Savings
     public static async Task<UIElement> Page(Engine engine, DataPages.StatusSetter status)
     {
         bool archived = false;
+        var loads = 0;
         var body = Ui.Staggered(new StackPanel { Spacing = 18 });
         // Load is a local function, so it reads the current value of archived on every call. Each
         // card gets it as its reload, so an edit, archive or check-in refreshes the list the user
@@ -46,11 +47,13 @@ internal static class Savings
         async Task Load()
         {
             // The list is cleared before the await. If the call throws, the body shows only the
-            // error text and no stale cards.
+            // error text and no stale cards. Only the latest load's reply is shown.
+            var load = ++loads;
             body.Children.Clear();
             try
             {
                 var reply = await engine.Call("list_savings_goals", new JsonObject { ["archived"] = archived });
+                if (load != loads) return;
                 // A null reply or a missing goals array counts as no goals, which shows the empty
                 // message.
                 var goals = reply?["goals"]?.AsArray() ?? [];
@@ -69,7 +72,11 @@ internal static class Savings
 
         var add = new Button { Content = "新建存钱计划", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
         // Edit returns true only when the dialog was saved, so cancelling does not reload.
-        add.Click += async (_, _) => { if (await Edit(engine, add.XamlRoot, null)) await Load(); };
+        add.Click += async (_, _) =>
+        {
+            try { if (await Edit(engine, add.XamlRoot, null)) await Load(); }
+            catch (Exception exception) { await MasterData.Fail(add.XamlRoot, exception); }
+        };
         var showArchived = new ToggleSwitch { OnContent = "已归档", OffContent = "进行中", IsOn = false };
         // The flag must be set before Load runs, because Load sends it as the archived filter.
         showArchived.Toggled += async (_, _) => { archived = showArchived.IsOn; await Load(); };
@@ -112,7 +119,11 @@ internal static class Savings
             header.Children.Add(accountsText);
         }
         var edit = new HyperlinkButton { Content = "编辑" };
-        edit.Click += async (_, _) => { if (await Edit(engine, edit.XamlRoot, g)) await reload(); };
+        edit.Click += async (_, _) =>
+        {
+            try { if (await Edit(engine, edit.XamlRoot, g)) await reload(); }
+            catch (Exception exception) { await MasterData.Fail(edit.XamlRoot, exception); }
+        };
         // A missing archived field counts as not archived.
         bool isArchived = g["archived"]?.GetValue<bool>() == true;
         var archive = new HyperlinkButton { Content = isArchived ? "取消归档" : "归档" };

@@ -94,8 +94,9 @@ internal static class Search
             }
             catch (Exception e)
             {
-                // On failure the error text takes the hint's place and the list stays empty.
-                empty.Text = e.Message;
+                // On failure the error text takes the hint's place and the list stays empty, unless
+                // a newer query has begun.
+                if (mine == asked) empty.Text = e.Message;
                 return;
             }
             // Checked again because the request may finish after a newer query has started.

@@ -58,8 +58,8 @@ internal static class Settings
 
         foreach (var path in new[] { File, File + ".bak" })
         {
-            // Only IOException is retried, up to three times. Any other outcome ends the attempts
-            // on this file.
+            // Only IOException is retried, up to three times. Any other outcome, a missing file
+            // among them, ends the attempts on this file.
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 try
@@ -70,6 +70,9 @@ internal static class Settings
                 catch (JsonException)
                 {
                     if (path == File) broken = true;
+                }
+                catch (FileNotFoundException)
+                {
                 }
                 catch (IOException)
                 {

@@ -79,6 +79,7 @@ internal static class StatementImport
         var rows = new List<Row>();
         var columnCodes = new JsonArray();
         var skipped = 0;
+        var reads = 0;
 
         setCategory.Flyout = CategoryMenu(categories, (id, path) =>
         {
@@ -154,16 +155,21 @@ internal static class StatementImport
         async Task Reimport()
         {
             // Rows are cleared before the request. If the request throws, the list stays empty
-            // instead of showing rows for the old account or columns.
+            // instead of showing rows for the old account or columns. Only the latest re-read's
+            // reply is kept.
+            var read = ++reads;
             rows.Clear();
             skipped = 0;
             // With no target account or no file columns yet, there is nothing to read, so this
             // only renders the empty list and summary.
             if (account.SelectedItem is not Choice target || columnCodes.Count == 0) { Render(); return; }
+            // The emptied list is shown first, so import stays off while the engine is asked.
+            Render();
             var result = await engine.Request("statement_rows", new JsonObject
             {
                 ["account"] = target.Code, ["columns"] = columnCodes.DeepClone(),
             });
+            if (read != reads) return;
             source.Text = result is { } found && found["usable"]?.GetValue<bool>() == true
                 ? $"识别为：{Ui.Str(found["source"])}。下面每列的含义可以改；至少要有日期和金额。" : "还没认出日期和金额列，请在下面为各列选好含义。";
             skipped = (int)Ui.Num(result?["skipped"]);
@@ -250,10 +256,14 @@ internal static class StatementImport
             pick.FileTypeChoices.Add("CSV 文件", [".csv"]);
             var file = await pick.PickSaveFileAsync();
             if (file is null) return;
-            var data = await engine.Request("statement_template");
-            // The template is written with CRLF line endings and a UTF-8 byte order mark.
-            var csv = Ui.Str(data?["csv"]).Replace("\n", "\r\n");
-            await File.WriteAllTextAsync(file.Path, csv, new System.Text.UTF8Encoding(true));
+            try
+            {
+                var data = await engine.Request("statement_template");
+                // The template is written with CRLF line endings and a UTF-8 byte order mark.
+                var csv = Ui.Str(data?["csv"]).Replace("\n", "\r\n");
+                await File.WriteAllTextAsync(file.Path, csv, new System.Text.UTF8Encoding(true));
+            }
+            catch (Exception e) { await MasterData.Fail(list.XamlRoot, e); }
         };
 
         open.Click += (_, _) => Load();

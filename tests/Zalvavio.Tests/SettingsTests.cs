@@ -37,6 +37,15 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void AMissingFileFallsBackToTheBackupAndIsWrittenAgain()
+    {
+        File.WriteAllText(Main + ".bak", """{"theme":"dark"}""");
+        Assert.Equal("dark", Settings.Theme);
+        Settings.Set("startPage", "overview");
+        Assert.Contains("\"startPage\":\"overview\"", File.ReadAllText(Main));
+    }
+
+    [Fact]
     public void AnUnreadableFileIsNeverOverwritten()
     {
         const string original = """{"theme":"light"}""";
