@@ -729,6 +729,10 @@ static class DataPages
         rowMenu = WireRows(engine, list, () => load());
         await load();
 
+        // The find text over a pending entry's activity, account, note and tags.
+        bool Found(JsonNode t) => $"{Ui.Str(t["category"])} {Ui.Str(t["account"])} {Ui.Str(t["note"])} {Tags(t)}"
+            .Contains(applied, StringComparison.OrdinalIgnoreCase);
+
         // A batch of rows from `offset`; "显示后面的" appends the next batch under it, and the count
         // says how many of the total are on screen.
         async Task load(int offset = 0)
@@ -751,8 +755,7 @@ static class DataPages
             var loaded = (result?["items"]?.AsArray() ?? []).Select(x => x!).ToList();
             // The queue takes no search filter server-side, so the find text is applied here.
             if (pending && applied.Length > 0)
-                loaded = loaded.Where(t => $"{Ui.Str(t["category"])} {Ui.Str(t["account"])} {Ui.Str(t["note"])} {Tags(t)}"
-                    .Contains(applied, StringComparison.OrdinalIgnoreCase)).ToList();
+                loaded = loaded.Where(Found).ToList();
             // A fresh load replaces everything. An append first removes the trailing "later" link,
             // which is always the last item.
             if (offset == 0) { list.Items.Clear(); }
@@ -874,8 +877,7 @@ static class DataPages
                     {
                         // The pending queue ignores paging, so one call is the whole of it. The find
                         // text is applied here, as load does.
-                        all.AddRange((r?["items"]?.AsArray() ?? []).Select(x => x!).Where(t => applied.Length == 0
-                            || $"{Ui.Str(t["category"])} {Ui.Str(t["account"])} {Ui.Str(t["note"])} {Tags(t)}".Contains(applied, StringComparison.OrdinalIgnoreCase)));
+                        all.AddRange((r?["items"]?.AsArray() ?? []).Select(x => x!).Where(t => applied.Length == 0 || Found(t)));
                         break;
                     }
                     var items = (r?["items"]?.AsArray() ?? []).Select(x => x!).ToList();
