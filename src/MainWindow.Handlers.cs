@@ -15,7 +15,7 @@ namespace Zalvavio
         private void OnWindowClosed(object? a, WindowEventArgs b)
         {
             ScreenCapture.Release(Ui.WindowHandle);
-            Mcp.Stop(); // 先停接入:路由到已经死了的引擎什么也不会剩下 (Ship.md §20)
+            Mcp.Stop(); // 先停接入:路由到已经死了的引擎什么也不会剩下
             // 关闭前把窗口大小写入 Settings（仅在还原状态下——最大化时不存尺寸）
             if (AppWindow.Presenter is OverlappedPresenter presenter
                 && presenter.State == OverlappedPresenterState.Restored)
@@ -47,7 +47,7 @@ namespace Zalvavio
                 return;
             // A true result means an external open request took over. The disk sync and the
             // licence recheck are then skipped for this activation.
-            if (await OpenAsked()) // 外部开账本请求:窗口在任何状态下都接。HANDOFF.md §8.2(ADR-0011 §6)
+            if (await OpenAsked()) // 外部开账本请求:窗口在任何状态下都接。
                 return;
             unlockPassword?.Focus(FocusState.Programmatic); // 锁了时输入框能打字
             await SyncFromDisk();
