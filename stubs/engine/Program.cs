@@ -119,7 +119,7 @@ namespace Zalvavio.StandIn
             }
         }
 
-        static JsonArray ToolList() => new([.. Tools.Select(t => (JsonNode)new JsonObject
+        static JsonArray ToolList() => new([.. Tools.Select(t => new JsonObject
         {
             ["name"] = t.name, ["description"] = t.description,
             ["inputSchema"] = new JsonObject { ["type"] = "object" },
@@ -131,7 +131,7 @@ namespace Zalvavio.StandIn
             "list_accounts" => new JsonObject
             {
                 ["accounts"] = new JsonArray([.. Accounts(Open()).Where(x => a["include_archived"]?.GetValue<bool>() == true
-                    || x["archived"]?.GetValue<bool>() != true).Select(x => (JsonNode)AccountRow(Open(), x))]),
+                    || x["archived"]?.GetValue<bool>() != true).Select(x => AccountRow(Open(), x))]),
             },
             "save_account" => Change(a["id"] is null ? "新增账户" : "修改账户", l => SaveAccount(l, a)),
             "delete_account" => Change("删除账户", l => DeleteAccount(l, Str(a, "id"))),
@@ -351,7 +351,7 @@ namespace Zalvavio.StandIn
         {
             ["base_currency"] = S(l["base_currency"]),
             // The stand-in keeps no holdings, so no account holds investments yet.
-            ["accounts"] = new JsonArray([.. Accounts(l).Where(a => S(a["kind"]) is "securities" or "fund" or "moneyFund").Select(a => (JsonNode)new JsonObject
+            ["accounts"] = new JsonArray([.. Accounts(l).Where(a => S(a["kind"]) is "securities" or "fund" or "moneyFund").Select(a => new JsonObject
             {
                 ["id"] = S(a["id"]), ["name"] = S(a["name"]),
                 ["group"] = S(a["kind"]) != "securities" ? "funds" : S(a["currency"]) == S(l["base_currency"]) ? "stocks" : "overseas",
@@ -368,7 +368,7 @@ namespace Zalvavio.StandIn
 
         static JsonObject Categories(JsonObject l, string? kind) => new()
         {
-            ["categories"] = new JsonArray([.. l["categories"]!.AsArray().Where(c => kind is null || S(c!["kind"]) == kind).Select(c => (JsonNode)new JsonObject
+            ["categories"] = new JsonArray([.. l["categories"]!.AsArray().Where(c => kind is null || S(c!["kind"]) == kind).Select(c => new JsonObject
             {
                 ["id"] = S(c!["id"]), ["name"] = S(c["name"]), ["kind"] = S(c["kind"]), ["path"] = CategoryPath(l, c),
                 ["hidden"] = c["hidden"]?.GetValue<bool>() ?? false,
