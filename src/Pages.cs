@@ -228,7 +228,7 @@ internal static class Pages
         orange.GradientStops.Add(new GradientStop { Color = Windows.UI.Color.FromArgb(0xFF, 0xF8, 0xAE, 0x34), Offset = 1.0 });
         var heroCard = new Border { CornerRadius = new CornerRadius(18), Padding = new Thickness(28, 22, 28, 24), Child = body, Background = orange };
 
-        var month = Ui.CardRow(akm("本月收入", income, Ui.Green), akm("本月支出", expense, Ui.Red), akm("本月结余", income - expense, Ui.Brand));
+        var month = Ui.CardRow(MonthFigure("本月收入", income, Ui.Green), MonthFigure("本月支出", expense, Ui.Red), MonthFigure("本月结余", income - expense, Ui.Brand));
 
         var recent = new StackPanel { Spacing = 4 };
         recent.Children.Add(Ui.Text("最近记录", 16, true));
@@ -292,7 +292,7 @@ internal static class Pages
 
         // This is declared after the return but still in scope as a local function. It masks
         // amounts the same way Metric does in Overview.
-        Border akm(string title, decimal value, Windows.UI.Color tint) =>
+        Border MonthFigure(string title, decimal value, Windows.UI.Color tint) =>
             hidden ? Ui.MetricHidden(title, tint) : Ui.Metric(title, value, tint);
     }
 
