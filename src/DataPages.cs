@@ -374,12 +374,12 @@ static class DataPages
             if (picked() is JsonNode t && await EntryDialog.Show(engine, list.XamlRoot, t, copy: true) != 0) await reload();
         };
         var refund = new MenuFlyoutItem { Text = "退款…", Icon = Ui.Icon("\uE7A7") };
-        async Task marginWire(string role)
+        async Task showMoneyBack(string role)
         {
             if (picked() is JsonNode t && await MoneyBack.Show(engine, list.XamlRoot, t, role,
                     extras.GetValueOrDefault(Ui.Str(t["id"])))) await reload();
         }
-        refund.Click += async (_, _) => await marginWire("refund");
+        refund.Click += async (_, _) => await showMoneyBack("refund");
         var claim = new ToggleMenuFlyoutItem { Text = "可报销" };
         claim.Click += async (_, _) =>
         {
@@ -393,7 +393,7 @@ static class DataPages
             catch (EngineException e) { await MasterData.Fail(list.XamlRoot, e); }
         };
         var claimed = new MenuFlyoutItem { Text = "报销到账…", Icon = Ui.Icon("\uE8C7") };
-        claimed.Click += async (_, _) => await marginWire("reimbursement");
+        claimed.Click += async (_, _) => await showMoneyBack("reimbursement");
         // The credit cards, for 分期 — which is only offered on an expense paid with one; loaded
         // once, not on every right-click.
         var cards = new HashSet<string>();
