@@ -773,8 +773,8 @@ static class DataPages
                     "adjustment" => "余额调整",
                     _ => t["category"] != null ? Ui.Str(t["category"]) : "未分类",
                 };
-                var money = "";
-                var neg = "";
+                var inflow = "";
+                var outflow = "";
                 // Which column a record lands in. Income of 0 or more goes to 流入 and negative
                 // income to 流出. A negative expense goes to 流入, for example −30 shows 30.00 under
                 // 流入. A positive adjustment goes to 流入. A transfer always goes to 流出, painted
@@ -787,28 +787,28 @@ static class DataPages
                     _ => false,
                 };
                 // Both columns hold magnitudes; the column carries the sign.
-                if (credit) money = Amount(Math.Abs(amount));
-                else neg = Amount(Math.Abs(amount));
-                var has = tkind == "transfer" ? $"{Ui.Str(t["account"])} → {Ui.Str(t["to_account"])}"
+                if (credit) inflow = Amount(Math.Abs(amount));
+                else outflow = Amount(Math.Abs(amount));
+                var accountText = tkind == "transfer" ? $"{Ui.Str(t["account"])} → {Ui.Str(t["to_account"])}"
                     : Ui.Str(t["account"]);
                 var row = narrow
                     ? Row(RecordNarrow,
                         Cell(ShortDay(Ui.Str(t["date"]))),
                         Activity(Marked(activity, t), tkind),
-                        Cell(money, Ui.Green, true),
-                        Cell(neg, tkind == "transfer" ? Ui.Blue : Ui.Red, true),
-                        Cell(has))
+                        Cell(inflow, Ui.Green, true),
+                        Cell(outflow, tkind == "transfer" ? Ui.Blue : Ui.Red, true),
+                        Cell(accountText))
                     : Row(RecordColumns,
                         Cell(Ui.Str(t["date"])),
                         Activity(Marked(activity, t), tkind),
-                        Cell(money, Ui.Green, true),
-                        Cell(neg, tkind == "transfer" ? Ui.Blue : Ui.Red, true),
-                        Cell(has),
+                        Cell(inflow, Ui.Green, true),
+                        Cell(outflow, tkind == "transfer" ? Ui.Blue : Ui.Red, true),
+                        Cell(accountText),
                         Cell(Tags(t)),
                         Cell(Ui.Str(t["note"]), Ui.Muted),
                         Cell(Ui.Str(t["currency"])));
                 // The currency is added only when it differs from the base currency.
-                if (narrow) Hint(row, Marked(activity, t), has + (Ui.Str(t["currency"]) == Ui.BaseCurrency ? "" : $" · {Ui.Str(t["currency"])}"), Tags(t), Ui.Str(t["note"]));
+                if (narrow) Hint(row, Marked(activity, t), accountText + (Ui.Str(t["currency"]) == Ui.BaseCurrency ? "" : $" · {Ui.Str(t["currency"])}"), Tags(t), Ui.Str(t["note"]));
                 row.MinHeight = Ui.Warm ? 40 : 34;
                 row.Tag = t;
                 Stripe(row, list.Items.Count);
