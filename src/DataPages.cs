@@ -63,7 +63,7 @@ static class DataPages
         decorate(Ui.Row(
             columns,
             [.. titles.Select(t =>
-                t.StartsWith('>') ? (UIElement)Ui.Right(Ui.Secondary(t[1..])) : Ui.Secondary(t))]));
+                t.StartsWith('>') ? Ui.Right(Ui.Secondary(t[1..])) : Ui.Secondary(t))]));
 
     static Grid decorate(Grid header)
     {
@@ -190,7 +190,7 @@ static class DataPages
     static Grid TopBar(string title, string? figure, Windows.UI.Color? figureColor, params UIElement[] right)
     {
         var left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14, VerticalAlignment = VerticalAlignment.Center };
-        left.Children.Add(Ui.Text(title, 28, bold: true));
+        left.Children.Add(Ui.Text(title, Ui.TitleSize, bold: true));
         if (figure != null) left.Children.Add(Ui.Text(figure, 20, bold: true, color: figureColor != null ? Ui.Solid(figureColor.Value) : null));
         return TwoLines(left, right);
     }
@@ -509,7 +509,7 @@ static class DataPages
         // importing a statement, exporting and refreshing.
         var operate = new DropDownButton { Content = "操作" };
         var menu = new MenuFlyout();
-        var title = Ui.Text("", 28, bold: true);
+        var title = Ui.Text("", Ui.TitleSize, bold: true);
         var balanceText = Ui.Text("", 20, bold: true);
         JsonNode? account = null;
         var bills = new MenuFlyoutItem { Text = "信用卡账单与分期…", Visibility = Visibility.Collapsed };
