@@ -33,7 +33,7 @@ internal static class MasterData
             bar.Children.Add(a);
         }
         var head = new StackPanel { Spacing = 10, Margin = new Thickness(28, 18, 28, 10) };
-        head.Children.Add(Ui.Text(title, 28, strong: true));
+        head.Children.Add(Ui.Text(title, Ui.TitleSize, strong: true));
         head.Children.Add(bar);
 
         var grid = new Grid();
@@ -541,9 +541,9 @@ internal static class MasterData
                 cur.Children.Add(Ui.Text(CurrencyName(code), 14));
                 cur.Children.Add(Ui.Secondary(CurrencyLabel(code), 12));
 
-                var day = new StackPanel { Spacing = 2 };
-                day.VerticalAlignment = VerticalAlignment.Center;
-                day.HorizontalAlignment = HorizontalAlignment.Right;
+                var rateCell = new StackPanel { Spacing = 2 };
+                rateCell.VerticalAlignment = VerticalAlignment.Center;
+                rateCell.HorizontalAlignment = HorizontalAlignment.Right;
                 if (on)
                 {
                     var input = new TextBox
@@ -578,7 +578,7 @@ internal static class MasterData
                     }
                     input.LostFocus += async (_, _) => await Commit();
                     input.KeyDown += async (_, e) => { if (e.Key == VirtualKey.Enter) { e.Handled = true; await Commit(); } };
-                    day.Children.Add(input);
+                    rateCell.Children.Add(input);
                     if (reference?.Rates.TryGetValue(code, out var refRate) ?? false)
                     {
                         adopt = new HyperlinkButton { Content = "参考 " + Rate(refRate) };
@@ -588,15 +588,15 @@ internal static class MasterData
                         ToolTipService.SetToolTip(adopt, "采用参考汇率");
                         adopt.Click += async (_, _) => { input.Text = Rate(refRate); await Commit(); };
                         RenderAdopt();
-                        day.Children.Add(adopt);
+                        rateCell.Children.Add(adopt);
                     }
                 }
                 else
                 {
-                    day.Children.Add(Ui.Right(Ui.Text("—", 14, foreground: Ui.Res("TextFillColorTertiaryBrush"))));
+                    rateCell.Children.Add(Ui.Right(Ui.Text("—", 14, foreground: Ui.Res("TextFillColorTertiaryBrush"))));
                 }
 
-                var grid = Ui.Row([GridLength.Auto, GridLength.Auto, Ui.Star(), GridLength.Auto], box, Flag(code), cur, day);
+                var grid = Ui.Row([GridLength.Auto, GridLength.Auto, Ui.Star(), GridLength.Auto], box, Flag(code), cur, rateCell);
                 grid.ColumnSpacing = 12;
                 grid.MinHeight = 52;
                 grid.Padding = new Thickness(0, 4, 0, 4);
