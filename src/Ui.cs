@@ -375,8 +375,7 @@ internal static class Ui
     public static Border MetricColored(string title, decimal value, Windows.UI.Color dot,
         Windows.UI.Color? valueColor = null, string? note = null)
     {
-        string shown = Money(value);
-        var big = Text(shown, 26, true, valueColor is { } c ? Solid(c) : null);
+        var big = Text(Money(value), 26, true, valueColor is { } c ? Solid(c) : null);
         CountUp(big, value, v => Money(v));
         return MetricCard(title, big, dot, note);
     }
@@ -580,14 +579,13 @@ internal static class Ui
     /// <summary>通用数字框：可空、千分位、可按小数位数显示</summary>
     public static NumberBox Number(double? value = null, int digits = 2, double width = 300)
     {
-        var b = new NumberBox
+        return new NumberBox
         {
             Width = width, Value = value ?? double.NaN,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Hidden,
             NumberFormatter = new Windows.Globalization.NumberFormatting.DecimalFormatter
                 { FractionDigits = digits, IsGrouped = true },
         };
-        return b;
     }
 
     /// <summary>
