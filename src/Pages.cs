@@ -223,7 +223,7 @@ internal static class Pages
         body.Children.Add(orbs);
         body.Children.Add(hero);
         var orange = new LinearGradientBrush { StartPoint = new Windows.Foundation.Point(0, 0), EndPoint = new Windows.Foundation.Point(1, 1) };
-        orange.GradientStops.Add(new GradientStop { Color = Windows.UI.Color.FromArgb(0xFF, 0xF0, 0x60, 0x0A), Offset = 0.0 });
+        orange.GradientStops.Add(new GradientStop { Color = Ui.Brand, Offset = 0.0 });
         orange.GradientStops.Add(new GradientStop { Color = Windows.UI.Color.FromArgb(0xFF, 0xF5, 0x86, 0x1F), Offset = 0.6 });
         orange.GradientStops.Add(new GradientStop { Color = Windows.UI.Color.FromArgb(0xFF, 0xF8, 0xAE, 0x34), Offset = 1.0 });
         var heroCard = new Border { CornerRadius = new CornerRadius(18), Padding = new Thickness(28, 22, 28, 24), Child = body, Background = orange };
