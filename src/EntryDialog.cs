@@ -631,11 +631,11 @@ static class EntryDialog
 			if (transfer | splitting || chosen?.Kind != "expense" || id.Length == 0) return;
 			decimal value = 0;
 			if (discount.Text.Trim().Length > 0 && !Ui.TryAmount(discount.Text, out value)) value = wasDiscount;
-			bool flag = reimbursable.IsChecked == true;
-			if (flag == wasReimbursable && value == wasDiscount) return;
+			bool isReimbursable = reimbursable.IsChecked == true;
+			if (isReimbursable == wasReimbursable && value == wasDiscount) return;
 			try
 			{
-				await engine.Request("set_entry_extras", new JsonObject { ["id"] = id, ["reimbursable"] = flag, ["discount"] = value });
+				await engine.Request("set_entry_extras", new JsonObject { ["id"] = id, ["reimbursable"] = isReimbursable, ["discount"] = value });
 			}
 			catch (EngineException ex)
 			{
