@@ -232,24 +232,24 @@ internal static class Calculators {
         decimal N(string key) => Ui.Num(r?[key]);
         string M(string key) => Ui.Money(N(key));
         double V(string key) => Value(calc, values, key);
-        bool equalPrincipal = Toggle(calc);
+        bool toggled = Toggle(calc);
         string note = calc.Note;
         switch (calc.Id) {
             case "loan":
                 var items = new List<(string, string)> {
-                    (equalPrincipal ? "首月月供" : "每月月供", M("first_payment")),
+                    (toggled ? "首月月供" : "每月月供", M("first_payment")),
                     ("总利息", M("total_interest")), ("还款总额", M("total_payment")),
                 };
                 if (loanKind == "combined") {
                     items.Add(("其中商贷月供", M("commercial_first_payment")));
                     items.Add(("其中公积金月供", M("fund_first_payment")));
                 }
-                if (equalPrincipal) { items.Add(("末月月供", M("last_payment"))); items.Add(("每月递减", M("monthly_decrease"))); }
+                if (toggled) { items.Add(("末月月供", M("last_payment"))); items.Add(("每月递减", M("monthly_decrease"))); }
                 panel.Children.Add(Tiles([.. items]));
                 if (loanKind != "commercial") panel.Children.Add(Note("公积金贷款利率：5 年以上首套 2.6%、二套 3.075%（2025 年 5 月起）。额度和年限看当地公积金中心规定，组合贷款按商贷和公积金两笔分别计息，月供相加。"));
                 var years = r?["years"]?.AsArray() ?? [];
                 if (years.Count > 0) panel.Children.Add(YearTable(years));
-                panel.Children.Add(SaveAsLoan(engine, calc, values, equalPrincipal));
+                panel.Children.Add(SaveAsLoan(engine, calc, values, toggled));
                 break;
             case "prepay":
                 int left = (int)V("months_left");
@@ -285,8 +285,8 @@ internal static class Calculators {
             case "tax":
                 panel.Children.Add(Tiles(("全年个税", M("total_tax")), ("税后收入", M("after_tax")),
                     ("平均每月到手", Ui.Money(N("after_tax") / 12)), ("工资部分税率", Percent(N("rate_percent"))),
-                    ("实际税负", Percent(N("effective_percent"))), (equalPrincipal ? "年终奖个税" : "应纳税所得额", equalPrincipal ? M("bonus_tax") : M("taxable"))));
-                if (V("bonus") > 0) note += $"\n年终奖改为{(equalPrincipal ? "并入综合所得" : "单独计税")}，全年个税是 {Ui.Money(N("other_way_total_tax"))}，{(N("other_way_total_tax") < N("total_tax") ? "更省" : "不更省")}。";
+                    ("实际税负", Percent(N("effective_percent"))), (toggled ? "年终奖个税" : "应纳税所得额", toggled ? M("bonus_tax") : M("taxable"))));
+                if (V("bonus") > 0) note += $"\n年终奖改为{(toggled ? "并入综合所得" : "单独计税")}，全年个税是 {Ui.Money(N("other_way_total_tax"))}，{(N("other_way_total_tax") < N("total_tax") ? "更省" : "不更省")}。";
                 break;
             case "deposit":
                 decimal months = (decimal)V("months");
@@ -403,7 +403,7 @@ internal static class Calculators {
     }
 
     private static Border GrowthChart(JsonArray years) {
-        double max = Math.Max(1, years.Max(y => (double)(decimal)Ui.Num(y?["value"])));
+        double max = Math.Max(1, years.Max(y => (double)Ui.Num(y?["value"])));
         var c = Ui.Blue;
         var total = Color.FromArgb(89, c.R, c.G, c.B);
         bool labels = years.Count <= 15;
