@@ -266,7 +266,7 @@ internal static class FinanceCalendar
         var note = Ui.Secondary("绿色为收入、红色为支出（本位币）；橙色是计划，紫色是信用卡，青色是借贷。点一天看当天的流水。", 12);
         note.TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap;
         var first = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 10, Margin = new Microsoft.UI.Xaml.Thickness(28, 18, 28, 10) };
-        first.Children.Add(Ui.Text("财务日历", 28, true));
+        first.Children.Add(Ui.Text("财务日历", Ui.TitleSize, true));
         first.Children.Add(controls);
         first.Children.Add(note);
 
@@ -292,9 +292,9 @@ internal static class FinanceCalendar
         string Short(decimal m) => m >= 10_000
             ? (m / 10_000).ToString("0.#", CultureInfo.InvariantCulture) + "万"
             : m.ToString("#,##0", CultureInfo.InvariantCulture);
-        var (lunarLabel2, lunarColor) = LunarLabel(d);
+        var (lunarLabel, lunarColor) = LunarLabel(d);
         var header = Ui.Row(new Microsoft.UI.Xaml.GridLength[] { Ui.Star(1), Microsoft.UI.Xaml.GridLength.Auto },
-            Ui.Text(lunarLabel2, 11, false, lunarColor is { } lc ? Ui.Solid(lc) : Ui.Res("TextFillColorSecondaryBrush")),
+            Ui.Text(lunarLabel, 11, false, lunarColor is { } lc ? Ui.Solid(lc) : Ui.Res("TextFillColorSecondaryBrush")),
             Ui.Text(d.Day.ToString(CultureInfo.InvariantCulture), 15, true,
                 d == DateTime.Today ? Ui.Res("AccentTextFillColorPrimaryBrush") : null));
         stack.Children.Add(header);
@@ -394,11 +394,11 @@ internal static class FinanceCalendar
             _ => (string?)null,
         };
         var ld = LunarDate(d);
-        string? legal = null;
+        string? festival = null;
         // Leap months never get a festival label.
         if (ld is { Leap: false } lunar and var (lm, _, lday, _))
         {
-            legal = (lm, lday) switch
+            festival = (lm, lday) switch
             {
                 (1, 1) => "春节", (1, 15) => "元宵", (2, 2) => "龙抬头", (5, 5) => "端午",
                 (7, 7) => "七夕", (7, 15) => "中元", (8, 15) => "中秋", (9, 9) => "重阳",
@@ -406,10 +406,10 @@ internal static class FinanceCalendar
             };
             // 除夕 is the day before a non-leap 正月初一. This covers 12th months of both 29 and 30
             // days.
-            if (lm == 12 && LunarDate(d.AddDays(1)) is { Month: 1, Leap: false, Day: 1 }) legal = "除夕";
+            if (lm == 12 && LunarDate(d.AddDays(1)) is { Month: 1, Leap: false, Day: 1 }) festival = "除夕";
         }
         // Priority is lunar festival, then solar festival, then solar term, then plain lunar text.
-        if (legal is not null) return (legal, Ui.Red);
+        if (festival is not null) return (festival, Ui.Red);
         if (solar is not null) return (solar, Purple);
         if (SolarTerm(d) is { } term) return (term, Teal);
         // The first day of a lunar month shows the month name, prefixed 闰 for a leap month. Other
