@@ -19,12 +19,12 @@ internal static class StatementImport
     {
         var accounts = (await engine.Call("list_accounts"))?["accounts"]?.AsArray() ?? [];
         // Receivable and payable accounts are never offered as import targets.
-        var sameBook = accounts.Select(a => a).Where(a => Ui.Str(a!["kind"]) is not ("receivable" or "payable"))
+        var sameBook = accounts.Where(a => Ui.Str(a!["kind"]) is not ("receivable" or "payable"))
             .Select(a => new Choice(Ui.Str(a!["name"]), Ui.Str(a!["id"]))).ToList();
 
         var categoryList = (await engine.Call("list_categories"))?["categories"]?.AsArray() ?? [];
         // Hidden categories are left out of the category menu.
-        var categories = categoryList.Select(c => c).Where(c => c!["hidden"]?.GetValue<bool>() != true).ToList()!;
+        var categories = categoryList.Where(c => c!["hidden"]?.GetValue<bool>() != true).ToList()!;
 
         var open = new Button { Content = "选择文件…", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
         var account = new ComboBox { ItemsSource = sameBook, MinWidth = 150, PlaceholderText = "导入到哪个账户" };
@@ -297,7 +297,7 @@ internal static class StatementImport
 
         UpdateSummary();
         var bar = new StackPanel { Spacing = 4 };
-        bar.Children.Add(Ui.Text("导入银行 / 微信 / 支付宝流水", 28, true));
+        bar.Children.Add(Ui.Text("导入银行 / 微信 / 支付宝流水", Ui.TitleSize, true));
         bar.Children.Add(fileName);
         var choose = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         var to = Ui.Text("导入到", 14);
@@ -330,11 +330,11 @@ internal static class StatementImport
                 // A category with no children is a plain item. One with children becomes a
                 // submenu: the parent itself first, then a separator, then the children.
                 if (children.Count == 0) { group.Items.Add(Item(c, path)); continue; }
-                var one = new MenuFlyoutSubItem { Text = path };
-                one.Items.Add(Item(c, path));
-                one.Items.Add(new MenuFlyoutSeparator());
-                foreach (var child in children) one.Items.Add(Item(child, Ui.Str(child!["name"])));
-                group.Items.Add(one);
+                var submenu = new MenuFlyoutSubItem { Text = path };
+                submenu.Items.Add(Item(c, path));
+                submenu.Items.Add(new MenuFlyoutSeparator());
+                foreach (var child in children) submenu.Items.Add(Item(child, Ui.Str(child!["name"])));
+                group.Items.Add(submenu);
             }
             menu.Items.Add(group);
         }
@@ -378,7 +378,7 @@ internal static class StatementImport
     // 引擎去解压；密码答错了就留在对话框里让人重填，别把整次导入清空。
     private static async Task<JsonNode?> OpenArchive(Engine engine, XamlRoot root, string path, JsonNode archive)
     {
-        var entries = (archive["entries"]?.AsArray() ?? []).Select(e => e).ToList()!;
+        var entries = (archive["entries"]?.AsArray() ?? []).ToList()!;
         var file = new ComboBox
         {
             Header = "账单文件", Width = 360,
