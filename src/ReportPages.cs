@@ -471,7 +471,7 @@ internal static class ReportPages
         bar.Children.Add(export);
 
         var heading = new StackPanel { Spacing = 10, Margin = new(28, 18, 28, 10) };
-        heading.Children.Add(Ui.Text(title, 28, true, null));
+        heading.Children.Add(Ui.Text(title, Ui.TitleSize, true, null));
         heading.Children.Add(new ScrollViewer { Content = bar, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, HorizontalScrollMode = ScrollMode.Auto });
 
         var card = Ui.Card(host, 4);
