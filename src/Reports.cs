@@ -47,16 +47,16 @@ internal static class Reports
 
             try
             {
-                var sum = await engine.Call("summarize", Query("expense", "category"));
+                var expSum = await engine.Call("summarize", Query("expense", "category"));
                 var incSum = await engine.Call("summarize", Query("income", "category"));
                 var inc = Ui.Num(incSum?["total"]);
-                var exp = Ui.Num(sum?["total"]);
+                var exp = Ui.Num(expSum?["total"]);
                 var kind = (side.SelectedItem as Side)?.Kind ?? "expense";
                 // 看一级还是二级：一级直接用按大类汇总的结果，二级按子分类另算。
                 bool leaf = Settings.Get(LeafKey) == "1";
                 // At the first level the category totals already fetched are reused; only the
                 // second level needs another query.
-                JsonNode? composition = leaf ? await engine.Call("summarize", Query(kind, "subcategory")) : kind == "income" ? incSum : sum;
+                JsonNode? composition = leaf ? await engine.Call("summarize", Query(kind, "subcategory")) : kind == "income" ? incSum : expSum;
                 // 环比：拿上一个等长的期间算出来的「上期有多少」当参照。「全部」没有上一期可比。
                 JsonNode? before = null;
                 if (Settings.Get(ChangeKey) == "1" && Periods.Previous(r) is { } pr)
