@@ -19,7 +19,7 @@ internal static class BrokerImport
         Action<IReadOnlyList<(string, string, Windows.UI.Color?)>> setStatus, Func<Task> done)
     {
         var reply = await engine.Call("list_accounts")!;
-        var all = reply?["accounts"]?.AsArray()?.Select(a => a).ToList() ?? [];
+        var all = reply?["accounts"]?.AsArray()?.ToList() ?? [];
         List<Choice> Pick(params string[] kinds) =>
             all.Where(a => kinds.Contains(Ui.Str(a!["kind"]))).Select(a => new Choice(Ui.Str(a!["name"]), Ui.Str(a!["id"]))).ToList();
         var accounts = Pick("securities", "fund");
@@ -79,21 +79,21 @@ internal static class BrokerImport
 
         void UpdateStatus()
         {
-            var last   = rows.Where(r => r.Include).ToList();
-            importButton.Content = last.Count > 0 ? $"导入 {last.Count} 条" : "导入";
-            importButton.IsEnabled = last.Count > 0 && account.SelectedItem is Choice;
-            var kinds = string.Join("　", last.GroupBy(r => r.Action).Select(g => $"{g.Key} {g.Count()}"));
-            summary.Text = $"共 {rows.Count} 条，将导入 {last.Count} 条"
+            var included = rows.Where(r => r.Include).ToList();
+            importButton.Content = included.Count > 0 ? $"导入 {included.Count} 条" : "导入";
+            importButton.IsEnabled = included.Count > 0 && account.SelectedItem is Choice;
+            var kinds = string.Join("　", included.GroupBy(r => r.Action).Select(g => $"{g.Key} {g.Count()}"));
+            summary.Text = $"共 {rows.Count} 条，将导入 {included.Count} 条"
                 + (kinds.Length > 0 ? "　" + kinds : "")
                 + (rows.Count > limit ? $"。下面只列出前 {limit} 条，其余的照样会导入。" : "");
             // The summary stays hidden until a file is open and has at least one row.
             summary.Visibility = opened && rows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             setStatus([
-                ("记录", IA(rows.Count), null),
-                ("将导入", IA(last.Count), Ui.Blue),
-                ("已导入过", IA(rows.Count(r => r.Duplicate)), Ui.Orange),
-                (UnknownAction, IA(rows.Count(r => r.Unknown)), null),
-                ("跳过", IA(skipped), null),
+                ("记录", Invariant(rows.Count), null),
+                ("将导入", Invariant(included.Count), Ui.Blue),
+                ("已导入过", Invariant(rows.Count(r => r.Duplicate)), Ui.Orange),
+                (UnknownAction, Invariant(rows.Count(r => r.Unknown)), null),
+                ("跳过", Invariant(skipped), null),
             ]);
         }
 
@@ -289,13 +289,13 @@ internal static class BrokerImport
         UpdateStatus();
 
         var head = new StackPanel { Spacing = 4 };
-        head.Children.Add(Ui.Text("导入股票交割单", 28, bold: true));
+        head.Children.Add(Ui.Text("导入股票交割单", Ui.TitleSize, bold: true));
         head.Children.Add(note);
 
-        var form = Ui.Form(out var row0, 132);
-        row0("证券账户", account);
-        row0("银证转账对应银行卡", bank);
-        row0("卖出和红利盈亏记为", booking);
+        var form = Ui.Form(out var add, 132);
+        add("证券账户", account);
+        add("银证转账对应银行卡", bank);
+        add("卖出和红利盈亏记为", booking);
         form.HorizontalAlignment = HorizontalAlignment.Left;
 
         var stack = new StackPanel { Spacing = 6, Margin = new(28, 0, 28, 10) };
@@ -339,7 +339,7 @@ internal static class BrokerImport
     /// <summary>
     /// Invariant culture keeps digit grouping and separators independent of the user's locale.
     /// </summary>
-    static string IA(int n) => n.ToString(CultureInfo.InvariantCulture);
+    static string Invariant(int n) => n.ToString(CultureInfo.InvariantCulture);
 
     static string Money(decimal v) => v.ToString("#,##0.00", CultureInfo.InvariantCulture);
 
