@@ -86,8 +86,8 @@ internal static class BatchEntry
                 // A missing category yields the default tuple, whose Item1 is null, so the row
                 // keeps no selection.
                 if (!string.IsNullOrEmpty(existing.Item1)) category.SelectedItem = existing.Item3.Replace("/", " › ");
-                var account0 = accounts.FirstOrDefault(a => a.Value == Ui.Str(from["account_id"]));
-                if (account0 != null) acct.SelectedItem = account0;
+                var templateAccount = accounts.FirstOrDefault(a => a.Value == Ui.Str(from["account_id"]));
+                if (templateAccount != null) acct.SelectedItem = templateAccount;
                 // Template rows may carry no amount. Only positive amounts are written back, e.g.
                 // 12.5 shows as "12.5".
                 if (Ui.Num(from["amount"]) > 0) amount.Text = Ui.Num(from["amount"]).ToString("0.##", CultureInfo.InvariantCulture);
@@ -236,9 +236,9 @@ internal static class BatchEntry
 
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         toolbar.Children.Add(add);
-        var note2 = Ui.Secondary("没填金额的行不会保存。");
-        note2.VerticalAlignment = VerticalAlignment.Center;
-        toolbar.Children.Add(note2);
+        var hint = Ui.Secondary("没填金额的行不会保存。");
+        hint.VerticalAlignment = VerticalAlignment.Center;
+        toolbar.Children.Add(hint);
 
         var table = new StackPanel { Spacing = 6 };
         table.Children.Add(header);
