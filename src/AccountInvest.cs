@@ -123,8 +123,8 @@ namespace Zalvavio
                 flyout.Items.Add(open);
             }
 
-            var store = new MenuFlyoutItem { Text = "期货开仓…" };
-            store.Click += async (_, _) =>
+            var openPosition = new MenuFlyoutItem { Text = "期货开仓…" };
+            openPosition.Click += async (_, _) =>
             {
                 if (!await Zalvavio.License.Gate(button.XamlRoot, "futures"))
                     return;
@@ -135,7 +135,7 @@ namespace Zalvavio
                     await rebuild();
                 }
             };
-            flyout.Items.Add(store);
+            flyout.Items.Add(openPosition);
 
             button.Flyout = flyout;
             return button;
@@ -186,9 +186,9 @@ namespace Zalvavio
         {
             // Reset before the request so an early return reports no open positions.
             OpenCount = 0;
-            var box = await engine.Call("list_holdings",
+            var reply = await engine.Call("list_holdings",
                 new JsonObject { ["account"] = accountId, ["include_closed"] = true });
-            var held = box?["holdings"]?.AsArray().Select(h => (JsonNode?)h).ToList() ?? new List<JsonNode?>();
+            var held = reply?["holdings"]?.AsArray().ToList() ?? new List<JsonNode?>();
             if (held.Count == 0 && info?["futures"]?.GetValue<bool>() == true)
                 return null!;
 
@@ -199,7 +199,7 @@ namespace Zalvavio
             var closed = held.Where(h => Ui.Num(h!["shares"]) == 0).ToList();
             OpenCount = deployed.Count;
             // The closed rows are appended only when there are some, keeping open positions first.
-            var shown_ = showClosed && closed.Count > 0 ? deployed.Concat(closed).ToList() : deployed;
+            var listed = showClosed && closed.Count > 0 ? deployed.Concat(closed).ToList() : deployed;
             // The share-% denominator covers open positions only, using the same cost fallback:
             // values 300 and 700 show 30.00 and 70.00.
             var totalCost = deployed.Sum(h => MarketValue(h!));
@@ -208,7 +208,7 @@ namespace Zalvavio
                 "证券名称", ">持仓数量", ">持仓成本", ">市值", ">占比%", ">浮动盈亏", ">交易盈亏",
                 ">均价", ">保本价", ">收盘价", ">浮动收益率%");
             var table = new StackPanel();
-            foreach (var h in shown_)
+            foreach (var h in listed)
             {
                 var currency = Ui.Str(h!["currency"]);
                 var shares = Ui.Num(h["shares"]);
@@ -229,7 +229,7 @@ namespace Zalvavio
 
                 // Return % needs a positive cost, an open position and a known gain: gain 50 on
                 // cost 1000 gives "+5.00".
-                var pnlPct = basis > 0 && !done && unrealized != null ? unrealized / basis * 100 : (decimal?)null;
+                var pnlPct = basis > 0 && !done && unrealized != null ? unrealized / basis * 100 : null;
                 var diluted = DataPages.Cell(Ui.Money(basis, currency), null, true);
                 ToolTipService.SetToolTip(diluted, "摊薄成本：" + Ui.Money(Ui.Num(h["diluted_cost"]), currency));
                 var pnl = DataPages.Cell(Ui.Money(realized, currency), realized != 0 ? Ui.GainLoss(realized) : null, true);
@@ -259,7 +259,7 @@ namespace Zalvavio
                 table.Children.Add(row);
             }
 
-            if (shown_.Count == 0)
+            if (listed.Count == 0)
             {
                 // The message tells apart an account with no trades from one whose positions are
                 // all closed and hidden.
