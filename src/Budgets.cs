@@ -97,7 +97,7 @@ static class Budgets
     /// Above 100% is red, 80% up to exactly 100% is orange, and below that is green.
     /// </summary>
     private static Windows.UI.Color Tint(decimal ratio) =>
-        ratio > 1 ? Ui.Red : ratio >= (decimal)0.8 ? Ui.Orange : Ui.Green;
+        ratio > 1 ? Ui.Red : ratio >= 0.8m ? Ui.Orange : Ui.Green;
 
     private static Border Card(Engine engine, JsonNode b, List<string> names, Func<Task> reload)
     {
