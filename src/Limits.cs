@@ -43,15 +43,15 @@ internal static class Limits
         // The columns hold type, target with condition, current value, and state.
         var cols = new[] { Ui.Px(96), Ui.Star(1), Ui.Px(120), Ui.Px(64) };
         var add = new DropDownButton { Content = "＋ 新增提醒" };
-        var m = new MenuFlyout();
+        var addMenu = new MenuFlyout();
         foreach (var (title, kind) in new[] { ("账户余额提醒", "balance"), ("信用卡透支额提醒", "overdraft"), ("证券市价提醒", "price") })
         {
             var item = new MenuFlyoutItem { Text = title };
             // Each item captures its own kind.
-            item.Click += async (a, b) => await Edit(kind, null);
-            m.Items.Add(item);
+            item.Click += async (_, _) => await Edit(kind, null);
+            addMenu.Items.Add(item);
         }
-        add.Flyout = m;
+        add.Flyout = addMenu;
 
         // Only alert rows carry a Tag. The empty-state text gives null, so the buttons stay
         // disabled.
@@ -84,7 +84,7 @@ internal static class Limits
                     Ui.Right(Ui.Secondary(active ? "生效" : "已停用")));
                 // Only TextBlocks placed directly in the row are centred. The stacked cells centre
                 // themselves.
-                foreach (var t in ((Panel)grid).Children.OfType<TextBlock>()) t.VerticalAlignment = VerticalAlignment.Center;
+                foreach (var t in grid.Children.OfType<TextBlock>()) t.VerticalAlignment = VerticalAlignment.Center;
                 grid.MinHeight = 46;
                 grid.Tag = a;
                 list.Items.Add(grid);
@@ -112,10 +112,10 @@ internal static class Limits
             edit.IsEnabled = toggle.IsEnabled = delete.IsEnabled = a is not null;
             toggle.Content = a?["active"]?.GetValue<bool>() == false ? "启用" : "停用";
         }
-        list.SelectionChanged += (a, b) => OnSelect();
-        edit.Click += async (a, b) => { if (Selected() is { } x) await Edit(Ui.Str(x["kind"]), x); };
-        list.DoubleTapped += async (a, b) => { if (Selected() is { } x) await Edit(Ui.Str(x["kind"]), x); };
-        toggle.Click += async (a, b) =>
+        list.SelectionChanged += (_, _) => OnSelect();
+        edit.Click += async (_, _) => { if (Selected() is { } x) await Edit(Ui.Str(x["kind"]), x); };
+        list.DoubleTapped += async (_, _) => { if (Selected() is { } x) await Edit(Ui.Str(x["kind"]), x); };
+        toggle.Click += async (_, _) =>
         {
             if (Selected() is not { } x) return;
             // Only the id and the flipped flag are sent. A missing "active" counts as inactive, so
@@ -123,7 +123,7 @@ internal static class Limits
             await engine.Call("save_limit_alert", new JsonObject { ["id"] = Ui.Str(x["id"]), ["active"] = x["active"]?.GetValue<bool>() != true });
             await Load();
         };
-        delete.Click += async (a, b) =>
+        delete.Click += async (_, _) =>
         {
             if (Selected() is not { } x) return;
             var ok = await new Dialog
@@ -219,7 +219,7 @@ internal static class Limits
                 PrimaryButtonText = "保存", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary,
             };
             // 保存出错就留住对话框再报
-            dialog.PrimaryButtonClick += async (a, e) =>
+            dialog.PrimaryButtonClick += async (_, e) =>
             {
                 // The deferral keeps the dialog open while the save is awaited. On an error,
                 // Cancel keeps it open with the message shown. Complete runs in finally so the
@@ -250,7 +250,7 @@ internal static class Limits
         await Load();
         var menu = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { add, edit, toggle, delete } };
         var body = new StackPanel { Spacing = 10, Margin = new Thickness(28, 18, 28, 10) };
-        body.Children.Add(Ui.Text("限额提醒", 28, bold: true));
+        body.Children.Add(Ui.Text("限额提醒", Ui.TitleSize, bold: true));
         var note = Ui.Secondary("超出限额的会标红，也会出现在「概况 › 待处理」里。");
         note.TextWrapping = TextWrapping.Wrap;
         note.Margin = new Thickness(0, -6, 0, 0);
