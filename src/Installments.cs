@@ -248,7 +248,7 @@ internal static class Installments
             var amt = Ui.Value(amount) ?? 0m;
             // Without a positive amount and a first due date there is nothing to preview, and the
             // past-fees checkbox is hidden again.
-            if (amt <= 0 || firstDue.Date is not { } firstNN)
+            if (amt <= 0 || firstDue.Date is not { } firstDay)
             {
                 preview.Text = "";
                 past.Visibility = Visibility.Collapsed;
@@ -262,8 +262,8 @@ internal static class Installments
                     ["amount"] = amt,
                     ["periods"] = Periods(),
                     ["fee"] = Fee(),
-                    ["first_due"] = Day(firstNN),
-                    ["created_on"] = date.Date is { } dateNN ? Day(dateNN) : null,
+                    ["first_due"] = Day(firstDay),
+                    ["created_on"] = date.Date is { } createdOn ? Day(createdOn) : null,
                     ["fee_all_in_first"] = feeFirst.SelectedIndex == 1,
                     ["remainder_in_first"] = remainder.SelectedIndex == 1,
                 });
@@ -327,15 +327,15 @@ internal static class Installments
         {
             // When editing, a change of source never refills the amount or name from the source's
             // figures.
-            if (loading || editing is not null || sourceBox.SelectedItem is not Choice testCh) return;
+            if (loading || editing is not null || sourceBox.SelectedItem is not Choice chosen) return;
             if (KindOf() == "purchase"
-                && purchases.FirstOrDefault(t => Ui.Str(t["id"]) == testCh.Value) is { } pick)
+                && purchases.FirstOrDefault(t => Ui.Str(t["id"]) == chosen.Value) is { } pick)
             {
                 amount.Value = (double)Ui.Num(pick["amount"]);
                 if (!nameTyped) name.Text = Ui.Str(pick["label"]);
             }
             if (KindOf() == "bill"
-                && bills.FirstOrDefault(b => Ui.Str(b["statement_date"]) == testCh.Value) is { } one)
+                && bills.FirstOrDefault(b => Ui.Str(b["statement_date"]) == chosen.Value) is { } one)
             {
                 // What is still owed is what gets split.
                 amount.Value = (double)Ui.Num(one["remaining"]);
@@ -431,7 +431,7 @@ internal static class Installments
                     args.Cancel = true;
                     return;
                 }
-                if (firstDue.Date is not { } firstNN)
+                if (firstDue.Date is not { } firstDay)
                 { error.Text = "请选择首期入账账单的日期。"; args.Cancel = true; return; }
                 var request = new JsonObject
                 {
@@ -441,8 +441,8 @@ internal static class Installments
                     ["amount"] = n,
                     ["periods"] = Periods(),
                     ["fee"] = Fee(),
-                    ["created_on"] = date.Date is { } dateNN2 ? Day(dateNN2) : Day(DateTimeOffset.Now),
-                    ["first_due"] = Day(firstNN),
+                    ["created_on"] = date.Date is { } createdOn ? Day(createdOn) : Day(DateTimeOffset.Now),
+                    ["first_due"] = Day(firstDay),
                     ["note"] = note.Text.Trim(),
                     ["fee_all_in_first"] = feeFirst.SelectedIndex == 1,
                     ["remainder_in_first"] = remainder.SelectedIndex == 1,
