@@ -306,7 +306,7 @@ internal static class Installments
             return Math.Round(amt * (Ui.Value(rate) ?? 0m) / 100m, 2, MidpointRounding.AwayFromZero) * Periods();
         }
         // With nothing selected, this falls back to the card the dialog opened on.
-        string CardId() => (cardBox.SelectedItem as Choice)?.Value ?? Ui.Str((card as JsonObject)!["id"]);
+        string CardId() => (cardBox.SelectedItem as Choice)?.Value ?? Ui.Str(card!["id"]);
         string Currency() => Ui.Str(cards.FirstOrDefault(c => Ui.Str(c!["id"]) == CardId())?["currency"]);
         void UpdateFooter()
         {
@@ -449,7 +449,7 @@ internal static class Installments
                     ["book_past_fees"] = past.IsChecked == true || past.Visibility == Visibility.Collapsed,
                 };
                 // The id is sent only when an existing plan is being edited.
-                if (editing is not null) request["id"] = Ui.Str((editing as JsonObject)!["id"]);
+                if (editing is not null) request["id"] = Ui.Str(editing["id"]);
                 switch (KindOf())
                 {
                     case "purchase":
