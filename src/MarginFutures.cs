@@ -145,7 +145,7 @@ static class MarginFutures
     static async Task FillMargin(Engine engine, StackPanel body, Func<Task> saved, string? only)
     {
         var state = await engine.Request("margin_state");
-        var all = state?["accounts"]?.AsArray().Select(a => a)
+        var all = state?["accounts"]?.AsArray()
             .Where(a => only == null || Ui.Str(a!["id"]) == only).ToList() ?? [];
         var securities = (await engine.Call("list_securities"))?["securities"]?.AsArray()
             .Select(s => new Option($"{Ui.Str(s!["name"])} {Ui.Str(s["code"])}", Ui.Str(s["id"]))).ToList() ?? [];
