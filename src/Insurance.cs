@@ -34,7 +34,7 @@ static class Insurance
             // If the response or its "policies" key is missing, the list is empty and the page
             // shows the empty-state card.
             var policies = (await engine.Call("list_policies"))?["policies"]?.AsArray()
-                .Select(p => p).ToList() ?? [];
+                .ToList() ?? [];
             var active = policies.Where(IsActive).ToList();
             // The expired count is total minus active. The amount total counts active policies
             // only.
@@ -281,10 +281,9 @@ static class Insurance
                 deferral.Complete();
             }
         };
-        var result = await dialog.ShowAsync();
         // True only after a save succeeds. A failed save cancels the close, so the user can only
         // leave through 取消, which returns false.
-        return result == ContentDialogResult.Primary;
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
 
     private record Option(string Title, string Value)
@@ -320,7 +319,7 @@ static class Insurance
         async Task Refresh()
         {
             var response = await engine.Call("list_valuations", new JsonObject { ["account"] = id });
-            var all = response?["valuations"]?.AsArray().Select(v => v).ToList() ?? [];
+            var all = response?["valuations"]?.AsArray().ToList() ?? [];
             list.Children.Clear();
             // 金额框为空时预填最新一次估值。
             if (double.IsNaN(value.Value) && all.Count > 0) value.Value = (double)Ui.Num(all[0]!["value"]);
