@@ -49,7 +49,7 @@ internal static class TradeDialog
         // Hidden accounts are left out of both pickers.
         var all = (accounts?["accounts"]?.AsArray() ?? [])
             .Where(a => a == null || !(a["hidden"]?.GetValue<bool>() ?? false))
-            .Select(a => a).ToList();
+            .ToList();
         var investments = all.Where(a => InvestmentKinds.Contains(Ui.Str(a!["kind"])))
             .Select(a => new Option(Ui.Str(a!["name"]), Ui.Str(a!["name"]))).ToList();
         // Without an investment account there is nothing to record against, so the form is not
