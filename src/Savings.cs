@@ -190,8 +190,7 @@ internal static class Savings
                 nextRow.Children.Add(Ui.Text(at > 1 ? $"{Ui.Str(g["next_due"])} 起，已有 {at} 次到期未存" : Ui.Str(g["next_due"]) + " 到期", 12,
                     false, at > 0 ? Ui.Solid(Ui.Orange) : Ui.Res("TextFillColorSecondaryBrush")));
                 var check = new Button { Content = "打卡", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
-                int upcoming = n;
-                check.Click += async (_, _) => await CheckIn(new JsonObject { ["slot"] = upcoming }, check.XamlRoot);
+                check.Click += async (_, _) => await CheckIn(new JsonObject { ["slot"] = n }, check.XamlRoot);
                 stack.Children.Add(Ui.Row([Ui.Star(), GridLength.Auto], nextRow, check));
             }
             // Plans of up to 60 slots get 46-pixel tiles with amounts, at most 13 per row. For
