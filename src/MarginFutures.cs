@@ -83,12 +83,12 @@ static class MarginFutures
     /// <summary>两行文字：上行正常、下行次色。</summary>
     static StackPanel Two(string top, string bottom, bool right, Color? topColor = null)
     {
-        var a = Ui.Text(top, color: topColor is { } c ? Ui.Solid(c) : null);
-        var b = Ui.Secondary(bottom, 12);
-        if (right) { Ui.Right(a); Ui.Right(b); }
+        var topText = Ui.Text(top, color: topColor is { } c ? Ui.Solid(c) : null);
+        var bottomText = Ui.Secondary(bottom, 12);
+        if (right) { Ui.Right(topText); Ui.Right(bottomText); }
         var panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        panel.Children.Add(a);
-        panel.Children.Add(b);
+        panel.Children.Add(topText);
+        panel.Children.Add(bottomText);
         return panel;
     }
 
@@ -198,7 +198,7 @@ static class MarginFutures
     /// <summary>一个两融账户的读数卡片：比例、数字和操作按钮。</summary>
     static Border MarginCard(Engine engine, JsonNode a, List<Option> securities, Func<Task> saved)
     {
-        var cash = Ui.Str(a["currency"]);
+        var currency = Ui.Str(a["currency"]);
         var debt = Ui.Num(a["finance_debt"]);
         var unrealized = Ui.Num(a["short_unrealized"]);
         // An unknown or missing level is shown as having no debt.
@@ -216,11 +216,11 @@ static class MarginFutures
         ToolTipService.SetToolTip(level, $"警戒线 {N(Ui.Num(a["warning"]))}%，平仓线 {N(Ui.Num(a["closeout"]))}%");
         stack.Children.Add(Ui.Row([Ui.Star(), GridLength.Auto], title, level));
         stack.Children.Add(Figures(
-            new Fig("融资负债", Ui.Money(debt, cash), debt > 0 ? Ui.Red : null),
-            new Fig("融券市值", Ui.Money(Ui.Num(a["short_value"]), cash), null),
-            new Fig("融券浮动盈亏", Signed(unrealized, cash), Ui.GainLoss(unrealized)),
-            new Fig("应计利息", Ui.Money(Ui.Num(a["accrued_interest"]), cash), null),
-            new Fig("担保资产", Ui.Money(Ui.Num(a["collateral"]), cash), null),
+            new Fig("融资负债", Ui.Money(debt, currency), debt > 0 ? Ui.Red : null),
+            new Fig("融券市值", Ui.Money(Ui.Num(a["short_value"]), currency), null),
+            new Fig("融券浮动盈亏", Signed(unrealized, currency), Ui.GainLoss(unrealized)),
+            new Fig("应计利息", Ui.Money(Ui.Num(a["accrued_interest"]), currency), null),
+            new Fig("担保资产", Ui.Money(Ui.Num(a["collateral"]), currency), null),
             new Fig("上次付息", a["last_interest"] is null ? "—" : Ui.Str(a["last_interest"]), null)));
         stack.Children.Add(Wrapped(Ui.Secondary(
             $"融资年利率 {N(Ui.Num(a["finance_rate"]))}% · 融券年费率 {N(Ui.Num(a["short_rate"]))}% · " +
@@ -265,7 +265,7 @@ static class MarginFutures
                     stack.Children.Add(Ui.Row([Ui.Star(), GridLength.Auto, GridLength.Auto], Two(
                         $"{Ui.Str(s["security"])} {Ui.Str(s["code"])}",
                         $"{Ui.Str(s["date"])} · {N(Ui.Num(s["shares"]), 2)} 股 @ {N(Ui.Num(s["price"]), 4)}", false),
-                        Two(floating is { } f ? Signed(f, cash) : "—",
+                        Two(floating is { } f ? Signed(f, currency) : "—",
                             "现价 " + (s["last_price"] is not null ? N(Ui.Num(s["last_price"]), 4) : "—"),
                             true, floating is { } v ? Ui.GainLoss(v) : null),
                         cover));
@@ -301,7 +301,7 @@ static class MarginFutures
     /// <summary>记一笔两融业务：融资借入、还款、支付利息、融券卖出或买券还券。</summary>
     static async Task<bool> MarginEntry(Engine engine, XamlRoot root, JsonNode a, string kind, List<Option> securities, JsonNode? sale)
     {
-        var cash = Ui.Str(a["currency"]);
+        var currency = Ui.Str(a["currency"]);
         var date = DateBox();
         // Repay starts at the full debt and interest at the accrued amount. Prefill leaves the box
         // empty when that value is zero or negative.
@@ -321,7 +321,7 @@ static class MarginFutures
             // bought back at 9.5 with fee 5 gives 10,000 − 9,505 = +495. A missing sale makes the
             // proceeds and shares count as whatever Ui.Num returns for null.
             var result = Ui.Num(sale?["proceeds"]) - (Ui.Num(sale?["shares"]) * V(price) + V(fee));
-            gain.Text = Signed(result, cash);
+            gain.Text = Signed(result, currency);
             gain.Foreground = Ui.Solid(Ui.GainLoss(result));
         }
 
@@ -350,25 +350,25 @@ static class MarginFutures
         return await Ask(root, title, "记录", form, async () =>
         {
             var body = new JsonObject { ["account"] = Ui.Str(a["id"]), ["date"] = Day(date) };
-            string approach;
+            string method;
             switch (kind)
             {
                 case "borrow" or "repay":
                     if (V(amount) <= 0) return "请填金额。";
-                    approach = "margin_finance";
+                    method = "margin_finance";
                     // Repayment goes to the same endpoint as borrowing, with the amount made
                     // negative.
                     body["amount"] = kind == "borrow" ? V(amount) : -V(amount);
                     break;
                 case "interest":
                     if (V(amount) <= 0) return "请填利息金额。";
-                    approach = "margin_interest";
+                    method = "margin_interest";
                     body["amount"] = V(amount);
                     break;
                 case "short":
                     if (security.SelectedItem is not Option o) return "请选择证券。";
                     if (V(shares) <= 0 || V(price) <= 0) return "请填数量和价格。";
-                    approach = "margin_short";
+                    method = "margin_short";
                     body["security"] = o.Value;
                     body["shares"] = V(shares);
                     body["price"] = V(price);
@@ -376,7 +376,7 @@ static class MarginFutures
                     break;
                 default:
                     if (V(price) <= 0) return "请填买回的价格。";
-                    approach = "margin_cover";
+                    method = "margin_cover";
                     // A buy-back always repays the whole short identified by its id; no share
                     // count is sent.
                     body["id"] = Ui.Str(sale?["id"]);
@@ -384,7 +384,7 @@ static class MarginFutures
                     body["fee"] = V(fee);
                     break;
             }
-            await engine.Request(approach, body);
+            await engine.Request(method, body);
             return null;
         });
     }
@@ -395,17 +395,17 @@ static class MarginFutures
         // With a fixed account the picker is skipped and the page shows only that account.
         if (account is not null)
         {
-            StackPanel only = new() { Spacing = 16 };
+            StackPanel body = new() { Spacing = 16 };
 
             async Task Render()
             {
-                only.Children.Clear();
-                try { await FillFutures(engine, only, account, async () => { await Render(); await changed(); }); }
-                catch (Exception e) { only.Children.Add(Failure(e)); }
+                body.Children.Clear();
+                try { await FillFutures(engine, body, account, async () => { await Render(); await changed(); }); }
+                catch (Exception e) { body.Children.Add(Failure(e)); }
             }
 
             await Render();
-            return new ScrollViewer { Content = only, Padding = new(28, 0, 28, 28), HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+            return new ScrollViewer { Content = body, Padding = new(28, 0, 28, 28), HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         }
         StackPanel content = new() { Spacing = 16 };
         ComboBox picker = new() { PlaceholderText = "选择账户", MinWidth = 220, HorizontalAlignment = HorizontalAlignment.Left };
