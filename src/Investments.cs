@@ -25,17 +25,17 @@ internal static class Investments
     /// <summary>上下两行文本；right 时两行都靠右。</summary>
     private static StackPanel Two(string top, string bottom, bool right, Color? topColor = null, Color? bottomColor = null)
     {
-        var a = Ui.Text(top, 14, false, topColor.HasValue ? Ui.Solid(topColor.Value) : null);
-        var b = bottomColor is { } color
+        var topText = Ui.Text(top, 14, false, topColor.HasValue ? Ui.Solid(topColor.Value) : null);
+        var bottomText = bottomColor is { } color
             ? Ui.Text(bottom, 12, false, Ui.Solid(color))
             : Ui.Secondary(bottom, 12);
         if (right)
         {
-            Ui.Right(a);
-            Ui.Right(b);
+            Ui.Right(topText);
+            Ui.Right(bottomText);
         }
 
-        return new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { a, b } };
+        return new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { topText, bottomText } };
     }
 
     private record Tab(string Title, string Key) { public override string ToString() => Title; }
@@ -325,12 +325,12 @@ internal static class Investments
             // describe the payment.
             var amount = side == "dividend" ? Ui.Num(t["cash_amount"]) : shares * price;
             var qty = shares == 0 ? "—" : $"{Number(shares, 2)}{(price == 0 ? "" : $" × {Number(price)}")}";
-            Color? feeColor = cash < 0 ? Ui.Red : cash > 0 ? Ui.Green : null;
+            Color? cashColor = cash < 0 ? Ui.Red : cash > 0 ? Ui.Green : null;
             var row = Ui.Row(TradeColumns,
                 Two(Ui.Str(t["date"]), $"{Ui.Str(t["side_title"])}{(t["gain_to_cost"]?.GetValue<bool>() ?? false ? " · 摊薄成本" : "")}", false, bottomColor: color),
                 Two(Ui.Str(t["security_name"]), $"{Ui.Str(t["security_code"])} · {Ui.Str(t["account"])}", false),
                 Two(qty, amount == 0 ? "—" : Ui.Money(amount, currency), true),
-                Two(Ui.Money(cash, currency), $"费用 {Ui.Money(Ui.Num(t["fee"]), currency)}", true, feeColor));
+                Two(Ui.Money(cash, currency), $"费用 {Ui.Money(Ui.Num(t["fee"]), currency)}", true, cashColor));
             row.Padding = new(0, 6, 0, 6);
             // Selected() reads the trade back from this Tag, so each row must carry its own node.
             row.Tag = t;
