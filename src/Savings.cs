@@ -181,14 +181,14 @@ internal static class Savings
             {
                 var n = (int)Ui.Num(next);
                 var unit = method switch { "week52" => $"第 {n} 周", "day365" => $"第 {n} 天", _ => $"第 {n} 次" };
-                var at = (int)Ui.Num(g["overdue"]);
+                var overdueCount = (int)Ui.Num(g["overdue"]);
                 var nextRow = new StackPanel { Spacing = 2 };
                 nextRow.Children.Add(Ui.Text("下一次：" + unit + "，存 " + Ui.Money(Ui.Num(g["next_amount"])), 14, true));
                 // With more than one overdue slot, the line shows the first due date and the
                 // count. With one or none, it shows the plain due date. Any overdue slot turns the
                 // line orange.
-                nextRow.Children.Add(Ui.Text(at > 1 ? $"{Ui.Str(g["next_due"])} 起，已有 {at} 次到期未存" : Ui.Str(g["next_due"]) + " 到期", 12,
-                    false, at > 0 ? Ui.Solid(Ui.Orange) : Ui.Res("TextFillColorSecondaryBrush")));
+                nextRow.Children.Add(Ui.Text(overdueCount > 1 ? $"{Ui.Str(g["next_due"])} 起，已有 {overdueCount} 次到期未存" : Ui.Str(g["next_due"]) + " 到期", 12,
+                    false, overdueCount > 0 ? Ui.Solid(Ui.Orange) : Ui.Res("TextFillColorSecondaryBrush")));
                 var check = new Button { Content = "打卡", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
                 check.Click += async (_, _) => await CheckIn(new JsonObject { ["slot"] = n }, check.XamlRoot);
                 stack.Children.Add(Ui.Row([Ui.Star(), GridLength.Auto], nextRow, check));
@@ -252,7 +252,7 @@ internal static class Savings
                     var undo = new MenuFlyoutItem { Text = "撤销这次存钱" };
                     // Slot plans undo by slot number, while flexible deposits below undo by
                     // deposit id.
-                    undo.Click += async (_, _) => await Undone(new JsonObject { ["slot"] = n }, tile.XamlRoot);
+                    undo.Click += async (_, _) => await Undo(new JsonObject { ["slot"] = n }, tile.XamlRoot);
                     flyout.Items.Add(undo);
                     tile.ContextFlyout = flyout;
                 }
@@ -285,7 +285,7 @@ internal static class Savings
             {
                 var undo = new HyperlinkButton { Content = "撤销" };
                 string depositID = Ui.Str(d!["id"]);
-                undo.Click += async (_, _) => await Undone(new JsonObject { ["deposit"] = depositID }, undo.XamlRoot);
+                undo.Click += async (_, _) => await Undo(new JsonObject { ["deposit"] = depositID }, undo.XamlRoot);
                 stack.Children.Add(Ui.Row([Ui.Star(), GridLength.Auto, GridLength.Auto],
                     Ui.Secondary(Ui.Str(d["date"]), 13), Ui.Right(Ui.Text(Ui.Money(Ui.Num(d["amount"])), 14)), undo));
             }
@@ -307,7 +307,7 @@ internal static class Savings
             catch (Exception exception) { await MasterData.Fail(root, exception); }
         }
 
-        async Task Undone(JsonObject args, XamlRoot root)
+        async Task Undo(JsonObject args, XamlRoot root)
         {
             try
             {
@@ -394,7 +394,7 @@ internal static class Savings
 
         // This shows only the fields the chosen method uses. It runs once right away so the form
         // opens in a matching state.
-        void Methodish()
+        void ShowMethodFields()
         {
             string value = ((Option)method.SelectedItem).Value;
             summary.Text = Summary(value);
@@ -403,8 +403,8 @@ internal static class Savings
             period.Visibility = times.Visibility = value == "fixed" ? Visibility.Visible : Visibility.Collapsed;
             target.Visibility = value == "flexible" ? Visibility.Visible : Visibility.Collapsed;
         }
-        method.SelectionChanged += (_, _) => Methodish();
-        Methodish();
+        method.SelectionChanged += (_, _) => ShowMethodFields();
+        ShowMethodFields();
 
         var message = Ui.Text("", 13, false, Ui.Solid(Ui.Red));
         message.TextWrapping = TextWrapping.Wrap;
