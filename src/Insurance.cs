@@ -338,7 +338,7 @@ static class Insurance
                 var v = all[i];
                 // Change versus the next, older entry. For example, 120 following 100 shows
                 // +20.00. The oldest row has nothing to compare against and stays blank.
-                var prev = i + 1 < all.Count ? Ui.Num(v!["value"]) - Ui.Num(all[i + 1]!["value"]) : (decimal?)null;
+                var delta = i + 1 < all.Count ? Ui.Num(v!["value"]) - Ui.Num(all[i + 1]!["value"]) : (decimal?)null;
                 var delete = Ui.Subtle(new Button { Content = Ui.Icon("\xE74D", 14) });
                 delete.Padding = new(6);
                 ToolTipService.SetToolTip(delete, "删除这条估值");
@@ -355,7 +355,7 @@ static class Insurance
                 var row = Ui.Row(columns,
                     DataPages.Cell(Ui.Str(v!["date"]), null, false),
                     DataPages.Cell(Ui.Money(Ui.Num(v["value"]), currency), null, true),
-                    DataPages.Cell(prev is { } d ? (d > 0 ? "+" : "") + d.ToString("#,##0.00", CultureInfo.InvariantCulture) : "", prev is { } p ? Ui.GainLoss(p) : null, true),
+                    DataPages.Cell(delta is { } d ? (d > 0 ? "+" : "") + d.ToString("#,##0.00", CultureInfo.InvariantCulture) : "", delta is { } p ? Ui.GainLoss(p) : null, true),
                     DataPages.Cell(Ui.Str(v["note"]), Ui.Muted, false),
                     delete);
                 row.MinHeight = 32;
