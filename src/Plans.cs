@@ -243,13 +243,13 @@ static class Plans
                 if (parts.Length == 3)
                     unit.SelectedItem = Units.FirstOrDefault(u => u.Title.EndsWith(parts[2])) ?? Units[3];
                 if (DateTime.TryParseExact(Ui.Str(existing["next_date"]), "yyyy-MM-dd",
-                        CultureInfo.InvariantCulture, DateTimeStyles.None, out var d0)) next.Date = d0;
+                        CultureInfo.InvariantCulture, DateTimeStyles.None, out var nextDate)) next.Date = nextDate;
                 if (existing["end_date"] is { } ed && DateTime.TryParseExact(Ui.Str(ed), "yyyy-MM-dd",
-                        CultureInfo.InvariantCulture, DateTimeStyles.None, out var de))
+                        CultureInfo.InvariantCulture, DateTimeStyles.None, out var endDate))
                 {
                     hasEnd.IsChecked = true;
                     end.IsEnabled = true;
-                    end.Date = de;
+                    end.Date = endDate;
                 }
             }
 
@@ -299,7 +299,7 @@ static class Plans
                 Children = { Ui.Text("每", 14), interval, unit },
             };
             (repeat.Children[0] as FrameworkElement)!.VerticalAlignment = VerticalAlignment.Center;
-            var end2 = new StackPanel
+            var endRow = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 8,
@@ -314,7 +314,7 @@ static class Plans
             Row("收支项目", category);
             Row("", repeat);
             Row("下次日期", next);
-            Row("", end2);
+            Row("", endRow);
             Row("提前提醒", remind);
             Row("", active);
 
@@ -361,9 +361,9 @@ static class Plans
                     };
                     if (k == "transfer")
                     {
-                        if (toAccount.SelectedItem is not Option t2 || t2.Value == a.Value)
+                        if (toAccount.SelectedItem is not Option to || to.Value == a.Value)
                             { message.Text = "请选择另一个转入账户。"; e.Cancel = true; return; }
-                        obj["to_account"] = t2.Value;
+                        obj["to_account"] = to.Value;
                     }
                     else if (category.SelectedItem is Option c)
                     {
