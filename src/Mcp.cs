@@ -16,14 +16,13 @@ namespace Zalvavio;
 
 /// <summary>MCP（Model Context Protocol）传输层：筹记把引擎的工具暴露给 AI 助手。
 /// 规范：2025-06-18 的 Streamable HTTP——POST 一条消息进来，一条（或者一个
-/// 空的 202）出去，连接是无状态的。只听本机回环（维度=合规:AI接口;原则=数据不出本机），
+/// 空的 202）出去，连接是无状态的。只听本机回环，
 /// 不监听 "*"：局域网里谁都连不上。
-/// 认证（维度=安全:AI接口;原则=数据视同密钥）：每台电脑第一次打开时生成一串随机令牌，
+/// 认证：每台电脑第一次打开时生成一串随机令牌，
 /// 写进用户本地文件夹里的 mcp.json（那个文件只有本人账户读得到）——
 /// 同一台电脑上运行的程序可以读它，别处读不到。
 /// 网页里的另一个网站发来的请求也没有这串令牌，不会被当成自己人。
-/// AI 通过引擎动手，因此和筹记自己用工具行事**用同一套规则**
-/// （维度=权限:AI不例外;原则=AI不是我们，它走和你走的路）。</summary>
+/// AI 通过引擎动手，因此和筹记自己用工具行事**用同一套规则**。</summary>
 static class Mcp
 {
     /// <summary>最近几次 AI 调用，给面板显示。</summary>
@@ -57,7 +56,7 @@ static class Mcp
         set { Settings.Set("mcpEnabled", value ? "1" : ""); if (value) Start(); else Stop(); }
     }
 
-    /// <summary>筹记自己的权限（维度=权限:AI不例外;原则=信托委托人）：关掉后客户端只能看、不能记、不能改（维度=权限:AI不例外;原则=AI不是我们，它走和你走的路）。
+    /// <summary>筹记自己的权限：关掉后客户端只能看、不能记、不能改。
     /// AI 通过引擎动手，引擎里这会儿会写账的所有动作都拦掉。</summary>
     public static bool AllowWrites
     {
@@ -82,7 +81,7 @@ static class Mcp
     /// </summary>
     static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 
-    /// <summary>读上次留下的令牌。用户会把它粘贴进 MCP 配置（维度=易用性:凭证可续用;原则=配置一次少贴几次）；
+    /// <summary>读上次留下的令牌。用户会把它粘贴进 MCP 配置；
     /// 每次重启都换一个，粘好的配置就作废了。</summary>
     static string LoadToken()
     {
@@ -181,7 +180,7 @@ static class Mcp
                 if (n <= 0) return;
                 buffer.AddRange(chunk.AsSpan(0, n).ToArray());
                 // 8 << 20 is 8,388,608 bytes, counting headers and body together.
-                if (buffer.Count > 8 << 20) return;              // 8 MB 封顶（维度=安全:AI接口;原则=数据视同密钥）：超大消息直接掐断，不让人拍垮内存
+                if (buffer.Count > 8 << 20) return;              // 8 MB 封顶：超大消息直接掐断，不让人拍垮内存
                 if (headerEnd < 0)
                 {
                     // ASCII decoding gives one char per byte, so the index found in this text is
@@ -222,7 +221,7 @@ static class Mcp
             // Every status other than 200 and 202 gets the reason phrase "Error".
             var head = $"HTTP/1.1 {status} {status switch { 202 => "Accepted", 200 => "OK", _ => "Error" }}\r\n"
                      + $"Content-Type: application/json\r\nContent-Length: {payload.Length}\r\n"
-                     + (status == 405 ? "Allow: POST\r\n" : "")         // 维度=易用性:探客户端要知道走路;原则=405 的合约
+                     + (status == 405 ? "Allow: POST\r\n" : "")
                      + "Connection: close\r\n\r\n";
             await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
             await stream.WriteAsync(payload);
@@ -238,7 +237,7 @@ static class Mcp
     }.ToJsonString();
 
     /// <summary>（状态码, 要回的 JSON；null = 202，没有话要说）。
-    /// 理由（维度=合规:AI接口;原则=数据不出本机）：
+    /// 理由：
     /// 只接本机请求，浏览器里的其他站点访问不到——它们发不出这两个请求头。
     /// 工具本身、权限检查、账本的锁，全部交给引擎；这里只做「送话」。</summary>
     static async System.Threading.Tasks.Task<(int Status, string Reply)> Answer(
@@ -249,7 +248,7 @@ static class Mcp
         if (headers.TryGetValue("Origin", out var origin)
             && !(Uri.TryCreate(origin, UriKind.Absolute, out var u)
                  && u.Host is "127.0.0.1" or "localhost" or "::1" or "[::1]"))
-            return (403, Error("Origin not allowed"));            // 维度=安全:AI接口;原则=数据视同密钥：只放行本机来源；官方客户端不发 Origin，不受影响
+            return (403, Error("Origin not allowed"));            // 只放行本机来源；官方客户端不发 Origin，不受影响
         if (path is not ("/mcp" or "/")) return (404, "{\"error\":\"not found\"}");
         // The header must equal "Bearer " plus the token byte for byte, so the scheme is
         // case-sensitive. FixedTimeEquals takes the same time wherever the bytes first differ, and
@@ -276,7 +275,7 @@ static class Mcp
                 {
                     var result = await engine.Request("mcp", new JsonObject
                     {
-                        ["body"] = body, ["allow_writes"] = AllowWrites, // 维度=权限:AI不例外
+                        ["body"] = body, ["allow_writes"] = AllowWrites,
                     });
 
                     foreach (var call in result?["tools"]?.AsArray() ?? [])
@@ -288,7 +287,7 @@ static class Mcp
                         if (activity.Count > 50) activity.RemoveAt(activity.Count - 1);
                     }
 
-                    // 有写入就让筹记里的页面跟上（维度=易用性:账本里多一笔要看得见）
+                    // 有写入就让筹记里的页面跟上
                     if (result?["wrote"]?.GetValue<bool>() == true && changed != null) await changed();
                     // When the engine returns no body, the call is answered with an empty 202.
                     done.SetResult(result?["body"] is { } b ? (200, b.GetValue<string>()) : (202, null));
@@ -330,7 +329,6 @@ static class Mcp
         {
             // LastError 一定要先看：启动失败时监听器没在跑，
             // 这里的「已关闭。开启后……」会告诉人一件不成立的事。
-            // 维度=易用性:状态文字都在教人做下一步;原则=状态要自己说得清
             state.Text = LastError
                 ?? (Running ? "已开启。筹记开着、账本解锁时，AI 才能连上；第一次修改前会自动备份一份（备份与恢复里的「AI 修改前」）。"
                             : "已关闭。开启后只在这台电脑上可用，不向网络开放。");
@@ -340,7 +338,6 @@ static class Mcp
             // The engine path goes into a JSON string below, so its backslashes are doubled there.
             var exe = Path.Combine(AppContext.BaseDirectory, "zalvavio-engine.exe");
             if (!File.Exists(exe)) exe = Engine.Locate();
-            // 维度=易用性:粘上去的接入片段要能直接用;原则=少给人留下手动拼装的空间
             desktop.Text = "{\n  \"mcpServers\": {\n    \"zalvavio\": {\n      \"command\": \""
                            + exe.Replace("\\", "\\\\") + "\",\n      \"args\": [\"--mcp\"]\n    }\n  }\n}";
             code.Text = $"claude mcp add --transport http zalvavio {Endpoint} --header \"Authorization: Bearer {token}\"";
