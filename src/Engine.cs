@@ -140,9 +140,9 @@ public sealed class Engine : IDisposable
             string? key = kept ? method + parameters?.ToJsonString() : null;
             // Cached answers live 60 seconds. A clone is handed out, so a caller editing its copy
             // cannot change what later callers get.
-            if (key is not null && keptAnswers.TryGetValue(key, out var kept0)
-                && DateTime.UtcNow - kept0.kept < TimeSpan.FromSeconds(60))
-                return kept0.answer?.DeepClone();
+            if (key is not null && keptAnswers.TryGetValue(key, out var cached)
+                && DateTime.UtcNow - cached.kept < TimeSpan.FromSeconds(60))
+                return cached.answer?.DeepClone();
 
             // Tools are judged by the engine's own readOnlyHint, and plain methods by the fixed
             // list.
@@ -185,8 +185,8 @@ public sealed class Engine : IDisposable
             await process.StandardInput.FlushAsync();
             var answering = process.StandardOutput.ReadLineAsync();
             // "Past its normal patience" rather than "slow": the app has
-            // seen a legitimate save outlast this and still answer
-            // (zalvavio-dgz). The warning clears when the answer does —
+            // seen a legitimate save outlast this and still answer.
+            // The warning clears when the answer does —
             // success or failure.
             if (await Task.WhenAny(answering, Task.Delay(SlowAfter)) != answering)
             {
