@@ -425,10 +425,10 @@ internal static class Longbridge
                 }
                 try
                 {
-                    var result2 = await engine.Request("longbridge_apply",
+                    var applied = await engine.Request("longbridge_apply",
                         new JsonObject { ["exclude"] = exclude, ["include"] = forceInclude, ["gain_to_cost"] = booking.SelectedIndex == 1 });
-                    var done = $"已同步 {Ui.Num(result2?["trades"]):0} 笔交易、{Ui.Num(result2?["cash"]):0} 笔资金变动" +
-                        (Ui.Num(result2?["securities"]) > 0 ? $"，新增 {Ui.Num(result2?["securities"]):0} 只证券" : "");
+                    var done = $"已同步 {Ui.Num(applied?["trades"]):0} 笔交易、{Ui.Num(applied?["cash"]):0} 笔资金变动" +
+                        (Ui.Num(applied?["securities"]) > 0 ? $"，新增 {Ui.Num(applied?["securities"]):0} 只证券" : "");
                     // A failed quote refresh does not undo the import. Its reason is appended to
                     // the success message.
                     try
