@@ -234,12 +234,12 @@ internal static class Updater
         var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         // The length check is needed because every string starts with an empty string; without it,
         // a machine with no Program Files path would always get /ALLUSERS.
-        var perUser = programFiles.Length > 0 && AppContext.BaseDirectory.StartsWith(programFiles, StringComparison.OrdinalIgnoreCase) ? "/ALLUSERS" : "/CURRENTUSER";
+        var scope = programFiles.Length > 0 && AppContext.BaseDirectory.StartsWith(programFiles, StringComparison.OrdinalIgnoreCase) ? "/ALLUSERS" : "/CURRENTUSER";
         var started = false;
         try
         {
             // 静默安装会升级到这个文件。UseShellExecute 托付 Windows 处理提权，不在自己这里做。
-            Process.Start(new ProcessStartInfo(file, "/SILENT /CLOSEAPPLICATIONS " + perUser) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(file, "/SILENT /CLOSEAPPLICATIONS " + scope) { UseShellExecute = true });
             started = true;
         }
         catch
