@@ -32,7 +32,7 @@ internal static class Backups
     /// </summary>
     public static async Task<bool> Show(Engine engine, Window window, XamlRoot xamlRoot)
     {
-        var restoredTo = false;
+        var restored = false;
         var message = "";
 
         // The panel is rebuilt and shown again after "立即备份" or a restore attempt, so the list
@@ -138,14 +138,14 @@ internal static class Backups
             };
             await dialog.ShowAsync();
 
-            if (chosen == null) return restoredTo;
+            if (chosen == null) return restored;
             if (chosen.Length == 0) continue;   // "立即备份" pressed — show the panel again
             // A cancelled or failed restore just shows the panel again, with no message.
             if (await Restore(engine, xamlRoot, chosen, title ?? ""))
             {
                 // Stays true for the rest of the session, so the caller reloads even if later
                 // restores are cancelled.
-                restoredTo = true;
+                restored = true;
                 message = $"已恢复到 {title} 的备份。";
             }
         }
