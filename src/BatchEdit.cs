@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace Zalvavio;
 
-/// 流水页勾了几笔以后 ([5.5]) —— 选中的流水改分类、改账户，或者一笔笔地加 / 去标签。
+/// 流水页勾了几笔以后 —— 选中的流水改分类、改账户，或者一笔笔地加 / 去标签。
 ///
 /// 不开新界面：流水页自己有筛选就是拿来选这些行的，再开一个"先搜出来再改"的页反而割裂。
 /// 整批一次交给引擎的 batch_edit —— 「撤销上一步」能把这次一起撤掉。
@@ -35,7 +35,7 @@ internal static class BatchEdit
     public static async Task<bool> Show(Engine engine, XamlRoot root, List<JsonNode> entries)
     {
         if (entries.Count == 0) return false;
-        // 批量改不是免费功能 ([6])：单条改还能用（那是日常使用），攒一批才是要解锁的事
+        // 批量改不是免费功能：单条改还能用（那是日常使用），攒一批才是要解锁的事
         if (entries.Count > 1 && !License.Allows("batchEdit")
                               && !await License.Gate(root, "batchEdit")) return false;
 
