@@ -120,15 +120,15 @@ internal static class L10n
     {
         if (exact.TryGetValue(text, out var hit)) return hit;
 
-        var n = text.Trim();
+        var trimmed = text.Trim();
         // The inner text is translated, and the surrounding whitespace is put back around the
         // result.
-        if (n.Length < text.Length && n.Length > 0)
+        if (trimmed.Length < text.Length && trimmed.Length > 0)
         {
-            var w = Translate(n, depth);
-            if (w != null)
-                return text[..text.IndexOf(n, StringComparison.Ordinal)] + w +
-                       text[(text.IndexOf(n, StringComparison.Ordinal) + n.Length)..];
+            var inner = Translate(trimmed, depth);
+            if (inner != null)
+                return text[..text.IndexOf(trimmed, StringComparison.Ordinal)] + inner +
+                       text[(text.IndexOf(trimmed, StringComparison.Ordinal) + trimmed.Length)..];
         }
 
         // Exact and trimmed hits are still found past this depth. Only the composite rules stop.
@@ -154,17 +154,17 @@ internal static class L10n
         foreach (var sep in separators)
         {
             if (!text.Contains(sep, StringComparison.Ordinal)) continue;
-            var rs = text.Split(sep);
+            var pieces = text.Split(sep);
             var any = false;
-            for (var i = 0; i < rs.Length; i++)
+            for (var i = 0; i < pieces.Length; i++)
             {
-                if (!Chinese(rs[i])) continue;
-                var translated = Translate(rs[i], depth + 1);
+                if (!Chinese(pieces[i])) continue;
+                var translated = Translate(pieces[i], depth + 1);
                 if (translated == null) continue;
-                rs[i] = translated;
+                pieces[i] = translated;
                 any = true;
             }
-            if (any) return string.Join(sep, rs);
+            if (any) return string.Join(sep, pieces);
         }
 
         // The lazy head leaves all trailing full-width brackets to group 2, e.g. "保存（草稿）" gives
