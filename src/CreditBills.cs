@@ -159,21 +159,21 @@ internal static class CreditBills
             var (periods, posted) = ((int)Ui.Num(plan["periods"]), (int)Ui.Num(plan["posted"]));
             // A missing "finished" counts as still running.
             var finished = plan["finished"]?.GetValue<bool>() ?? false;
-            var eye = new StackPanel { Spacing = 2 };
-            eye.Children.Add(Ui.Text(Ui.Str(plan["title"]), 14));
-            eye.Children.Add(Ui.Secondary($"{Ui.Str(plan["type"])} · {Ui.Str(plan["created_on"])} · {Ui.Money(Ui.Num(plan["amount"]), currency)} 分 {periods} 期，每期 {Ui.Money(Ui.Num(plan["per_period"]), currency)}"
+            var description = new StackPanel { Spacing = 2 };
+            description.Children.Add(Ui.Text(Ui.Str(plan["title"]), 14));
+            description.Children.Add(Ui.Secondary($"{Ui.Str(plan["type"])} · {Ui.Str(plan["created_on"])} · {Ui.Money(Ui.Num(plan["amount"]), currency)} 分 {periods} 期，每期 {Ui.Money(Ui.Num(plan["per_period"]), currency)}"
                 + (Ui.Num(plan["fee"]) > 0 ? $"，手续费 {Ui.Money(Ui.Num(plan["fee"]), currency)}" : ""), 12));
-            var fee = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
-            fee.Children.Add(Ui.Right(Ui.Text(finished
+            var progress = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
+            progress.Children.Add(Ui.Right(Ui.Text(finished
                 ? (Ui.Str(plan["settled_on"]).Length > 0 ? "已提前结清" : "已结清")
                 : $"待还 {Ui.Money(Ui.Num(plan["remaining"]), currency)}")));
             // Max keeps the maximum at least 1 when periods is 0.
-            fee.Children.Add(new ProgressBar { Maximum = Math.Max(periods, 1), Value = posted, Width = 140 });
-            fee.Children.Add(Ui.Right(Ui.Secondary($"已入账 {posted} / {periods} 期", 12)));
+            progress.Children.Add(new ProgressBar { Maximum = Math.Max(periods, 1), Value = posted, Width = 140 });
+            progress.Children.Add(Ui.Right(Ui.Secondary($"已入账 {posted} / {periods} 期", 12)));
             var detailsButton = new HyperlinkButton { Content = "详情…", VerticalAlignment = VerticalAlignment.Center };
             var planId = Ui.Str(plan["id"]);
             detailsButton.Click += (_, _) => { openPlan = planId; dialog.Hide(); };
-            box.Children.Add(Ui.Card(Ui.Row([Ui.Star(), GridLength.Auto, GridLength.Auto], eye, fee, detailsButton)));
+            box.Children.Add(Ui.Card(Ui.Row([Ui.Star(), GridLength.Auto, GridLength.Auto], description, progress, detailsButton)));
         }
         dialog.Content = Ui.DialogScroll(box, root);
         await dialog.ShowAsync();
