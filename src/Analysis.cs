@@ -139,10 +139,10 @@ internal static class Analysis
         {
             var t = p["template"]!;
             var kind = Ui.Str(t["kind"]);
-            var num = Ui.Num(t["amount"]);
+            var amount = Ui.Num(t["amount"]);
             coming.Children.Add(Ui.Row([Ui.Px(100), Ui.Star(), Ui.Px(150)],
                 Ui.Secondary(Ui.Str(p["next_date"])), Ui.Text(Ui.Str(p["name"])),
-                Ui.Right(Ui.Text(Ui.Money(kind == "expense" ? -num : num, Ui.Str(t["currency"])), 14, color: Ui.Solid(Ui.KindColor(kind))))));
+                Ui.Right(Ui.Text(Ui.Money(kind == "expense" ? -amount : amount, Ui.Str(t["currency"])), 14, color: Ui.Solid(Ui.KindColor(kind))))));
         }
         // Totals are kept per currency, so a foreign plan is not added to a yuan one.
         string Total(string kind) => string.Join(" + ", plans.Where(p => Ui.Str(p["template"]?["kind"]) == kind)
