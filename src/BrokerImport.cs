@@ -90,7 +90,7 @@ internal static class BrokerImport
             summary.Visibility = opened && rows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             setStatus([
                 ("记录", Invariant(rows.Count), null),
-                ("将导入", Invariant(included.Count), Ui.Blue),
+                ("将导入", Invariant(included.Count), Ui.Accent),
                 ("已导入过", Invariant(rows.Count(r => r.Duplicate)), Ui.Orange),
                 (UnknownAction, Invariant(rows.Count(r => r.Unknown)), null),
                 ("跳过", Invariant(skipped), null),

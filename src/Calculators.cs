@@ -352,7 +352,7 @@ internal static class Calculators {
             content.Children.Add(fit);
             var tile = Ui.Card(content, 12);
             if (headline) {
-                var c = Ui.Blue;
+                var c = Ui.Accent;
                 tile.Background = Ui.Warm ? Ui.Solid(Ui.BrandSoft) : Ui.Solid(Color.FromArgb(31, c.R, c.G, c.B));
             }
             tiles.Add(tile);
@@ -404,7 +404,7 @@ internal static class Calculators {
 
     private static Border GrowthChart(JsonArray years) {
         double max = Math.Max(1, years.Max(y => (double)Ui.Num(y?["value"])));
-        var c = Ui.Blue;
+        var c = Ui.Accent;
         var total = Color.FromArgb(89, c.R, c.G, c.B);
         bool labels = years.Count <= 15;
         var bars = new Grid { Height = 140, ColumnSpacing = years.Count > 40 ? 1 : 4 };

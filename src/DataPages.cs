@@ -108,11 +108,11 @@ static class DataPages
         ? Ui.Chip(text, kind switch
             {
                 "income" => Ui.Green,
-                "transfer" => Ui.Blue,
+                "transfer" => Ui.Accent,
                 "adjustment" => Ui.Orange,
                 _ => Ui.Pick(Windows.UI.Color.FromArgb(0xFF, 0x8A, 0x5A, 0x3C), Windows.UI.Color.FromArgb(0xFF, 0xE0, 0xB0, 0x8C)),
             })
-        : Cell(text, kind switch { "transfer" => Ui.Blue, "adjustment" => Ui.Orange, _ => null });
+        : Cell(text, kind switch { "transfer" => Ui.Accent, "adjustment" => Ui.Orange, _ => null });
 
     /// <summary>
     /// Display form with group separators; the invariant culture keeps '.' as the decimal point on
@@ -796,13 +796,13 @@ static class DataPages
                         Cell(ShortDay(Ui.Str(t["date"]))),
                         Activity(Marked(activity, t), tkind),
                         Cell(inflow, Ui.Green, true),
-                        Cell(outflow, tkind == "transfer" ? Ui.Blue : Ui.Red, true),
+                        Cell(outflow, tkind == "transfer" ? Ui.Accent : Ui.Red, true),
                         Cell(accountText))
                     : Row(RecordColumns,
                         Cell(Ui.Str(t["date"])),
                         Activity(Marked(activity, t), tkind),
                         Cell(inflow, Ui.Green, true),
-                        Cell(outflow, tkind == "transfer" ? Ui.Blue : Ui.Red, true),
+                        Cell(outflow, tkind == "transfer" ? Ui.Accent : Ui.Red, true),
                         Cell(accountText),
                         Cell(Tags(t)),
                         Cell(Ui.Str(t["note"]), Ui.Muted),

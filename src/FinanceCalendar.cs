@@ -344,7 +344,7 @@ internal static class FinanceCalendar
         "card_statement" => ("账单日", Purple),
         "card_due" => ("还款日", Purple),
         "loan" => (e["paid"]?.GetValue<bool>() == true ? "借贷（已还）" : "借贷", Teal),
-        _ => ("", Ui.Blue),
+        _ => ("", Ui.Accent),
     };
 
     /// <summary>

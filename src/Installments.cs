@@ -531,7 +531,7 @@ internal static class Installments
         var tableRows = result["rows"]?.AsArray().Select(r => r!).ToList() ?? [];
         var posted = tableRows.Where(r => r!["posted"]?.GetValue<bool>() == true).ToList();
         panel.Children.Add(Ui.CardRow(
-            Ui.MetricColored("分期金额", Ui.Num(result["amount"]), Ui.Blue),
+            Ui.MetricColored("分期金额", Ui.Num(result["amount"]), Ui.Accent),
             Ui.MetricColored("手续费合计", Ui.Num(result["fee"]), Ui.Orange),
             Ui.MetricColored($"已入账 {posted.Count}/{tableRows.Count} 期",
                              posted.Sum(r => Ui.Num(r!["principal"]) + Ui.Num(r!["fee"])), Ui.Green),

@@ -41,7 +41,7 @@ static class Insurance
             panel.Children.Add(Ui.CardRow(
                 Ui.MetricCount("有效保单", active.Count, Ui.Green),
                 Ui.MetricCount("已到期", policies.Count - active.Count, Ui.Orange),
-                Ui.MetricColored("有效保额合计", active.Sum(p => Ui.Num(p["amount"])), Ui.Blue)));
+                Ui.MetricColored("有效保额合计", active.Sum(p => Ui.Num(p["amount"])), Ui.Accent)));
 
             var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 16 };
             toolbar.Children.Add(add);

@@ -473,7 +473,7 @@ internal static class Investments
         var gain = holdings.Sum(h => Ui.Num(h["position_gain_base"]));
         var total = holdings.Sum(h => Ui.Num(h["total_gain_base"]));
         holdingsPanel.Content = Ui.CardRow(
-            Ui.MetricColored("持仓市值", value, Ui.Blue, null, null),
+            Ui.MetricColored("持仓市值", value, Ui.Accent, null, null),
             Ui.MetricColored("持仓成本", cost, Ui.Orange, null, "摊薄成本"),
             Ui.MetricColored("持仓盈亏", gain, Ui.Red, Ui.GainLoss(gain), cost > 0 ? "收益率 " + Ui.Pct(gain / cost, 1) : null),
             Ui.MetricColored("累计收益", total, Ui.Green, Ui.GainLoss(total), null));

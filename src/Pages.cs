@@ -60,12 +60,12 @@ internal static class Pages
         {
             Grid.SetRow(e, r); Grid.SetColumn(e, c); cards.Children.Add(e);
         }
-        Put(Metric("净资产", Ui.Num(o["net_worth"]), Ui.Blue), 0, 0);
+        Put(Metric("净资产", Ui.Num(o["net_worth"]), Ui.Accent), 0, 0);
         Put(Metric("总资产", Ui.Num(o["assets"]), Ui.Green), 0, 1);
         Put(Metric("总负债", Ui.Num(o["liabilities"]), Ui.Orange), 0, 2);
         Put(Metric("本月收入", income, Ui.Green), 1, 0);
         Put(Metric("本月支出", expense, Ui.Red), 1, 1);
-        Put(Metric("本月结余", income - expense, Ui.Blue), 1, 2);
+        Put(Metric("本月结余", income - expense, Ui.Accent), 1, 2);
 
         UIElement Head()
         {
@@ -243,7 +243,7 @@ internal static class Pages
             var (tint, glyph) = kind switch
             {
                 "income" => (Ui.Green, "\uE896"),
-                "transfer" => (Ui.Blue, "\uE8EE"),
+                "transfer" => (Ui.Accent, "\uE8EE"),
                 "adjustment" => (Ui.Orange, "\uE8EF"),
                 _ => (Ui.Red, "\uE898"),
             };

@@ -345,8 +345,8 @@ internal static class ReportPages
                         Cell(N(x["opening"]), right: true),
                         Cell(N(x["income"]), Ui.Green, true),
                         Cell(N(x["expense"]), Ui.Red, true),
-                        Cell(N(x["transfer_in"]), Ui.Blue, true),
-                        Cell(N(x["transfer_out"]), Ui.Blue, true),
+                        Cell(N(x["transfer_in"]), Ui.Accent, true),
+                        Cell(N(x["transfer_out"]), Ui.Accent, true),
                         Cell((Ui.Num(x["other_in"]) - Ui.Num(x["other_out"])).ToString("#,##0.00", CultureInfo.InvariantCulture), Grey, true),
                         Cell(N(x["closing"]), right: true, bold: true),
                     ]).ToList();

@@ -132,7 +132,7 @@ internal static class Reports
         for (int i = 0; i < 4; i++) g.ColumnDefinitions.Add(new() { Width = Ui.Star() });
         Put(Ui.Metric("收入", income, Ui.Green), 0);
         Put(Ui.Metric("支出", expense, Ui.Red), 1);
-        Put(Ui.Metric("结余", income - expense, Ui.Blue), 2);
+        Put(Ui.Metric("结余", income - expense, Ui.Accent), 2);
         // The savings rate is a fraction of income. Example: income 10000 and spending 7500 give
         // 0.25, shown as "25%" with "还不错". With no income the rate is 0, the number shows "—", and
         // it is never red.

@@ -104,7 +104,7 @@ internal static class StatementImport
             // Import also needs a target account, so checked rows alone don't enable it.
             importButton.IsEnabled = count > 0 && account.SelectedItem is Choice;
             status([("记录", rows.Count.ToString(CultureInfo.InvariantCulture), null),
-                ("将导入", count.ToString(CultureInfo.InvariantCulture), Ui.Blue),
+                ("将导入", count.ToString(CultureInfo.InvariantCulture), Ui.Accent),
                 ("重复", rows.Count(r => r.Duplicate).ToString(CultureInfo.InvariantCulture), null),
                 ("无法识别而跳过", skipped.ToString(CultureInfo.InvariantCulture), null)]);
         }

@@ -24,7 +24,7 @@ internal static class Ui
     public static Windows.UI.Color Green { get => Plain(Windows.UI.Color.FromArgb(255, 48, 164, 108)); }
 
     /// <summary>强调色：暖主题用品牌橙，否则取系统强调色。</summary>
-    public static Windows.UI.Color Blue
+    public static Windows.UI.Color Accent
         => Warm ? Pick(Brand, Rgb(0xFF, 0x8A, 0x3D))
                 : settings.GetColorValue(Dark
                     ? Windows.UI.ViewManagement.UIColorType.AccentLight2
@@ -366,7 +366,7 @@ internal static class Ui
     /// the accent.
     /// </summary>
     public static Border Metric(string title, decimal value, Windows.UI.Color? tint = null)
-        => MetricColored(title, value, tint ?? Blue, value < 0 ? Red : null);
+        => MetricColored(title, value, tint ?? Accent, value < 0 ? Red : null);
 
     /// <summary>盈亏配色：涨红跌绿，持平为灰</summary>
     public static Windows.UI.Color GainLoss(decimal v) => v > 0 ? Red : v < 0 ? Green : Muted;
@@ -618,7 +618,7 @@ internal static class Ui
     {
         "expense" => Red,
         "income" => Green,
-        "transfer" => Blue,
+        "transfer" => Accent,
         _ => Orange,
     };
 
