@@ -381,7 +381,7 @@ static class Plans
         // ---------- 界面 ----------
 
         var head = new StackPanel { Spacing = 10, Margin = new Thickness(28, 18, 28, 10) };
-        head.Children.Add(Ui.Text("计划与提醒", 28, bold: true));
+        head.Children.Add(Ui.Text("计划与提醒", Ui.TitleSize, bold: true));
         var intro = Ui.Secondary("到期的计划点「记账」就记成流水，下次日期自动顺延。", 12);
         intro.TextWrapping = TextWrapping.Wrap;
         intro.Margin = new Thickness(0, -6, 0, 0);
