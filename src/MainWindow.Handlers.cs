@@ -12,7 +12,7 @@ namespace Zalvavio
 {
     public sealed partial class MainWindow : Window
     {
-        private void OnWindowClosed(object? a, WindowEventArgs b)
+        private void OnWindowClosed(object? sender, WindowEventArgs e)
         {
             ScreenCapture.Release(Ui.WindowHandle);
             Mcp.Stop(); // 先停接入:路由到已经死了的引擎什么也不会剩下
@@ -23,17 +23,17 @@ namespace Zalvavio
                 // The AppWindow size is in physical pixels, so it is divided by the DPI scale to
                 // store DIPs. At 144 DPI the scale is 1.5, and a 1500×1050 window is saved as
                 // "1000x700". The position stays in raw pixels.
-                var dpi = GetDpiForWindow(WindowNative.GetWindowHandle(this)) / 96.0;
+                var scale = GetDpiForWindow(WindowNative.GetWindowHandle(this)) / 96.0;
                 // Invariant formatting keeps the "WxH" text free of locale separators, so it reads
                 // back the same under any culture.
-                Settings.WindowSize = FormattableString.Invariant($"{Math.Round(AppWindow.Size.Width / dpi)}x{Math.Round(AppWindow.Size.Height / dpi)}");
+                Settings.WindowSize = FormattableString.Invariant($"{Math.Round(AppWindow.Size.Width / scale)}x{Math.Round(AppWindow.Size.Height / scale)}");
                 Settings.WindowPosition = FormattableString.Invariant($"{AppWindow.Position.X},{AppWindow.Position.Y}");
             }
             // When closing while minimized, the flag is left untouched, so the last restored or
             // maximized state survives.
-            if (AppWindow.Presenter is OverlappedPresenter presenter2
-                && presenter2.State != OverlappedPresenterState.Minimized)
-                Settings.WindowMaximized = presenter2.State == OverlappedPresenterState.Maximized;
+            if (AppWindow.Presenter is OverlappedPresenter last
+                && last.State != OverlappedPresenterState.Minimized)
+                Settings.WindowMaximized = last.State == OverlappedPresenterState.Maximized;
             // Hiding first means the window vanishes before the engine is disposed.
             try { AppWindow.Hide(); } catch { } // 已隐藏、命令丢失或 DWM 拒绝;关闭清理仍必须继续
             engine?.Dispose(); // 未落盘的改动靠随写即存
@@ -131,7 +131,7 @@ namespace Zalvavio
             public ProgressRing busy = null!;
             public StackPanel status = null!;
 
-            internal async void Browse(object? a, RoutedEventArgs b)
+            internal async void Browse(object? sender, RoutedEventArgs e)
             {
                 var picker = new FileOpenPicker();
                 InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(owner));
@@ -191,9 +191,9 @@ namespace Zalvavio
                 }
             }
 
-            internal async void OnOpenClick(object? a, RoutedEventArgs b) => await OpenAsync();
+            internal async void OnOpenClick(object? sender, RoutedEventArgs e) => await OpenAsync();
 
-            internal async void OnKeyDown(object a, KeyRoutedEventArgs e)
+            internal async void OnKeyDown(object sender, KeyRoutedEventArgs e)
             {
                 if (e.Key == Windows.System.VirtualKey.Enter)
                     await OpenAsync();
@@ -207,15 +207,15 @@ namespace Zalvavio
                 status.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
             }
 
-            internal void OnBusyChanged(DependencyObject a, DependencyProperty b) => UpdateStatus();
+            internal void OnBusyChanged(DependencyObject sender, DependencyProperty dp) => UpdateStatus();
 
-            internal void OnErrorChanged(DependencyObject a, DependencyProperty b) => UpdateStatus();
+            internal void OnErrorChanged(DependencyObject sender, DependencyProperty dp) => UpdateStatus();
 
-            internal async void OnSampleClick(object? a, RoutedEventArgs b) => await owner.Start();
+            internal async void OnSampleClick(object? sender, RoutedEventArgs e) => await owner.Start();
 
-            internal async void OnCreateClick(object? a, RoutedEventArgs b) => await owner.NewLedger();
+            internal async void OnCreateClick(object? sender, RoutedEventArgs e) => await owner.NewLedger();
 
-            internal void FocusPassword(object a, RoutedEventArgs b) => password.Focus(FocusState.Programmatic);
+            internal void FocusPassword(object sender, RoutedEventArgs e) => password.Focus(FocusState.Programmatic);
         }
 
         private sealed partial class NewLedgerForm
