@@ -112,8 +112,7 @@ public sealed partial class MainWindow
             // Cancelling keeps the dialog open while validation and the async save picker run;
             // only a picked file sets path and calls Hide.
             args.Cancel = true;
-            var empty = name.Text.Trim().Length == 0;
-            if (empty)
+            if (name.Text.Trim().Length == 0)
             {
                 error.Text = "账本名称不能是空的。";
                 return;

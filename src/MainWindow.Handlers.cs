@@ -271,7 +271,7 @@ namespace Zalvavio
                     {
                         if (string.IsNullOrWhiteSpace(source.Text) || string.IsNullOrEmpty(sourcePassword.Password))
                             throw new InvalidOperationException("从/选择要复制哪个账本,并输入那个账本的密码。");
-                        var r = await owner.Live().Request("copy", new JsonObject
+                        await owner.Live().Request("copy", new JsonObject
                         {
                             ["from"] = source.Text.Trim(),
                             ["password"] = sourcePassword.Password,
