@@ -164,7 +164,7 @@ public sealed partial class MainWindow
             // Not admitted: return without creating the file or showing an error.
             if (!await License.AdmitLedger(root.XamlRoot, path)) return;
             var create = new JsonObject { ["path"] = path, ["password"] = password.Password, ["name"] = name.Text.Trim(),
-                ["backups"] = Backups.Folder, ["keep"] = 10 };
+                ["backups"] = Backups.Folder, ["keep"] = Backups.Keep };
             if (from is not null)
             {
                 create["categories_from"] = from;

@@ -163,7 +163,7 @@ namespace Zalvavio
                         ["path"] = path.Text.Trim(),
                         ["password"] = password.Password,
                         ["backups"] = Backups.Folder,
-                        ["keep"] = 10,
+                        ["keep"] = Backups.Keep,
                     });
                     // The ledger is opened before admission is asked. If it is refused, it is
                     // closed again and never recorded as last or recent.

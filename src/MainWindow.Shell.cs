@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window {
         // One engine for the process, with the licence loaded into it before the ledger opens.
         engine = Live();
         await License.Load(engine);
-        await engine.Request("open", new JsonObject { ["path"] = location, ["password"] = password.Password, ["backups"] = Backups.Folder, ["keep"] = 10 });
+        await engine.Request("open", new JsonObject { ["path"] = location, ["password"] = password.Password, ["backups"] = Backups.Folder, ["keep"] = Backups.Keep });
         // A refused ledger is closed again and never recorded as last or recent.
         if (!await License.AdmitLedger(root.XamlRoot, location)) {
           await engine.Request("close", null);
