@@ -405,7 +405,7 @@ public sealed partial class MainWindow : Window
     /// <summary>A page under a title with tabs for its sibling pages.</summary>
     private UIElement Tabbed(string title, string page, UIElement content)
     {
-        var heading = Ui.Text(title, 28, true);
+        var heading = Ui.Text(title, Ui.TitleSize, true);
         heading.VerticalAlignment = VerticalAlignment.Center;
         var tabs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         tabs.VerticalAlignment = VerticalAlignment.Center;

@@ -10,7 +10,7 @@ public sealed partial class MainWindow
 {
     internal static UIElement Titled(string title, UIElement content)
     {
-        var head = Ui.Text(title, 28, bold: true);
+        var head = Ui.Text(title, Ui.TitleSize, bold: true);
         head.Margin = new(28, 18, 28, 12);
         var box = new Grid();
         box.RowDefinitions.Add(new() { Height = GridLength.Auto });
