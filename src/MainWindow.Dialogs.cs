@@ -14,7 +14,7 @@ namespace Zalvavio;
 
 public sealed partial class MainWindow
 {
-    async void Manage_Click(object sender, RoutedEventArgs e)
+    async void AddAccountClick(object sender, RoutedEventArgs e)
     {
         // Reload only when an account was actually added.
         if (!await AccountDialog.Add(engine, root.XamlRoot)) return;

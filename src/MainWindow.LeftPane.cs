@@ -21,11 +21,11 @@ public sealed partial class MainWindow : Window
         var signature = new StringBuilder(leftCompact ? "rail\n" : "");
         var list = new StackPanel { Spacing = 2, Padding = new Thickness(8, 12, 8, 12) };
 
-        foreach (var (k, l, g) in new[] { ("overview", "概况", "\uE80F"), ("records", "财务记录", "\uE8FD"),
+        foreach (var (key, label, glyph) in new[] { ("overview", "概况", "\uE80F"), ("records", "财务记录", "\uE8FD"),
         ("investments", "投资一览", "\uE9D2"), ("loans", "借贷与保险", "\uE8EE"),
         ("tags", "标签", "\uE8EC"),
         ("accounts", "账户中心", "\uE8F1") })
-            list.Children.Add(LeftItem(l, new("data", k, null), null, 0, g));
+            list.Children.Add(LeftItem(label, new("data", key, null), null, 0, glyph));
 
         list.Children.Add(new Border
         {
@@ -38,10 +38,10 @@ public sealed partial class MainWindow : Window
             .Where(a => a["hidden"]?.GetValue<bool>() != true).ToList() ?? [];
 
         // 基准币种由投资概况给出
-        var top = await engine.Request("invest_overview");
-        var bc = Ui.Str(top?["base_currency"]);
+        var overview = await engine.Request("invest_overview");
+        var bc = Ui.Str(overview?["base_currency"]);
         if (!string.IsNullOrEmpty(bc)) Ui.BaseCurrency = bc;
-        var invest = top?["accounts"]?.AsArray().Select(a => a!).Where(a => a["holds_investments"]?.GetValue<bool>() ?? false)
+        var invest = overview?["accounts"]?.AsArray().Select(a => a!).Where(a => a["holds_investments"]?.GetValue<bool>() ?? false)
             .ToDictionary(a => Ui.Str(a["id"]), a => a) ?? [];
         var left = new LeftAccounts { invest = invest, signature = signature, owner = this, list = list };
         // 每个投资子账号对应它在哪个分组下
@@ -67,8 +67,7 @@ public sealed partial class MainWindow : Window
         Dictionary<string, ImageSource> pictures = [];
         foreach (var (id, raw) in pics as JsonObject ?? [])
         {
-            var key = raw!;
-            var name = Ui.Str(key);
+            var name = Ui.Str(raw!);
             if (name is not { Length: > 0 }) continue;
             // The signature records the id and picture name, so a changed picture name rebuilds the
             // pane.
@@ -115,7 +114,7 @@ public sealed partial class MainWindow : Window
             if (shown.Count == 0) continue;
             list.Children.Add(LeftHead(grp.Key, 8));
             foreach (var a in shown) Placed(a, grp.Key, 8);
-            void Placed(JsonNode a, string tipTitle, int indent) => left.AddAccount(a, tipTitle, indent);
+            void Placed(JsonNode a, string groupKey, int indent) => left.AddAccount(a, groupKey, indent);
         }
 
         // 折叠状态下不能把加号也藏掉
@@ -137,7 +136,7 @@ public sealed partial class MainWindow : Window
         }
         // The compact button shows no text, so a tooltip carries the label.
         if (leftCompact) Ui.Tip(b, "新增账户");
-        b.Click += Manage_Click;
+        b.Click += AddAccountClick;
         var grid = new Grid();
         grid.RowDefinitions.Add(new() { Height = Ui.Star() });
         grid.RowDefinitions.Add(new() { Height = GridLength.Auto });
