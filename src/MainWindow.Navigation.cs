@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(MenuItem("备份与恢复…", "Ctrl+B", async () => await OpenBackups()));
         menu.Items.Add(new MenuFlyoutSeparator());
         var look = new MenuFlyoutSubItem { Text = "外观风格", Icon = Ui.Icon("\uE790") };
-        (string S, string T)[] looks = new[] { ("", "Windows 11"), ("warm", "筹记暖色") };
+        (string Key, string Title)[] looks = new[] { ("", "Windows 11"), ("warm", "筹记暖色") };
         foreach (var (key, title) in looks)
         {
             // The warm look is checked when Ui.Warm is true, and the default look (empty key) when
@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
             look.Items.Add(item);
         }
         look.Items.Add(new MenuFlyoutSeparator());
-        (string S, string T)[] modes = new[] { ("", "跟随系统"), ("light", "浅色"), ("dark", "深色") };
+        (string Key, string Title)[] modes = new[] { ("", "跟随系统"), ("light", "浅色"), ("dark", "深色") };
         foreach (var (key, title) in modes)
         {
             // A missing theme counts as "", the follow-system choice.

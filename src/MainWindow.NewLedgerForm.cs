@@ -53,7 +53,7 @@ namespace Zalvavio {
                     int picked = categories.SelectedIndex;
                     // Entries before copyIndex are preset scenes. The copy entry, or no selection
                     // (-1), leaves scene null.
-                    scene = picked >= 0 && picked < copyIndex ? scenes[picked].Item1 : null;
+                    scene = picked >= 0 && picked < copyIndex ? scenes[picked].Scene : null;
                     if (categories.SelectedIndex == copyIndex) {
                         if (string.IsNullOrWhiteSpace(source.Text)) {
                             error.Text = "请选择要复制分类的账本。";
