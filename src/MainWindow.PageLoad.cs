@@ -19,12 +19,12 @@ public sealed partial class MainWindow {
         Task OpenTag(string tag) => owner.OpenRecords(tag);
         Task ImportDone(string account) => owner.OpenRegister(account);
         Task BrokerImported() => owner.OpenInvest();
-        void LedgerChanged() => owner.LedgerClicked(null!, null!);
+        void SwitchLedger() => owner.LedgerClicked(null!, null!);
         Task AccountsChanged() => owner.RefreshAndNetWorth();
         Task LongbridgeSynced() => owner.RefreshAndNetWorth();
         Task PlansChanged() => owner.ReloadClicked();
         // The register's 导入流水 item opens the import page for the account shown.
-        Task RegisterChanged() => owner.Go(new Location("data", "import", to.Account));
+        Task ImportStatement() => owner.Go(new Location("data", "import", to.Account));
 
         /// <summary>
         /// Runs in this order: refresh the sidebar, update status, build the page for the module
@@ -56,7 +56,7 @@ public sealed partial class MainWindow {
                                 break;
                             case "register":
                                 content = await DataPages.Register(owner.engine, to.Account, owner.SetStatus,
-                                    owner.RecordMenu(to.Account), RegisterChanged, owner.Reload);
+                                    owner.RecordMenu(to.Account), ImportStatement, owner.Reload);
                                 break;
                             case "accounts":
                                 content = Titled("账户中心", await Pages.Accounts(owner.engine, AccountsChanged));
@@ -72,7 +72,7 @@ public sealed partial class MainWindow {
                             case "people":
                             case "rates":
                                 // These three page names all open the same ledger page.
-                                content = Titled("账本", await MasterData.Ledger(owner.engine, LedgerChanged));
+                                content = Titled("账本", await MasterData.Ledger(owner.engine, SwitchLedger));
                                 break;
                             case "limits":
                                 content = await Limits.Page(owner.engine, owner.SetStatus);
