@@ -265,15 +265,15 @@ public sealed partial class MainWindow
         }
         else
         {
-            var gap = Ui.Secondary(Ui.Money(total), 12);
+            var amount = Ui.Secondary(Ui.Money(total), 12);
             // A negative group total is shown in red.
-            if (total < decimal.Zero) gap.Foreground = Ui.Solid(Ui.Red);
+            if (total < decimal.Zero) amount.Foreground = Ui.Solid(Ui.Red);
             // The empty 3 px first column lines the header up with item rows that carry the accent
             // bar.
             body = Ui.Row(
             [Ui.Px(3), GridLength.Auto, GridLength.Auto, Ui.Star(1), GridLength.Auto, GridLength.Auto],
             new Border(), Ui.Icon(glyph, 16, foreground: Ui.Res("TextFillColorSecondaryBrush")),
-            Ui.Text(title, 14, bold: true), Ui.Secondary(count.ToString(), 11), gap, chevron
+            Ui.Text(title, 14, bold: true), Ui.Secondary(count.ToString(), 11), amount, chevron
             ).With(t => t.ColumnSpacing = 8);
         }
         var head = new Button
@@ -288,13 +288,13 @@ public sealed partial class MainWindow
         Ui.Tip(head, $"{(open ? "收起" : "展开")}「{title}」");
         head.Click += async (_, _) =>
         {
-            var view = Settings.CollapsedInvestGroups;
+            var collapsed = Settings.CollapsedInvestGroups;
             // Remove returns false when the key is absent, so this toggles the group between
             // collapsed and open.
-            if (!view.Remove(key)) view.Add(key);
+            if (!collapsed.Remove(key)) collapsed.Add(key);
             // Assigned back so the change goes through the Settings property rather than only
             // mutating the collection.
-            Settings.CollapsedInvestGroups = view;
+            Settings.CollapsedInvestGroups = collapsed;
             await RefreshLeft(true);
         };
         return head;
