@@ -215,12 +215,12 @@ public sealed partial class MainWindow : Window {
   void FitUpdateButton() => updateButton.Content = leftCompact ? (object)Ui.Icon("\uE896", 16) : Ui.IconText("\uE896", "有新版本", 14);
 
   Grid Shell() {
-    var menuItem = Ui.Subtle(new DropDownButton { Content = Ui.IconText("\uE700", "筹记", 14), Flyout = MainMenu() });
+    var menuButton = Ui.Subtle(new DropDownButton { Content = Ui.IconText("\uE700", "筹记", 14), Flyout = MainMenu() });
     back.Click += (_, _) => _ = GoHistory(-1);
     forward.Click += (_, _) => _ = GoHistory(1);
     Ui.Tip(back, "后退（Alt+←）");
     Ui.Tip(forward, "前进（Alt+→）");
-    AutomationProperties.SetName(menuItem, "筹记菜单");
+    AutomationProperties.SetName(menuButton, "筹记菜单");
     var moduleMenu = new MenuFlyout();
     foreach (var m in Modules) {
       var item = new MenuFlyoutItem { Text = m.Title, KeyboardAcceleratorTextOverride = m.Hint, Icon = Ui.Icon(ModuleGlyph(m.Key), 16), };
@@ -238,13 +238,13 @@ public sealed partial class MainWindow : Window {
     ledgerButton.Flyout = LedgerMenu();
     ToolTipService.SetToolTip(ledgerButton, "切换或新建账簿");
     // PaintShell restyles these buttons whenever it runs.
-    bareButtons.AddRange(new Control[] { menuItem, recordButton, syncButton, searchButton, back, forward, moduleButton, ledgerButton });
+    bareButtons.AddRange(new Control[] { menuButton, recordButton, syncButton, searchButton, back, forward, moduleButton, ledgerButton });
     Ui.Tip(syncButton, "同步（合并其他设备的改动）");
     syncButton.Click += async (_, _) => await SyncFromDisk();
     var menuCluster = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
     // A null entry becomes a 4-wide spacer. Together with the spacing of 4 on each side, it leaves
     // a 12-pixel gap between groups.
-    foreach (var item in new UIElement[] { menuItem, ledgerButton, null, back, forward, null, moduleButton, recordButton }) {
+    foreach (var item in new UIElement[] { menuButton, ledgerButton, null, back, forward, null, moduleButton, recordButton }) {
       menuCluster.Children.Add(item ?? new Border { Width = 4 });
     }
     FitUpdateButton();
@@ -303,15 +303,15 @@ public sealed partial class MainWindow : Window {
     shell.PreviewKeyDown += (_, e) => {
       // Modifiers are read from live key state and must equal an entry exactly, so Ctrl+Shift+B
       // scans a bill and never also fires Ctrl+B.
-      var control = (e.KeyStatus.IsMenuKeyDown ? VirtualKeyModifiers.Menu : VirtualKeyModifiers.None)
+      var modifiers = (e.KeyStatus.IsMenuKeyDown ? VirtualKeyModifiers.Menu : VirtualKeyModifiers.None)
         | (Down(VirtualKey.Control) ? VirtualKeyModifiers.Control : VirtualKeyModifiers.None)
         | (Down(VirtualKey.Shift) ? VirtualKeyModifiers.Shift : VirtualKeyModifiers.None);
-      foreach (var key in accelerators)
-        if (e.Key == key.Key && control == key.Modifiers) {
+      foreach (var accelerator in accelerators)
+        if (e.Key == accelerator.Key && modifiers == accelerator.Modifiers) {
           // PreviewKeyDown tunnels, so the shell sees the key before the focused control. Marking
           // it handled keeps that control from also acting on it.
           e.Handled = true;
-          _ = key.Action();
+          _ = accelerator.Action();
           break;
         }
     };
