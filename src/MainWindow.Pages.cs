@@ -313,10 +313,10 @@ public sealed partial class MainWindow
 
     void AbandonEngine(object sender, RoutedEventArgs e) => engine?.Abandon();
 
-    async void SaveOnClose(object sender, RoutedEventArgs e)
+    async void RetrySave(object sender, RoutedEventArgs e)
     {
         var running = engine;
-        // A dead engine is skipped so closing does not wait on a save that cannot run.
+        // A dead engine is skipped so the retry does not wait on a save that cannot run.
         if (running is not null && !running.Dead) await running.Request("save");
     }
 
