@@ -391,12 +391,12 @@ internal static class FinanceCalendar
             (1, 1) => "元旦", (2, 14) => "情人", (3, 8) => "妇女", (3, 12) => "植树",
             (5, 1) => "劳动", (5, 4) => "青年", (6, 1) => "儿童", (7, 1) => "建党",
             (8, 1) => "建军", (9, 10) => "教师", (10, 1) => "国庆", (12, 25) => "圣诞",
-            _ => (string?)null,
+            _ => null,
         };
         var ld = LunarDate(d);
         string? festival = null;
         // Leap months never get a festival label.
-        if (ld is { Leap: false } lunar and var (lm, _, lday, _))
+        if (ld is { Leap: false } and var (lm, _, lday, _))
         {
             festival = (lm, lday) switch
             {

@@ -40,11 +40,11 @@ public sealed partial class MainWindow
         // Figures are masked only on the overview page; the overview is fetched either way.
         if (current.Page == "overview" && Settings.FiguresHidden)
             SetStatus(new[] { ("资产", "****", (Windows.UI.Color?)null),
-                ("负债", "****", (Windows.UI.Color?)null), ("净资产", "****", (Windows.UI.Color?)null) });
+                ("负债", "****", null), ("净资产", "****", null) });
         else
             SetStatus(new[] { ("资产", Ui.Money(Ui.Num(o?["assets"])), (Windows.UI.Color?)Ui.Green),
                 ("负债", Ui.Money(Ui.Num(o?["liabilities"])), (Windows.UI.Color?)Ui.Red),
-                ("净资产", Ui.Money(Ui.Num(o?["net_worth"])), (Windows.UI.Color?)null) });
+                ("净资产", Ui.Money(Ui.Num(o?["net_worth"])), null) });
     }
 
     // Report key → short label for the compact rail. The investment report is left out, so the

@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window {
     foreach (var d in dividers) d.Background = Ui.Warm ? Ui.Solid(Ui.WarmStroke) : Ui.Res("DividerStrokeColorDefaultBrush");
     foreach (var b in bareButtons) Ui.Subtle(b);
   }
-  void FitUpdateButton() => updateButton.Content = leftCompact ? (object)Ui.Icon("\uE896", 16) : Ui.IconText("\uE896", "有新版本", 14);
+  void FitUpdateButton() => updateButton.Content = leftCompact ? Ui.Icon("\uE896", 16) : Ui.IconText("\uE896", "有新版本", 14);
 
   Grid Shell() {
     var menuButton = Ui.Subtle(new DropDownButton { Content = Ui.IconText("\uE700", "筹记", 14), Flyout = MainMenu() });
